@@ -324,7 +324,7 @@ namespace ClearDesk
             EnsureRecovery(); restore.TopTaskbarHidden = hidden; WriteRecovery();
         }
         public void ToggleIcons() { IntPtr icon = Native.Icons(); if (icon != IntPtr.Zero) SetIcons(!Native.IsWindowVisible(icon), false); }
-        public void SetIcons(bool visible, bool automatic)
+        public void SetIcons(bool visible, bool automatic = false)
         {
             if (Program.Preview) return; IntPtr icon = Native.Icons(); if (icon == IntPtr.Zero) return;
             // Recovery state is written before the window changes, so if this process dies right

@@ -87,7 +87,7 @@ namespace ClearDesk {
         /// Tries BigDataCloud first, then OpenStreetMap; each failure is logged and only the first
         /// error is reported if both fail.
         /// </summary>
-        internal static async Task<GeoPlace> ReverseAsync(Func<string,CancellationToken,Task<string>> download,double lat,double lon,CancellationToken ct,List<string> log) {
+        internal static async Task<GeoPlace> ReverseAsync(Func<string,CancellationToken,Task<string>> download,double lat,double lon,CancellationToken ct=default,List<string> log=null) {
             Exception first;
             try { var p=ParseBigDataCloud(await download(string.Format(CultureInfo.InvariantCulture,BigDataCloud,F(lat),F(lon)),ct).ConfigureAwait(false)); p.Lat=lat;p.Lon=lon; if(log!=null)log.Add("反向地理编码 BigDataCloud → "+p.FullName); return p; }
             catch(Exception e) { if(ct.IsCancellationRequested) throw; first=e; if(log!=null)log.Add("BigDataCloud 失败："+WeatherService.Reason(e)); }
@@ -138,7 +138,7 @@ namespace ClearDesk {
         /// Queries both services in parallel; each one's failure is logged and contributes an empty
         /// list instead of failing the search.
         /// </summary>
-        internal static async Task<List<GeoPlace>> SearchAsync(Func<string,CancellationToken,Task<string>> download,string query,CancellationToken ct,List<string> log) {
+        internal static async Task<List<GeoPlace>> SearchAsync(Func<string,CancellationToken,Task<string>> download,string query,CancellationToken ct=default,List<string> log=null) {
             query=(query??"").Trim(); query=PlaceNames.Simplify(query);
             if(query.Length==0) return new List<GeoPlace>();
             var divs=PlaceNames.Divisions(query);

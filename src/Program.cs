@@ -32,6 +32,7 @@ public static class Program{
  public static Settings S; public static System.Windows.Application App; public static DesktopServices Services;
  static List<GlassWindow> windows=new List<GlassWindow>();static LaunchpadWindow launchpad;
  static Mutex mutex; static NotifyIcon tray; static Window settings; static DispatcherTimer refresh;
+ internal const string Version=BuildInfo.Version;
  internal static bool ConfigBlocked; internal static string LoadNote;
  static volatile bool dirty; static DispatcherTimer saveTimer,retryTimer;
  static readonly object SaveLock=new object();
@@ -451,12 +452,12 @@ public static NoteWindow NewNote(PlaceMode mode=PlaceMode.Default){
  var np=RequestedPosition(new Size(data.Width,data.Height),mode); if(np!=null){data.X=np.Value.X;data.Y=np.Value.Y;}
  S.Notes.Add(data);Save();var w=new NoteWindow(data);AddWindow(w);w.Activate();w.TestBox.Focus();return w;
 }
-public static GlassWindow NewWidget(string kind,PlaceMode mode=PlaceMode.Default,bool exact=false){
+public static GlassWindow NewWidget(string kind,PlaceMode mode=PlaceMode.Default,bool apply=false){
  // 工具常有多个实例：普通托盘新建要生成新 ID；布局迁移指定精确 ID 时沿用旧 ID。
  string instance=kind;
- // With exact the given ID is an existing instance, so only its kind is derived; otherwise a fresh
+ // With apply the given ID is an existing instance, so only its kind is derived; otherwise a fresh
  // instance ID is made.
- if(exact && ToolWidgets.IsTool(kind)) kind=ToolWidgets.KindOf(kind);
+ if(apply && ToolWidgets.IsTool(kind)) kind=ToolWidgets.KindOf(kind);
  else if(ToolWidgets.IsTool(kind)) instance=ToolWidgets.NewInstanceId(kind);
  // Unknown kinds return null before any setting changes.
  if(!WidgetCatalog.IsKnown(kind)) return null; // 未知类型

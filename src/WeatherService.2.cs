@@ -837,7 +837,7 @@ namespace ClearDesk
             throw new WeatherException("所有天气来源（" + failed + " 个）都失败了。", log);
         }
 
-        public async Task<WeatherReading> ReadAsync(bool force, CancellationToken cancellation)
+        public async Task<WeatherReading> ReadAsync(bool force, CancellationToken cancellation = default)
         {
             // The gate serializes reads. If the wait is cancelled it throws before the try block,
             // so Release is not called for a slot that was never taken.
