@@ -36,7 +36,7 @@ namespace ClearDesk
         {
             try
             {
-                var l = new Lunar.Solar(dt.Year, dt.Month, dt.Day, 0, 0, 0).Lunar;
+                var l = new global::Lunar.Solar(dt.Year, dt.Month, dt.Day, 0, 0, 0).Lunar;
                 return l.MonthInChinese + "月" + l.DayInChinese + " · " + l.YearInGanZhi + "年";
             }
             catch { return "日期超出农历支持范围"; }
@@ -60,7 +60,7 @@ namespace ClearDesk
             {
                 // This direct conversion is not guarded like Lunar(), so an out-of-range date
                 // throws here.
-                var l = new Lunar.Solar(date.Year, date.Month, date.Day, 0, 0, 0).Lunar;
+                var l = new global::Lunar.Solar(date.Year, date.Month, date.Day, 0, 0, 0).Lunar;
                 var t = Program.Text(Lunar(date), 20, "#F4F6FC"); t.Margin = new Thickness(0, 14, 0, 8); panel.Children.Add(t);
                 panel.Children.Add(Program.Text(l.DayInGanZhi + "日 · " + l.DayShengXiao + " · " + l.JieQi, 13, "#BBD0E5"));
                 var yi = Program.Text("宜  " + string.Join(" · ", l.DayYi), 13, "#9AE8BE"); yi.Margin = new Thickness(0, 16, 0, 10); panel.Children.Add(yi);
