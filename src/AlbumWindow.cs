@@ -52,6 +52,75 @@ namespace ClearDesk
         internal AlbumData Data { get { return data; } }
         internal int TestFileCount { get { return files.Count; } }
 
+        public AlbumWindow() : base("album", "图片相册", 1000, 120, 320, 240)
+        {
+            data = ToolStore.Load<AlbumData>(State.Id);
+            Animate = true;
+            var stretch = data.Fill ? Stretch.UniformToFill : Stretch.Uniform;
+            a = new Image { Stretch = stretch, Opacity = 0 };
+            b = new Image { Stretch = stretch, Opacity = 0 };
+            RenderOptions.SetBitmapScalingMode(a, BitmapScalingMode.HighQuality);
+            RenderOptions.SetBitmapScalingMode(b, BitmapScalingMode.HighQuality);
+            hint = new TextBlock { FontSize = 13, Foreground = Dim, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 0, 0, 10) };
+            var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center };
+            buttons.Children.Add(TextButton("添加图片…", PickImages, true));
+            buttons.Children.Add(TextButton("选择文件夹…", PickFolder));
+            emptyPanel = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
+            emptyPanel.Children.Add(hint);
+            emptyPanel.Children.Add(buttons);
+            stage = new Grid { ClipToBounds = true };
+            stage.Children.Add(a);
+            stage.Children.Add(b);
+            stage.Children.Add(emptyPanel);
+            Body.Children.Add(stage);
+
+            Button add = null;
+            add = IconButton("\uE710", "添加", delegate { AddMenu(add); });
+            AddHeaderButton(IconButton("\uE76B", "上一张", ShowPrevious));
+            AddHeaderButton(IconButton("\uE76C", "下一张", ShowNext));
+            AddHeaderButton(add);
+
+            // Menu items are inserted at the top, so they are added bottom-up.
+            AddMenuItem("清空相册", ClearAll);
+            AddMenuItem("移除当前图片", delegate { RemoveCurrent(); });
+            var interval = new MenuItem { Header = "翻页间隔" };
+            foreach (int sec in new[] { 5, 8, 15, 30, 60, 300 })
+            {
+                int value = sec;
+                var entry = Item(sec < 60 ? sec + " 秒" : sec / 60 + " 分钟", delegate { SetInterval(value); }, data.IntervalSeconds == sec);
+                interval.Items.Add(entry);
+            }
+            // Ticks follow the stored interval whenever the submenu opens.
+            interval.SubmenuOpened += delegate
+            {
+                foreach (MenuItem m in interval.Items) m.IsChecked = false;
+                int at = Array.IndexOf(new[] { 5, 8, 15, 30, 60, 300 }, data.IntervalSeconds);
+                if (at >= 0) ((MenuItem)interval.Items[at]).IsChecked = true;
+            };
+            ContextMenu.Items.Insert(0, interval);
+            AddMenuItem("包含子文件夹", delegate { data.Subfolders = !data.Subfolders; Save(); Reload(); Toast("\uE8B7", data.Subfolders ? "包含子文件夹" : "只看所选文件夹"); });
+            AddMenuItem("随机播放", delegate { data.Shuffle = !data.Shuffle; Save(); Reload(); Toast("\uE8B1", data.Shuffle ? "随机播放" : "顺序播放"); });
+            AddMenuItem("铺满 / 完整显示", delegate { SetFill(!data.Fill); });
+            AddMenuItem("粘贴图片", delegate { PasteImage(); });
+
+            // Files, folders and pictures dragged from a browser can be dropped on the card.
+            AllowDrop = true;
+            DragOver += (s, e) => { e.Effects = Droppable(e.Data) ? DragDropEffects.Copy : DragDropEffects.None; e.Handled = true; };
+            Drop += (s, e) =>
+            {
+                int n = AddFromData(e.Data);
+                if (n > 0) Toast("\uE710", "已添加 " + n + " 项");
+                e.Handled = true;
+            };
+            KeyDown += (s, e) =>
+            {
+                if (e.Key == System.Windows.Input.Key.V && (System.Windows.Input.Keyboard.Modifiers & System.Windows.Input.ModifierKeys.Control) != 0) { PasteImage(); e.Handled = true; }
+            };
+
+            Reload();
+            StartTimer();
+        }
+
         // ---------------- 数据 ----------------
 
         private void Save()

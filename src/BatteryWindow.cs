@@ -18,6 +18,25 @@ namespace ClearDesk
         internal WrapPanel Rows => list; internal BatteryData Data => data;
         void Save() => ToolStore.Save(State.Id, data);
 
+        public BatteryWindow() : base("battery", "设备电量", 1320, 120, 300, 230)
+        {
+            data = ToolStore.Load<BatteryData>(State.Id); Source = DeviceBattery.Scan;
+            list = new WrapPanel { Margin = new Thickness(0, 2, 0, 4) };
+            scroller = Scroller(list); scroller.VerticalScrollBarVisibility = ScrollBarVisibility.Hidden;
+            scroller.PreviewMouseWheel += OnWheel; scroller.SizeChanged += OnResized;
+            status = Label("正在读取设备电量…", 10.5, Dim); status.Margin = new Thickness(4, 4, 4, 0);
+            var panel = new DockPanel(); DockPanel.SetDock(status, Dock.Bottom); panel.Children.Add(status); panel.Children.Add(scroller);
+            Body.Children.Add(panel);
+            AddHeaderButton(IconButton("\uE72C", "立即刷新", RefreshNow));
+            AddMenuItem("显示不支持读取的设备", ToggleUnsupported);
+            MenuItem low = null; low = Item("低电量提示", () => { ToggleLowAlert(); low.IsChecked = data.LowAlert; }, data.LowAlert);
+            ContextMenu.Items.Insert(0, low);
+            // Levels change slowly; a scan every five minutes is enough and keeps Bluetooth quiet.
+            timer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(5) }; timer.Tick += OnTick; timer.Start();
+            // The first scan is queued behind the caller's code, so a Source set right after construction is used.
+            Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(Refresh));
+        }
+
         internal void Refresh()
         {
             // Only one scan at a time: calls made while one is running are dropped, not queued,

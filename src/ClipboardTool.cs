@@ -245,6 +245,34 @@ namespace ClearDesk
         internal ClipboardHistory History { get { return history; } }
         internal ClipboardConfig Config { get { return config; } }
 
+        public ClipboardWindow() : base("clipboard", "剪贴板", 40, 500, 300, 380)
+        {
+            config = ToolStore.Load<ClipboardConfig>("clipboard-config");
+            history = new ClipboardHistory { Paused = config.Paused };
+            // Only an opted-in, encrypted text history is read back; by default nothing is on disk.
+            if (config.Persist) history.Unprotect(ToolStore.Load<ClipboardSaved>("clipboard-history").Protected);
+
+            pauseButton = IconButton(config.Paused ? "\uE768" : "\uE769", config.Paused ? "继续记录" : "暂停记录", TogglePause, 12);
+            AddHeaderButton(IconButton("\uE74D", "清空（保留固定的）", ClearHistory, 12));
+            AddHeaderButton(pauseButton);
+            AddMenuItem("加密保存文本历史（开 / 关）", TogglePersist);
+
+            var root = new DockPanel { LastChildFill = true };
+            hint = new TextBlock { FontSize = 11, Foreground = Dim, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(2, 4, 0, 0) };
+            DockPanel.SetDock(hint, Dock.Bottom);
+            list = new StackPanel();
+            root.Children.Add(hint);
+            root.Children.Add(Scroller(list));
+            Body.Children.Add(root);
+
+            // Bursts of clipboard updates are merged: Hook restarts this timer, its tick captures once.
+            debounce = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(150) };
+            debounce.Tick += OnDebounceTick;
+            Loaded += OnLoaded;
+            UpdateHint();
+            Rebuild();
+        }
+
         protected override void OnWidgetClosed()
         {
             try

@@ -6,6 +6,41 @@ namespace ClearDesk
 {
     public class ClockWindow : GlassWindow
     {
+        readonly TextBlock time, seconds, date;
+
+        /// <summary>
+        /// Large hours and minutes with smaller seconds beside them, and the date, weekday and
+        /// lunar date underneath; refreshed every second while shown.
+        /// </summary>
+        public ClockWindow()
+            : base(Program.Widget("clock", SystemParameters.WorkArea.Right - 370, 60, 350, 180), "时钟", false)
+        {
+            var panel = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center };
+            var row = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center };
+            time = Program.Text("", 54, "#F4F6FC");
+            time.FontWeight = FontWeights.Light;
+            seconds = Program.Text("", 20, "#BBD0E5");
+            seconds.VerticalAlignment = VerticalAlignment.Bottom;
+            seconds.Margin = new Thickness(6, 0, 0, 12);
+            row.Children.Add(time); row.Children.Add(seconds);
+            panel.Children.Add(row);
+            date = Program.Text("", 13, "#D0D7E1");
+            date.TextAlignment = TextAlignment.Center;
+            panel.Children.Add(date);
+            Body.Children.Add(panel);
+            Show(DateTime.Now);
+            Tick(1000, () => Show(DateTime.Now));
+        }
+
+        void Show(DateTime now)
+        {
+            time.Text = now.ToString("HH:mm");
+            seconds.Text = now.ToString("ss");
+            // The date line only changes at midnight, so it is rewritten only when it differs.
+            string d = now.ToString("M月d日 dddd", System.Globalization.CultureInfo.GetCultureInfo("zh-CN")) + "  " + CalendarWindow.Lunar(now);
+            if (date.Text != d) date.Text = d;
+        }
+
         protected override void OnResponsive(double extraW, double extraH)
         {
             CenterBody(extraH);
@@ -25,6 +60,30 @@ namespace ClearDesk
         readonly GpuUsage gpuUsage;
         int cycles;
         bool sampling;
+
+        /// <summary>
+        /// Four tiles in two columns (CPU, GPU, memory, network); samples every two seconds and
+        /// releases the GPU counters when the window closes.
+        /// </summary>
+        public PerformanceWindow()
+            : base(Program.Widget("performance", 20, 200, 350, 210), "性能", false)
+        {
+            var grid = new System.Windows.Controls.Primitives.UniformGrid { Columns = 2 };
+            cpu = Metric(grid, "CPU", out cp, "#4C9BFF");
+            gpu = Metric(grid, "GPU", out gp, "#9AE8BE");
+            mem = Metric(grid, "内存", out mp, "#FFC86B");
+            net = Metric(grid, "网络", out ProgressBar netBar, "#F2B5AF");
+            // The network tile shows two rates, not a share, so its bar is not shown.
+            netBar.Visibility = Visibility.Collapsed;
+            Body.Children.Add(grid);
+            gpuUsage = new GpuUsage();
+            Closed += ReleaseGpu;
+            Native.GetSystemTimes(out lastIdle, out lastKernel, out lastUser);
+            // The counters are read once here, so the first sample measures two seconds rather than
+            // everything since boot.
+            ReadNet(out lastRx, out lastTx);
+            Tick(2000, Update);
+        }
 
         /// <summary>
         /// Builds one labelled tile (name, value text, thin 0–100 bar) into the given panel and

@@ -46,6 +46,106 @@ public class CountdownWindow : ToolWidget
 
     internal CountdownData Data => data;
 
+    public CountdownWindow() : base("countdown", "倒计时", 360, 120, 300, 360)
+    {
+        data = ToolStore.Load<CountdownData>(State.Id);
+        PomodoroSettings.Normalize(data);
+        pomo = new Pomodoro();
+        pomo.Configure(data.WorkMinutes, data.ShortMinutes, data.LongMinutes, data.LongEvery);
+        // The finished count is only carried over on the day it was made.
+        if (data.CompletedDate == Now().ToString("yyyy-MM-dd")) pomo.Completed = data.CompletedToday;
+        pomo.PhaseFinished += OnPhaseFinished;
+
+        // Tabs on top, the two views share the rest.
+        var root = new Grid();
+        root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        root.RowDefinitions.Add(new RowDefinition());
+        var tabs = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 6) };
+        tabCount = TextButton("倒数日", () => ShowTab(false));
+        tabPomo = TextButton("番茄钟", () => ShowTab(true));
+        tabs.Children.Add(tabCount);
+        tabs.Children.Add(tabPomo);
+        root.Children.Add(tabs);
+
+        // ---- countdown days: the list, then the entry boxes ----
+        countdownView = new Grid();
+        countdownView.RowDefinitions.Add(new RowDefinition());
+        countdownView.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        eventList = new StackPanel();
+        countdownView.Children.Add(Scroller(eventList));
+        var entry = new StackPanel { Margin = new Thickness(0, 6, 0, 0) };
+        var boxes = new Grid();
+        boxes.ColumnDefinitions.Add(new ColumnDefinition());
+        boxes.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(100) });
+        nameBox = Input("名称，例如 期末考试");
+        nameBox.MaxLength = 60;
+        dateBox = Input("日期：12/26、30天后");
+        dateBox.Margin = new Thickness(4, 0, 0, 0);
+        Grid.SetColumn(dateBox, 1);
+        nameBox.KeyDown += (_, e) => { if (e.Key == Key.Return) { AddEvent(); e.Handled = true; } };
+        dateBox.KeyDown += (_, e) => { if (e.Key == Key.Return) { AddEvent(); e.Handled = true; } };
+        boxes.Children.Add(nameBox);
+        boxes.Children.Add(dateBox);
+        entry.Children.Add(boxes);
+        var actions = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 6, 0, 0) };
+        Button repeat = null;
+        repeat = TextButton("○ 每年重复", () =>
+        {
+            yearly = !yearly;
+            ((TextBlock)repeat.Content).Text = (yearly ? "● " : "○ ") + "每年重复";
+            ((TextBlock)repeat.Content).Foreground = yearly ? Accent : Brushes.White;
+        });
+        actions.Children.Add(repeat);
+        actions.Children.Add(TextButton("添加", () => AddEvent(), true));
+        entry.Children.Add(actions);
+        hint = new TextBlock { FontSize = 11, TextWrapping = TextWrapping.Wrap, Foreground = new SolidColorBrush(Color.FromRgb(255, 200, 107)), Margin = new Thickness(2, 4, 0, 0) };
+        entry.Children.Add(hint);
+        Grid.SetRow(entry, 1);
+        countdownView.Children.Add(entry);
+        Grid.SetRow(countdownView, 1);
+        root.Children.Add(countdownView);
+
+        // ---- Pomodoro: phase, big clock, buttons, cadence chip, today's count; or the settings ----
+        pomodoroView = new Grid();
+        pomoMain = new StackPanel();
+        phaseText = new TextBlock { FontSize = 12.5, Foreground = Dim, HorizontalAlignment = HorizontalAlignment.Center };
+        clockText = new TextBlock { FontSize = 50, FontWeight = FontWeights.Light, Foreground = Brushes.White, HorizontalAlignment = HorizontalAlignment.Center };
+        buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 10, 0, 6) };
+        startButton = TextButton("开始", ToggleRun, true);
+        buttons.Children.Add(startButton);
+        buttons.Children.Add(TextButton("重置", () => { pomo.Reset(); second.Stop(); Refresh(); }));
+        summaryButton = TextButton(PomodoroSettings.Summary(pomo.WorkMinutes, pomo.ShortMinutes, pomo.LongMinutes, pomo.LongEvery) + "  ⚙", () => ShowPomodoroSettings(true));
+        summaryButton.HorizontalAlignment = HorizontalAlignment.Center;
+        summaryButton.Margin = new Thickness(0, 8, 0, 0);
+        doneText = new TextBlock { FontSize = 11.5, Foreground = Dim, HorizontalAlignment = HorizontalAlignment.Center };
+        pomoMain.Children.Add(phaseText);
+        pomoMain.Children.Add(clockText);
+        pomoMain.Children.Add(buttons);
+        pomoMain.Children.Add(summaryButton);
+        pomoMain.Children.Add(doneText);
+        pomoSettings = new StackPanel { Visibility = Visibility.Collapsed };
+        stepBoxes = new TextBox[4];
+        stepValues = new int[4];
+        settingsHint = new TextBlock { FontSize = 11, Foreground = new SolidColorBrush(Color.FromRgb(255, 200, 107)) };
+        BuildPomodoroSettings();
+        pomodoroView.Children.Add(pomoMain);
+        pomodoroView.Children.Add(pomoSettings);
+        Grid.SetRow(pomodoroView, 1);
+        root.Children.Add(pomodoroView);
+        Body.Children.Add(root);
+
+        // The one-second ticker runs only while the timer runs (ToggleRun); a finished phase
+        // stops it in OnPhaseFinished.
+        second = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        second.Tick += (_, _) => { if (pomo.Tick(Now())) Refresh(); else UpdateClock(); };
+        // Days left change at midnight, so the list is rebuilt once the date moves on.
+        DateTime shownDay = Now().Date;
+        Tick(60000, () => { if (Now().Date != shownDay) { shownDay = Now().Date; RebuildEvents(); } });
+
+        ShowTab(data.PomodoroTab);
+        Refresh();
+    }
+
     protected override void OnWidgetClosed() => second.Stop();
 
     protected override void OnResponsive(double extraW, double extraH)

@@ -522,9 +522,9 @@ namespace ClearDesk
                 catch (Exception ex) { log.Add("error " + ex.Message); }
                 finally { lock (restoring) { restoring.Remove(window); } }
                 LastRestoreLog = log;
-                // Only Switched counts as success. Every other result, including an exception,
+                // Only Restored counts as success. Every other result, including an exception,
                 // falls through to launching.
-                if (result == DockRestorer.Result.Switched) return;
+                if (result == DockRestorer.Result.Restored) return;
 
                 // The window could not be brought up; launch the application instead.
                 Action retry = delegate { if (!disposed && entry != null) Launch(entry); };

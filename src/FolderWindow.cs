@@ -70,6 +70,68 @@ namespace ClearDesk
             public TextBlock Name;
         }
 
+        public FolderWindow() : base("folder", "文件夹映射", 1000, 400, 260, 300)
+        {
+            data = ToolStore.Load<FolderData>(State.Id);
+            // A card without a stored view starts as a list (one row per item).
+            if (data.View == null) data.View = "list";
+            // The heading is the card's title: it shows the chosen folder's name.
+            title = Heading;
+            title.TextTrimming = TextTrimming.CharacterEllipsis;
+
+            grid = new WrapPanel();
+            scroller = new ScrollViewer
+            {
+                Content = grid, Focusable = false,
+                VerticalScrollBarVisibility = ScrollBarVisibility.Hidden,
+                HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled
+            };
+            scroller.PreviewMouseWheel += ScrollerWheel;
+            note = new TextBlock { FontSize = 11.5, Foreground = Dim, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(2, 0, 2, 6), Visibility = Visibility.Collapsed };
+            emptyPanel = new StackPanel { VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center };
+            emptyPanel.Children.Add(new TextBlock
+            {
+                Text = "选择一个文件夹，它的文件和子文件夹就会显示在这里", FontSize = 12, Foreground = Dim,
+                TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center, Margin = new Thickness(6, 0, 6, 10)
+            });
+            var choose = TextButton("选择文件夹…", EmptyPickClicked, true);
+            choose.HorizontalAlignment = HorizontalAlignment.Center;
+            emptyPanel.Children.Add(choose);
+            var area = new Grid();
+            area.Children.Add(scroller);
+            area.Children.Add(emptyPanel);
+            var panel = new DockPanel();
+            DockPanel.SetDock(note, Dock.Top);
+            panel.Children.Add(note);
+            panel.Children.Add(area);
+            Body.Children.Add(panel);
+            Body.SizeChanged += BodySizeChanged;
+
+            // Header order, left to right: title, [pick] or [view, open, more] (ApplyCompact shows one set).
+            pick = IconButton("\uE8DA", "选择文件夹", PickClicked);
+            viewBtn = BarButton("\uE80A", "切换列表 / 图标", ToggleView);
+            openBtn = BarButton("\uE838", "打开文件夹", OpenFolderOrPick);
+            more = BarButton("\uE712", "更多", ShowMoreMenu);
+            foreach (var b in new[] { pick, viewBtn, openBtn, more }) AddHeaderButton(b);
+
+            // Items are inserted at the top of the widget menu, so they are added bottom-up.
+            AddMenuItem("紧凑 / 经典样式", ToggleCompact);
+            AddMenuItem("显示隐藏的项目", ToggleHidden);
+            AddMenuItem("图标大小", CycleIconSize);
+            AddMenuItem("列表 / 图标视图", ToggleViewFromMenu);
+            AddMenuItem("打开文件夹", OpenFolder);
+            AddMenuItem("选择文件夹…", PickClicked);
+
+            debounce = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(300) };
+            debounce.Tick += DebounceTick;
+            rewatch = new DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
+            rewatch.Tick += RewatchTick;
+
+            ApplyCompact();
+            Watch();
+            Refresh();
+        }
+
         // 这个按钮属于整张卡片，不属于这一行：放在每行里的话，一张 300 像素宽的卡片写着 30+ 像素的图标，
         // 桌面空间全被装饰吃掉，而折进卡片后，卡片显示的就是你真正能用的那份空间。
         Button BarButton(string glyph, string tip, Action click)

@@ -128,6 +128,55 @@ namespace ClearDesk
         internal NetMeter Meter { get { return meter; } }
         internal Func<DateTime> Now = () => DateTime.Now;
         internal Func<long[]> Source = () => { long rx, tx; return NetSource.Read(out rx, out tx) ? new[] { rx, tx } : null; };
+
+        public NetSpeedWindow() : base("netspeed", "网速", 360, 500, 300, 190)
+        {
+            meter.Restore(ToolStore.Load<NetData>("netspeed"), Now());
+            lastSave = DateTime.UtcNow;
+            AddMenuItem("今日流量清零", ResetToday);
+
+            var root = new StackPanel();
+            var rates = new Grid();
+            rates.ColumnDefinitions.Add(new ColumnDefinition());
+            rates.ColumnDefinitions.Add(new ColumnDefinition());
+            var downBrush = new SolidColorBrush(Color.FromRgb(76, 155, 255));
+            var upBrush = new SolidColorBrush(Color.FromRgb(154, 232, 190));
+            down = Label("0 B/s", 22, Brushes.White);
+            up = Label("0 B/s", 22, Brushes.White);
+            var downBox = new StackPanel();
+            downBox.Children.Add(Label("↓ 下载", 11, downBrush));
+            downBox.Children.Add(down);
+            var upBox = new StackPanel();
+            upBox.Children.Add(Label("↑ 上传", 11, upBrush));
+            upBox.Children.Add(up);
+            Grid.SetColumn(upBox, 1);
+            rates.Children.Add(downBox);
+            rates.Children.Add(upBox);
+            root.Children.Add(rates);
+
+            // Points come normalised (x = sample index, y = 0..1 from the top), so the lines are
+            // drawn on a History-1 × 1 canvas that the Viewbox stretches over the strip.
+            var canvas = new Canvas { Width = NetMeter.History - 1, Height = 1, ClipToBounds = true };
+            downLine = new Polyline { Stroke = downBrush, StrokeThickness = 0.05, StrokeLineJoin = PenLineJoin.Round };
+            upLine = new Polyline { Stroke = upBrush, StrokeThickness = 0.05, StrokeLineJoin = PenLineJoin.Round };
+            canvas.Children.Add(downLine);
+            canvas.Children.Add(upLine);
+            root.Children.Add(new Border
+            {
+                Height = 40, Margin = new Thickness(0, 8, 0, 6), Background = new SolidColorBrush(Color.FromArgb(24, 255, 255, 255)),
+                CornerRadius = new CornerRadius(6), Child = new Viewbox { Stretch = Stretch.Fill, Child = canvas }
+            });
+            total = Label("", 11.5, Dim);
+            root.Children.Add(total);
+            Body.Children.Add(root);
+
+            // A changed adapter set would otherwise show up as one huge jump.
+            System.Net.NetworkInformation.NetworkChange.NetworkAddressChanged += OnNetwork;
+            sampler = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+            sampler.Tick += OnTick;
+            sampler.Start();
+            Render();
+        }
         private void OnNetwork(object s, EventArgs e)
         {
             // BeginInvoke hands the reset to the UI thread, so the next sample starts a fresh

@@ -71,6 +71,39 @@ namespace ClearDesk
             Program.OpenItem(p);
         };
 
+        public LauncherWindow() : base("launcher", "快捷启动", 680, 480, 320, 240)
+        {
+            data = ToolStore.Load<LauncherData>(State.Id);
+            urlBox.ToolTip = "输入网址，回车添加，Esc 取消";
+            urlBox.KeyDown += OnUrlKeyDown;
+            var ok = TextButton("添加", CommitUrl, true);
+            ok.Margin = new SW.Thickness(6, 6, 0, 0);
+            urlRow = new System.Windows.Controls.DockPanel { Visibility = System.Windows.Visibility.Collapsed };
+            System.Windows.Controls.DockPanel.SetDock(ok, System.Windows.Controls.Dock.Right);
+            urlRow.Children.Add(ok);
+            urlRow.Children.Add(urlBox);
+
+            System.Windows.Controls.Button add = null;
+            add = IconButton("\uE710", "添加", delegate { ShowAddMenu(add); });
+            add.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
+            var tiles = new System.Windows.Controls.StackPanel();
+            tiles.Children.Add(empty);
+            tiles.Children.Add(grid);
+            var panel = new System.Windows.Controls.DockPanel();
+            System.Windows.Controls.DockPanel.SetDock(add, System.Windows.Controls.Dock.Bottom);
+            System.Windows.Controls.DockPanel.SetDock(urlRow, System.Windows.Controls.Dock.Bottom);
+            panel.Children.Add(add);
+            panel.Children.Add(urlRow);
+            panel.Children.Add(Scroller(tiles));
+            Body.Children.Add(panel);
+
+            // Files, folders and links dropped anywhere on the card are added.
+            AllowDrop = true;
+            Drop += OnDrop;
+            AddMenuItem("添加网址…", AskUrl);
+            Rebuild();
+        }
+
         internal LauncherData Data { get { return data; } }
         private void Save() { ToolStore.Save(State.Id, data); }
 

@@ -41,6 +41,93 @@ namespace ClearDesk {
     bool mixerOpen;
     readonly TranslateTransform mainShift = new TranslateTransform(), mixerShift = new TranslateTransform();
 
+    public QuickControlWindow()
+      : base(Program.Widget("quick", 20, 110, 340, 300), "\u5feb\u6377\u63a7\u5236", false) {
+      // 音量：设备名（点击切换输出设备）、静音按钮 + 音量条 + 百分比。
+      var head = new DockPanel { Margin = new Thickness(0, 0, 0, 6) };
+      deviceName = Program.Text("\u6b63\u5728\u8bfb\u53d6\u8f93\u51fa\u8bbe\u5907\u2026", 11, "#D3DAE6");
+      deviceName.TextWrapping = TextWrapping.NoWrap; deviceName.TextTrimming = TextTrimming.CharacterEllipsis;
+      deviceName.VerticalAlignment = VerticalAlignment.Center; deviceName.Margin = new Thickness(10, 0, 0, 0);
+      deviceName.Cursor = Cursors.Hand; deviceName.ToolTip = "\u5207\u6362\u8f93\u51fa\u8bbe\u5907";
+      deviceName.MouseLeftButtonUp += DeviceClick;
+      volumeIcon = Glyph("\uE767", 13); volumeIcon.Margin = new Thickness(0, 0, 6, 0);
+      var volumeTitle = Program.Text("\u97f3\u91cf", 13, "#F4F6FC"); volumeTitle.FontWeight = FontWeights.SemiBold;
+      volumeTitle.VerticalAlignment = VerticalAlignment.Center;
+      DockPanel.SetDock(volumeIcon, Dock.Left); DockPanel.SetDock(volumeTitle, Dock.Left);
+      head.Children.Add(volumeIcon); head.Children.Add(volumeTitle);
+      deviceName.HorizontalAlignment = HorizontalAlignment.Right;
+      head.Children.Add(deviceName);
+
+      speaker = new Path { Stroke = Brushes.White, StrokeThickness = 1.3, StrokeLineJoin = PenLineJoin.Round,
+        Width = 18, Height = 16, Stretch = Stretch.None, Data = Geometry.Parse("M2,5.5 H5 L9,2 V14 L5,10.5 H2 Z") };
+      muteButton = new Button { Content = speaker, Template = Flat(), Width = 36, Height = 36, Padding = new Thickness(0),
+        Background = new SolidColorBrush(Color.FromArgb(30, 255, 255, 255)), Cursor = Cursors.Hand, Focusable = false,
+        ToolTip = "\u9759\u97f3" };
+      AutomationName(muteButton, "\u9759\u97f3");
+      muteButton.Click += (s, e) => { ToggleMute(); e.Handled = true; };
+
+      bar = new Grid { Height = 28, Background = Brushes.Transparent, Cursor = Cursors.Hand, Margin = new Thickness(10, 0, 10, 0) };
+      AutomationName(bar, "\u97f3\u91cf");
+      bar.Children.Add(new Border { Height = 4, CornerRadius = new CornerRadius(2), VerticalAlignment = VerticalAlignment.Center,
+        Background = new SolidColorBrush(Color.FromArgb(60, 255, 255, 255)) });
+      fill = new Border { Height = 4, CornerRadius = new CornerRadius(2), VerticalAlignment = VerticalAlignment.Center,
+        HorizontalAlignment = HorizontalAlignment.Left, Width = 0, Background = new SolidColorBrush(Color.FromRgb(76, 155, 255)) };
+      thumb = new Border { Width = 14, Height = 14, CornerRadius = new CornerRadius(7), Background = Brushes.White,
+        VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Left };
+      bar.Children.Add(fill); bar.Children.Add(thumb);
+      bar.MouseLeftButtonDown += BarDown; bar.MouseMove += BarMove; bar.MouseLeftButtonUp += BarUp;
+      bar.MouseWheel += BarWheel; bar.SizeChanged += BarResized;
+
+      volumePercent = Program.Text("\u2014", 12, "#F4F6FC");
+      volumePercent.Width = 40; volumePercent.TextAlignment = TextAlignment.Right; volumePercent.VerticalAlignment = VerticalAlignment.Center;
+      var volumeRow = new Grid { Margin = new Thickness(0, 0, 0, 10) };
+      volumeRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+      volumeRow.ColumnDefinitions.Add(new ColumnDefinition());
+      volumeRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+      Grid.SetColumn(bar, 1); Grid.SetColumn(volumePercent, 2);
+      volumeRow.Children.Add(muteButton); volumeRow.Children.Add(bar); volumeRow.Children.Add(volumePercent);
+
+      // 无线电：WLAN 与蓝牙卡片，图标切换开关，文字打开设置。
+      var networks = IconButton("\uE712", "\u53ef\u7528\u7f51\u7edc", OpenWifiFlyout, 13);
+      wifiTile = Tile("\uE701", "WLAN", out wifiIcon, out wifiTitle, out wifiStatus, ToggleWifi, OpenWifi, networks);
+      btTile = Tile("\uE702", "\u84dd\u7259", out btIcon, out _, out btStatus, ToggleBluetooth, OpenBluetooth, null);
+      var radios = new UniformGrid3(); radios.Add(wifiTile); radios.Add(btTile);
+      radios.Panel.Margin = new Thickness(0, 0, 0, 8);
+
+      // 快捷入口：混音器与常用设置页。
+      var shortcuts = new UniformGrid3();
+      shortcuts.Add(ShortcutAction("\uE9E9", "\u6df7\u97f3\u5668", "\u6309\u5e94\u7528\u8c03\u8282\u97f3\u91cf", OpenMixer));
+      shortcuts.Add(Shortcut("\uE7F4", "\u663e\u793a", "ms-settings:display"));
+      shortcuts.Add(Shortcut("\uE713", "\u8bbe\u7f6e", "ms-settings:"));
+
+      mainPage = new StackPanel { RenderTransform = mainShift };
+      mainPage.Children.Add(head); mainPage.Children.Add(volumeRow);
+      mainPage.Children.Add(radios.Panel); mainPage.Children.Add(shortcuts.Panel);
+      mixer = new MixerPage(() => volume, ShowVolume, CloseMixer, OpenAppVolume) { RenderTransform = mixerShift };
+      pages = new Grid();
+      pages.Children.Add(mainPage); pages.Children.Add(mixer);
+      Body.Children.Add(pages);
+
+      ShowWifi(); ShowBluetooth();
+      wifi = new RadioSwitch(Windows.Devices.Radios.RadioKind.WiFi, Dispatcher);
+      wifi.Changed += ShowWifi;
+      bluetooth = new RadioSwitch(Windows.Devices.Radios.RadioKind.Bluetooth, Dispatcher);
+      bluetooth.Changed += ShowBluetooth;
+      try { NetworkInformation.NetworkStatusChanged += OnNetwork; netHooked = true; } catch (Exception ex) { Program.Log(ex); }
+      signal = new DispatcherTimer { Interval = TimeSpan.FromSeconds(10) };
+      signal.Tick += SignalTick; signal.Start();
+      Closed += Cleanup;
+      // 设备与无线电的读取都不阻塞窗口出现：窗口显示后再读。
+      Dispatcher.BeginInvoke(DispatcherPriority.Background, (Action)(async () => {
+        if (WasClosed) return;
+        volume = new OutputVolume(); ShowVolume();
+        ReadWifi(); WatchBluetooth();
+        await wifi.Start(); await bluetooth.Start();
+      }));
+      // 其他程序也会改音量：每秒重读一次（窗口隐藏或折叠时跳过）。
+      Tick(1000, ShowVolume);
+    }
+
     protected override void OnResponsive(double extraW, double extraH) {
       CenterBody(extraH);
       // 延展且混音器未打开时页面居中，否则充满高度。

@@ -36,6 +36,7 @@ namespace ClearDesk
                     return;
                 }
                 var radios = await Radio.GetRadiosAsync().AsTask();
+                if (disposed) return;   // the window closed while the radios were listed
                 // Only the first radio of the requested kind is followed.
                 radio = radios.FirstOrDefault(r => r.Kind == kind);
                 if (radio == null)
@@ -73,7 +74,7 @@ namespace ClearDesk
             {
                 RadioState.On => RadioView.On,
                 RadioState.Off => RadioView.Off,
-                _ => RadioView.State,
+                _ => RadioView.Disabled,
             };
             Raise();
         }
@@ -81,6 +82,16 @@ namespace ClearDesk
         void Raise()
         {
             if (!disposed) Changed?.Invoke();
+        }
+
+        /// <summary>
+        /// Stops following the radio; state events still queued on the dispatcher then do nothing.
+        /// </summary>
+        public void Dispose()
+        {
+            if (disposed) return;
+            disposed = true;
+            if (radio != null) radio.StateChanged -= OnState;
         }
 
         /// <returns>失败原因；null 表示已发出请求</returns>

@@ -34,6 +34,38 @@ namespace ClearDesk
         /// <summary>正在编辑的事件 Id，null = 新增。</summary>
         private string editing;
 
+        public ScheduleWindow() : base("schedule", "日程", 680, 120, 300, 340)
+        {
+            data = ToolStore.Load<ScheduleData>(State.Id);
+            // 启动时顺手清掉早已结束的日程，文件不会越攒越大。
+            if (ScheduleLogic.Prune(data, Now()) > 0) Save();
+            AddHeaderButton(IconButton("\uE8B5", "导入 .ics 日历", ImportIcs, 12));
+            AddMenuItem("导入 .ics 日历…", ImportIcs);
+            AddMenuItem("读取 Windows 日历？", ShowWindowsCalendarHint);
+
+            // 从下往上：提示、输入行；剩下的高度给今天和明天的列表。
+            var root = new DockPanel { LastChildFill = true };
+            hint.FontSize = 11; hint.Foreground = Dim; hint.TextWrapping = TextWrapping.Wrap; hint.Margin = new Thickness(2, 3, 0, 0);
+            DockPanel.SetDock(hint, Dock.Bottom);
+            Grid row = new Grid { Margin = new Thickness(0, 6, 0, 0) };
+            row.ColumnDefinitions.Add(new ColumnDefinition());
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            input = Input("明天 14:00 项目评审，回车添加");
+            input.KeyDown += InputKeyDown;
+            Button add = IconButton("\uE710", "添加", AddClicked);
+            add.Margin = new Thickness(2, 0, 0, 0);
+            Grid.SetColumn(add, 1);
+            row.Children.Add(input); row.Children.Add(add);
+            DockPanel.SetDock(row, Dock.Bottom);
+            root.Children.Add(hint); root.Children.Add(row);
+            root.Children.Add(Scroller(list));
+            Body.Children.Add(root);
+
+            Rebuild();
+            // 每分钟重画一次：过去的日程变暗，过了午夜"今天 / 明天"跟着换。
+            Tick(60000, Rebuild);
+        }
+
         private void Save() { ToolStore.Save(State.Id, data); }
 
         /// <summary>快捷解析输入并提交；解析失败时给出格式提示。</summary>

@@ -29,6 +29,8 @@ namespace ClearDesk {
 		internal Func<CancellationToken, Task<GeoPlace>> Locate;
 		internal Task LastRefresh;
 		static readonly Random Jitter = new Random();
+		// The rows stack in a StackPanel inside the tool's body grid (a grid keeps the other tools' lists scrollable).
+		new StackPanel Body { get; } = new StackPanel();
 
 		// 按失败次数退避：成功约 30 分钟，失败 2→4→8 分钟，封顶 15 分钟；成功时带随机抖动，免得大批窗口同一瞬间请求。
 		int NextMinutes() {
@@ -41,6 +43,7 @@ namespace ClearDesk {
 		}
 
 		public SunAirWindow() : base("日出日落 · 空气质量", "brilaLix", "sunair", "slot-center", 320, 120) {
+			base.Body.Children.Add(Body);
 			Body.Orientation = Orientation.Vertical;
 			cache = ToolStore.Load("sunair", new SunAirCache());
 

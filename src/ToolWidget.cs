@@ -32,6 +32,24 @@ namespace ClearDesk
             Closed += delegate { OnWidgetClosed(); };
         }
 
+        /// <summary>
+        /// Places the tool by a named slot of the work area ("slot-center", or a slot naming left,
+        /// right, top or bottom) instead of by coordinates. The glyph is not drawn: tool headers
+        /// carry only their title.
+        /// </summary>
+        protected ToolWidget(string title, string glyph, string kind, string slot, double w, double h)
+            : this(kind, title, SlotAt(slot, w, h).X, SlotAt(slot, w, h).Y, w, h) { }
+
+        // A side named in the slot puts the window 20 px from that edge; otherwise it is centred.
+        private static Point SlotAt(string slot, double w, double h)
+        {
+            Rect area = SystemParameters.WorkArea;
+            string s = (slot ?? "").ToLowerInvariant();
+            double x = s.Contains("left") ? area.Left + 20 : s.Contains("right") ? area.Right - w - 20 : area.Left + (area.Width - w) / 2;
+            double y = s.Contains("top") ? area.Top + 20 : s.Contains("bottom") ? area.Bottom - h - 20 : area.Top + (area.Height - h) / 2;
+            return new Point(x, y);
+        }
+
         // Called once the widget has closed.
         protected virtual void OnWidgetClosed() { }
 
@@ -53,6 +71,13 @@ namespace ClearDesk
             new SolidColorBrush(Color.FromArgb(170, 235, 240, 250));
         protected static readonly Brush Accent =
             new SolidColorBrush(Color.FromRgb(76, 155, 255));
+        // Hint text, as faint as the input placeholder.
+        protected static readonly Brush Faint =
+            new SolidColorBrush(Color.FromArgb(120, 235, 240, 250));
+        protected static class Scheme
+        {
+            internal static readonly Brush SubText = Dim;
+        }
         // Flat ControlTemplates: a rounded border that lights up on hover.
         private static readonly ControlTemplate Flat = FlatTemplate();
         private static ControlTemplate FlatTemplate()
@@ -210,6 +235,22 @@ namespace ClearDesk
             {
                 Text = text, FontSize = size, Foreground = brush ?? Brushes.White,
                 TextTrimming = TextTrimming.CharacterEllipsis
+            };
+        }
+
+        // A small dimmed label above a value.
+        protected static TextBlock Caption(string text, double size)
+        {
+            return new TextBlock { Text = text, FontSize = size, Foreground = Scheme.SubText };
+        }
+
+        protected static TextBlock Value(string text, double size, TextAlignment align, bool wrap, bool bold)
+        {
+            return new TextBlock
+            {
+                Text = text, FontSize = size, Foreground = Brushes.White, TextAlignment = align,
+                TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap,
+                FontWeight = bold ? FontWeights.SemiBold : FontWeights.Normal
             };
         }
 

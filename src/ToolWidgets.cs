@@ -22,6 +22,46 @@ namespace ClearDesk {
         internal Func<DateTime> Now = () => DateTime.Now;
         internal List<string> Reminders = new List<string>();   // 测试里看得见弹出了什么
 
+        public TodoWindow() : base("todo", "待办", 40, 120, 250, 340) {
+            data = ToolStore.Load<TodoData>(State.Id);
+            hideDone = IconButton("\uE890", "显示 / 隐藏已完成", ToggleHideDone, 12);
+            AddHeaderButton(IconButton("\uE74D", "清除已完成", ClearDoneClicked, 12));
+            AddHeaderButton(hideDone);
+
+            // 从下往上：未完成数、提示、输入行；剩下的高度给列表。
+            var root = new DockPanel { LastChildFill = true };
+            count = new TextBlock { FontSize = 11, Foreground = Dim, Margin = new Thickness(2, 4, 0, 0) };
+            DockPanel.SetDock(count, Dock.Bottom);
+            hint = new TextBlock { FontSize = 11, TextWrapping = TextWrapping.Wrap, Foreground = new SolidColorBrush(Color.FromRgb(0xff, 0xc8, 0x6b)), Margin = new Thickness(2, 3, 0, 0) };
+            DockPanel.SetDock(hint, Dock.Bottom);
+            var row = new Grid { Margin = new Thickness(0, 6, 0, 0) };
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(76) });
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            input = Input("新的待办，回车添加");
+            input.MaxLength = 200;
+            input.KeyDown += InputKeyDown;
+            dueBox = Input("到期（可选）", 12);
+            dueBox.ToolTip = "到期时间（可选）：18:30、明天 9:00、10/28 或 30m";
+            dueBox.Margin = new Thickness(4, 0, 0, 0);
+            dueBox.KeyDown += DueBoxKeyDown;
+            var add = IconButton("\uE710", "添加", AddClicked);
+            add.Margin = new Thickness(2, 0, 0, 0);
+            Grid.SetColumn(dueBox, 1); Grid.SetColumn(add, 2);
+            row.Children.Add(input); row.Children.Add(dueBox); row.Children.Add(add);
+            DockPanel.SetDock(row, Dock.Bottom);
+            list = new StackPanel();
+            root.Children.Add(count); root.Children.Add(hint); root.Children.Add(row);
+            root.Children.Add(Scroller(list));
+            Body.Children.Add(root);
+
+            // 到期提醒每半分钟看一次；窗口关掉时 OnWidgetClosed 停掉它。
+            reminder = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
+            reminder.Tick += ReminderTick;
+            reminder.Start();
+            Rebuild();
+        }
+
         protected override void OnWidgetClosed() {
             reminder.Stop();
         }
@@ -200,6 +240,13 @@ namespace ClearDesk {
             }
             // A missing, null or unreadable file all yield a new empty T, never null.
             return new T();
+        }
+
+        /// <summary>
+        /// Without a stored file the caller's fallback is handed back instead of a new empty T.
+        /// </summary>
+        internal static T Load<T>(string name, T fallback) where T : class, new() {
+            return File.Exists(Path.Combine(Root, name + ".json")) ? Load<T>(name) : fallback;
         }
 
         internal static bool Save<T>(string name, T data) {

@@ -32,7 +32,7 @@ namespace ClearDesk
                 && QuickLogic.WifiText(RadioView.On, true) == "已连接"
                 && QuickLogic.WifiText(RadioView.On, false) == "未连接"
                 && QuickLogic.WifiText(RadioView.Off, true, "x", 3) == "已关闭", "quick: WLAN status text");
-            check(QuickLogic.WifiText(RadioView.NoPermission, false).Contains("隐私设置")
+            check(QuickLogic.WifiText(RadioView.Denied, false).Contains("隐私设置")
                 && QuickLogic.BluetoothText(RadioView.Missing, 0).Contains("未找到蓝牙"), "quick: denied / missing radios explain themselves");
             // The device count is ignored when Bluetooth is off.
             check(QuickLogic.BluetoothText(RadioView.On, 0) == "已开启 · 无设备连接" && QuickLogic.BluetoothText(RadioView.On, 2) == "已连接 2 个设备"

@@ -294,10 +294,10 @@ namespace ClearDesk {
 
         static void IconRules(Action<bool, string> check) {
             // --- resolution order: exe → running window → package → Start menu shortcut → generic exe ---
-            var oldExe = AppIcons.ExeIcon, oldPkg = AppIcons.PackageIcon;
+            Func<string, ImageSource> oldExe = AppIcons.ExeIcon, oldPkg = AppIcons.PackageIcon;
             // The hooks are static and are saved here, then restored in the finally, so fakes
             // never leak into later checks.
-            var oldWin = AppIcons.WindowIcon, oldLnk = AppIcons.ShortcutIcon;
+            Func<IntPtr, ImageSource> oldWin = AppIcons.WindowIcon; Func<AppIconRequest, ImageSource> oldLnk = AppIcons.ShortcutIcon;
             var oldGeneric = AppIcons.IsGenericExe;
             try {
                 var calls = new List<string>();

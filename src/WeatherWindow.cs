@@ -92,6 +92,42 @@ namespace ClearDesk
         }
 
         /// <summary>
+        /// Builds the card, fetches at once and then checks every minute; FetchAsync itself decides
+        /// (backoff, online setting) whether a request is really sent. Network changes and resume
+        /// trigger a debounced refetch.
+        /// </summary>
+        internal WeatherWindow(IWeatherService service)
+            : base(Program.Widget("weather", SystemParameters.WorkArea.Right - 740, 60, 350, 200), "天气", false)
+        {
+            weather = service;
+            temp = Program.Text("—", 40, "#F4F6FC");
+            temp.FontWeight = FontWeights.Light;
+            description = Program.Text("", 14, "#F4F6FC");
+            description.Margin = new Thickness(0, 2, 0, 4);
+            detail = Program.Text("", 11.5, "#C8D4E2");
+            forecast.Margin = new Thickness(-2, 10, -2, 0);
+            forecast.Visibility = Visibility.Collapsed;
+            source = Program.Text("", 10.5, "#8FA0B5");
+            source.Margin = new Thickness(0, 6, 0, 0);
+            var panel = new StackPanel();
+            panel.Children.Add(temp);
+            panel.Children.Add(description);
+            panel.Children.Add(detail);
+            panel.Children.Add(forecast);
+            panel.Children.Add(source);
+            Body.Children.Add(panel);
+
+            ContextMenu.Items.Insert(0, Item("刷新天气", Refresh, false));
+            ContextMenu.Items.Insert(0, Item("重新定位并刷新", RelocateAndRefresh, false));
+
+            System.Net.NetworkInformation.NetworkChange.NetworkAddressChanged += OnNetworkEvent;
+            Microsoft.Win32.SystemEvents.PowerModeChanged += OnPowerEvent;
+            Closed += StopUpdates;
+            FetchAsync(false);
+            Tick(60 * 1000, Refresh);
+        }
+
+        /// <summary>
         /// After a success, waits 20 min ±10%. Failures step through 1, 2, 4, 8 then stay at 15
         /// min, each ±20%. Example: 3 failures with random 0.5 gives 4 min.
         /// </summary>

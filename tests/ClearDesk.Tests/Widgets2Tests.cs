@@ -1,0 +1,126 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using ClearDesk;
+using Xunit;
+
+namespace ClearDesk.Tests
+{
+    public class Widgets2Tests
+    {
+        static string TempDir()
+        {
+            string d = Path.Combine(Path.GetTempPath(), "cd-w2-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            Directory.CreateDirectory(d);
+            return d;
+        }
+
+        [Fact]
+        public void QuickControlsRulesOfTheInAppSuitePass()
+        {
+            var failed = new List<string>();
+            V204Tests.Rules((ok, what) => { if (!ok) failed.Add(what); });
+            Assert.Empty(failed);
+        }
+
+        [Fact]
+        public void QuickControlsClampOutOfRangeSignalAndExplainDisabledRadios()
+        {
+            Assert.Equal("Home · 5/5", QuickLogic.WifiText(RadioView.On, true, "Home", 7));
+            Assert.Equal("信号 0/5", QuickLogic.SignalText(-2));
+            Assert.Equal("\uE701", QuickLogic.WifiGlyph(false, 5));
+            Assert.Equal("读取中…", QuickLogic.WifiText(RadioView.Loading, false));
+            Assert.Contains("禁用", QuickLogic.BluetoothText(RadioView.Disabled, 3));
+        }
+
+        [Fact]
+        public void LauncherAddsDroppedPathsAndTypedUrlsOnce()
+        {
+            var data = new LauncherData();
+            Assert.NotNull(LauncherLogic.Add(data, "\"/tmp/a.txt\""));
+            Assert.Null(LauncherLogic.Add(data, "/TMP/A.TXT"));
+            string url = LauncherLogic.NormalizeUrl("www.example.com");
+            Assert.Equal("https://www.example.com/", url);
+            Assert.Equal("example.com", LauncherLogic.Add(data, url).Name);
+            Assert.Null(LauncherLogic.NormalizeUrl("two words"));
+            Assert.Equal(2, data.Items.Count);
+        }
+
+        [Fact]
+        public void AlbumPlaysEveryPictureOfAFolderOncePerCycle()
+        {
+            string dir = TempDir();
+            try
+            {
+                foreach (var n in new[] { "b.png", "a.JPG", "c.jpeg", "notes.txt" }) File.WriteAllText(Path.Combine(dir, n), "x");
+                var files = AlbumLogic.Enumerate(new[] { dir }, false, 2000, new[] { Path.Combine(dir, "c.jpeg") });
+                Assert.Equal(new[] { "a.JPG", "b.png" }, files.Select(Path.GetFileName).ToArray());
+                var list = new AlbumLogic.Playlist(5, true, new Random(7));
+                var cycle = Enumerable.Range(0, 5).Select(i => list.Next()).ToList();
+                Assert.Equal(Enumerable.Range(0, 5), cycle.OrderBy(i => i));
+                Assert.NotEqual(cycle[4], list.Next());
+                Assert.Equal(-1, new AlbumLogic.Playlist(0, true, null).Next());
+            }
+            finally { Directory.Delete(dir, true); }
+        }
+
+        [Fact]
+        public void FolderListsSubfoldersFirstAndHidesShortcutExtensions()
+        {
+            string dir = TempDir();
+            try
+            {
+                // One entry of each kind: Mono cannot call the shell's StrCmpLogicalW that orders two of a kind.
+                File.WriteAllText(Path.Combine(dir, "App.lnk"), "x");
+                Directory.CreateDirectory(Path.Combine(dir, "zeta"));
+                int total; string error;
+                var items = FolderLogic.List(dir, false, out total, out error);
+                Assert.Null(error);
+                Assert.Equal(2, total);
+                Assert.Equal(new[] { "zeta", "App" }, items.Select(i => i.Name).ToArray());
+                Assert.EndsWith("App.lnk", items[1].Path);
+            }
+            finally { Directory.Delete(dir, true); }
+        }
+
+        [Fact]
+        public void FolderThatIsGoneGivesAMessageNotAnException()
+        {
+            int total; string error;
+            var items = FolderLogic.List(Path.Combine(Path.GetTempPath(), "cd-w2-missing-" + Guid.NewGuid().ToString("N")), false, out total, out error);
+            Assert.Empty(items);
+            Assert.Equal(0, total);
+            Assert.Contains("不存在", error);
+        }
+
+        [Fact]
+        public void BatteryScanWithoutBluetoothDevicesFindsNoneAndSaysWhy()
+        {
+            var readings = DeviceBattery.Scan();
+            Assert.Empty(readings);
+            List<string> trace;
+            lock (DeviceBattery.Trace) trace = DeviceBattery.Trace.ToList();
+            Assert.Contains(trace, l => l.StartsWith("经典蓝牙：0 "));
+            Assert.Contains(trace, l => l.StartsWith("低功耗蓝牙：0 "));
+        }
+
+        [Fact]
+        public void BatteryReadingWithoutAValueIsUnsupported()
+        {
+            var none = new BatteryReading { Name = "Mouse", Kind = "低功耗蓝牙", Source = "低功耗蓝牙", Note = "设备没有报告电量" };
+            Assert.False(none.Readable);
+            Assert.Equal("Mouse [低功耗蓝牙] 不支持读取电量 (低功耗蓝牙；设备没有报告电量)", none.ToString());
+            Assert.True(new BatteryReading { Level = "高" }.Readable);
+        }
+
+        [Fact]
+        public void OrganizerRefusesNamesWindowsCannotCreate()
+        {
+            foreach (var bad in new[] { "../escape.txt", "CON.txt", "lpt1", "bad.", " lead", "a:b", "", "a\tb" })
+                Assert.False(OrganizerFiles.ValidName(bad), bad);
+            foreach (var good in new[] { "新建文本文档.txt", "CONSOLE.md", "a (2).txt" })
+                Assert.True(OrganizerFiles.ValidName(good), good);
+        }
+    }
+}
