@@ -202,10 +202,11 @@ namespace ClearDesk
         // ---------------------------------------------------------------- size and scale
 
         /// <summary>
-        /// Widgets that scale size themselves to their content, so a width or height set from
-        /// outside re-applies the saved size (this is also where an old Scale migrates).
+        /// Widgets that scale size themselves to their content: a width set from outside becomes
+        /// the custom width, a height re-applies the saved size (this is also where an old Scale
+        /// migrates).
         /// </summary>
-        public new double Width { get { return base.Width; } set { base.Width = value; FitSize(); } }
+        public new double Width { get { return base.Width; } set { base.Width = value; if (Scalable && !applying && !(State.Scale > 0 && Math.Abs(State.Scale - 1) > 0.001)) State.CustomW = value; FitSize(); } }
         public new double Height { get { return base.Height; } set { base.Height = value; FitSize(); } }
 
         internal double DefaultWidth { get { return State.Width; } }
@@ -698,6 +699,7 @@ namespace ClearDesk
             materialItem = new MenuItem { Header = "材质设置" };
             materialItem.Items.Add(Item("玻璃 · 清透", () => Material("liquid")));
             materialItem.Items.Add(Item("磨砂 · 模糊", () => Material("frosted")));
+            materialItem.SubmenuOpened += delegate { RefreshMenu(); };
             menu.Items.Add(materialItem);
             if (Scalable)
             {
@@ -774,7 +776,7 @@ namespace ClearDesk
         {
             var entry = WidgetManager.List().FirstOrDefault(e => ReferenceEquals(e.Data, State));
             if (entry != null) WidgetManager.SetVisible(entry, false);
-            else { State.Enabled = false; Program.Save(); }
+            else { State.Enabled = false; if (this is DockWindow) Program.S.Dock = false; Program.Save(); }
             if (!WasClosed) Close();
         }
 
