@@ -591,7 +591,7 @@ namespace ClearDesk
         }
 
         // 收纳格改名；带窗口的就直接改窗口标题，否则只改保存数据
-        internal static bool Rename(WidgetEntry e, string name, bool save = true)
+        internal static bool Rename(WidgetEntry e, string name, bool save = false)
         {
             if (e.Kind != "box" || string.IsNullOrWhiteSpace(name)) return false;
             var win = Window(e) as OrganizerWindow;

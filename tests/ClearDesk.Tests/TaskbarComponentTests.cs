@@ -86,7 +86,7 @@ namespace ClearDesk.Tests
             using (var r = new StreamReader(s)) embedded = r.ReadToEnd();
             var only = ComponentPack.Build(embedded, Path.Combine(root, "absent.zip"));
             Assert.Contains("仅清单（没有 taskbar-factory.zip）", only.Origin);
-            Assert.Equal("1.0.0", only.Version);
+            Assert.Equal("1.0.0.0", only.Version);
             Assert.Contains(only.Manifest, kv => kv.Value == "TranslucentTB.exe" && kv.Key.Length == 64);
             Assert.False(only.SelfCheck());
 
