@@ -24,7 +24,6 @@ namespace ClearDesk
         {
             var pids = new HashSet<uint>();
             foreach (Process p in Process.GetProcessesByName(processName)) using (p) pids.Add((uint)p.Id);
-            if (pids.Count == 0) { LastError = null; return -1f; }
             float best = -1f;
             object devices = null;
             IMMDeviceCollection collection = null;

@@ -49,10 +49,10 @@ namespace ClearDesk
             // With no fragment this is empty, and every name contains the empty string, so the
             // first running app is chosen.
             var fragment = args.Length > 1 ? args[1].ToLowerInvariant() : "";
-            var outFile = args.Length > 2 ? args[2] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "dock-activate.txt");
-            // The minimize flag may sit anywhere from the fourth argument on, so it works with or
+            var outFile = args.Length > 2 && args[2] != "minimize-after" ? args[2] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "dock-activate.txt");
+            // The minimize flag may sit anywhere from the third argument on, so it works with or
             // without an output path.
-            bool again = args.Skip(3).Any(a => a == "minimize-after");
+            bool again = args.Skip(2).Any(a => a == "minimize-after");
             var sb = new StringBuilder();
             using (var running = new RunningApps())
             {

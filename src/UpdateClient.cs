@@ -29,6 +29,7 @@ namespace ClearDesk
         internal static int RetryDelayMs = 300;
 
         const int AttemptsPerUrl = 3;
+        const string TooLong = "下载的数据比清单上的大小多，已删除。";
         const int MaxText = 512 * 1024;
         static readonly Regex Scheme = new Regex(@"^[A-Za-z][A-Za-z0-9+.\-]*:");
 
@@ -272,7 +273,7 @@ namespace ClearDesk
                             break;
                         }
                         error = step;
-                        if (!File.Exists(part)) break;   // 大小不对，这个地址给的不是这个包
+                        if (step == TooLong) break;   // 大小不对，这个地址给的不是这个包
                     }
                 }
                 Discard(part, side);
@@ -319,7 +320,7 @@ namespace ClearDesk
                         while ((n = s.Read(buf, 0, buf.Length)) > 0)
                         {
                             cancellation.ThrowIfCancellationRequested();
-                            if (got + n > size) { f.Dispose(); File.Delete(part); return "下载的数据比清单上的大小多，已删除。"; }
+                            if (got + n > size) { f.Dispose(); File.Delete(part); return TooLong; }
                             f.Write(buf, 0, n);
                             got += n;
                             if (progress != null && (DateTime.UtcNow - shown).TotalMilliseconds > 150) { shown = DateTime.UtcNow; progress(got, size); }
