@@ -166,7 +166,7 @@ namespace ClearDesk.Tests
         }
 
         [Fact]
-        public void DownloadRetriesAfterShortReadAndRefusesWrongSizeOrHash()
+        public void DownloadRetriesAfterFailureAndShortReadAndRefusesWrongSizeOrHash()
         {
             var zip = new byte[50000];
             new Random(3).NextBytes(zip);
@@ -177,12 +177,13 @@ namespace ClearDesk.Tests
             UpdateClient.StreamOpener = (url, start) =>
             {
                 starts.Add(start);
-                int end = starts.Count == 1 ? 20000 : zip.Length;    // the first connection drops early
+                if (starts.Count == 1) return new KeyValuePair<int, Stream>(503, null);    // the server fails once
+                int end = starts.Count == 2 ? 20000 : zip.Length;    // then the connection drops early
                 return new KeyValuePair<int, Stream>(start > 0 ? 206 : 200, new MemoryStream(zip, (int)start, end - (int)start));
             };
             var ok = UpdateClient.Download(m, null, folder, null, CancellationToken.None);
             Assert.True(ok.Ok, ok.Error);
-            Assert.Equal(new long[] { 0, 20000 }, starts);
+            Assert.Equal(new long[] { 0, 0, 20000 }, starts);
             File.Delete(ok.Path);
 
             var bad = (byte[])zip.Clone(); bad[100] ^= 1;
