@@ -21,8 +21,8 @@ namespace ClearDesk
     /// <summary>更新包（zip）的安全检查、解包和逐个文件的核对。</summary>
     internal static class UpdatePackage
     {
-        internal const string SumsName = "SHA256SUMS.txt";
-        internal const string ExeName = "ClearDesk.exe";
+        const string SumsName = "SHA256SUMS.txt";
+        const string ExeName = "ClearDesk.exe";
 
         // 解开后的总大小上限：压缩包本身最大 250 MiB，展开超过它的 4 倍就当是 zip 炸弹。
         const long MaxUnpacked = UpdateManifest.MaxPackage * 4;

@@ -18,7 +18,7 @@ namespace ClearDesk
     /// </summary>
     internal static class UpdateTestServer
     {
-        internal const int DefaultPort = 8731;
+        const int DefaultPort = 8731;
 
         internal static void RunBlocking(string[] args)
         {
