@@ -11,14 +11,20 @@ using Windows.Storage.Streams;
 namespace ClearDesk
 {
     /// <summary>
-    /// Battery levels of the connected wireless devices, read through the Windows Runtime. Every
-    /// paired Bluetooth device (classic and low energy) that is connected is listed. Its level comes
-    /// from the battery property Windows keeps on the device's nodes (what the Bluetooth settings
-    /// page shows); a low-energy device without it is asked through its GATT battery service. A
-    /// device that reports neither is listed without a value. Blocking: run it off the UI thread.
+    /// Battery levels of the connected wireless devices, in three kinds of pass. Bluetooth (Windows
+    /// Runtime): every paired device (classic and low energy) that is connected is listed; its level
+    /// comes from the battery property Windows keeps on the device's nodes (what the Bluetooth
+    /// settings page shows), and a low-energy device without it is asked through its GATT battery
+    /// service; one that reports neither is listed without a value. Standard HID (SetupAPI and
+    /// hid.dll, DeviceBattery.Hid.cs): a present non-Bluetooth HID device whose reports carry a
+    /// battery usage (Battery Strength, or the Battery System's state of charge / remaining capacity,
+    /// with its Charging bit) is listed once per physical device, its value scaled by the logical
+    /// range. Logitech receivers: each device paired to a receiver is asked over HID++ 2.0 for Unified
+    /// Battery, Battery Level Status or Battery Voltage (percent or a level word, charging) and its
+    /// name; a device that does not answer is skipped. Blocking: run it off the UI thread.
     /// Trace keeps the steps of the last scan (battery widget, --battery-diag).
     /// </summary>
-    internal static class DeviceBattery
+    internal static partial class DeviceBattery
     {
         internal static readonly List<string> Trace = new List<string>();
 
@@ -35,6 +41,9 @@ namespace ClearDesk
             var containers = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             Scan("经典蓝牙", BluetoothDevice.GetDeviceSelectorFromPairingState(true), false, found, containers);
             Scan("低功耗蓝牙", BluetoothLEDevice.GetDeviceSelectorFromPairingState(true), true, found, containers);
+            // Bluetooth HID devices show up again as HID collections in the same containers.
+            ScanHid(found, containers);
+            ScanLogitech(found, containers);
             Note("共 " + found.Count + " 个已连接设备，" + found.Count(r => r.Readable) + " 个读到电量");
             return found;
         }

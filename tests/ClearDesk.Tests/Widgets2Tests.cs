@@ -106,6 +106,22 @@ namespace ClearDesk.Tests
         }
 
         [Fact]
+        public void HidBatteryValuesAndHidppRepliesBecomeReadings()
+        {
+            Assert.Equal(50, DeviceBattery.HidPercent(128, 8, 0, -1));    // 0..255 stored as -1
+            Assert.Null(DeviceBattery.HidPercent(101, 8, 0, 100));
+            var u = new BatteryReading();
+            DeviceBattery.ApplyUnified(new byte[] { 0x0F, 0x01 }, new byte[] { 0, 0x04, 1 }, u);  // no percent support
+            Assert.True(u.Percent == null && u.Level == "好" && u.Charging == true);
+            var s = new BatteryReading();
+            DeviceBattery.ApplyLevelStatus(new byte[] { 35, 20, 0 }, s);
+            Assert.True(s.Percent == 35 && s.Charging == false);
+            string error;
+            Assert.Equal(-1, DeviceBattery.HidppMatch(new byte[] { 0x10, 2, 0x8F, 0, 0x0B, 0x09, 0 }, 2, 0, 0x0B, out error));
+            Assert.Equal("设备未连接或在休眠", error);
+        }
+
+        [Fact]
         public void BatteryReadingWithoutAValueIsUnsupported()
         {
             var none = new BatteryReading { Name = "Mouse", Kind = "低功耗蓝牙", Source = "低功耗蓝牙", Note = "设备没有报告电量" };
