@@ -84,18 +84,13 @@ namespace ClearDesk
             AddMenuItem("清空相册", ClearAll);
             AddMenuItem("移除当前图片", delegate { RemoveCurrent(); });
             var interval = new MenuItem { Header = "翻页间隔" };
-            foreach (int sec in new[] { 5, 8, 15, 30, 60, 300 })
-            {
-                int value = sec;
-                var entry = Item(sec < 60 ? sec + " 秒" : sec / 60 + " 分钟", delegate { SetInterval(value); }, data.IntervalSeconds == sec);
-                interval.Items.Add(entry);
-            }
+            int[] steps = { 5, 8, 15, 30, 60, 300 };
+            foreach (int sec in steps)
+                interval.Items.Add(Item(sec < 60 ? sec + " 秒" : sec / 60 + " 分钟", delegate { SetInterval(sec); }, data.IntervalSeconds == sec));
             // Ticks follow the stored interval whenever the submenu opens.
             interval.SubmenuOpened += delegate
             {
-                foreach (MenuItem m in interval.Items) m.IsChecked = false;
-                int at = Array.IndexOf(new[] { 5, 8, 15, 30, 60, 300 }, data.IntervalSeconds);
-                if (at >= 0) ((MenuItem)interval.Items[at]).IsChecked = true;
+                for (int i = 0; i < steps.Length; i++) ((MenuItem)interval.Items[i]).IsChecked = steps[i] == data.IntervalSeconds;
             };
             ContextMenu.Items.Insert(0, interval);
             AddMenuItem("包含子文件夹", delegate { data.Subfolders = !data.Subfolders; Save(); Reload(); Toast("\uE8B7", data.Subfolders ? "包含子文件夹" : "只看所选文件夹"); });

@@ -65,17 +65,16 @@ namespace ClearDesk
             ImageSource icon = Find(request, (step, image, verdict) =>
             {
                 string file = null;
-                if (image != null && saveDir != null) file = Save(image, saveDir, SafeName(name) + "-" + (++n) + ".png");
-                if (trace != null) trace.Add("    " + step + "：" + verdict + (file != null ? "  " + file : ""));
+                if (image != null) file = Save(image, saveDir, SafeName(name) + "-" + (++n) + ".png");
+                trace.Add("    " + step + "：" + verdict + (file != null ? "  " + file : ""));
             }, out source);
-            if (trace != null && icon != null) trace.Add("    → " + source);
+            if (icon != null) trace.Add("    → " + source);
             return icon;
         }
 
         static ImageSource Find(AppIconRequest r, Action<string, ImageSource, string> note, out string source)
         {
             source = null;
-            if (r == null) return null;
             ImageSource found = null; string from = null;
             Func<string, ImageSource, string, bool> take = (step, image, src) =>
             {
@@ -85,14 +84,14 @@ namespace ClearDesk
                 return ok;
             };
             IntPtr[] windows = r.Windows ?? new IntPtr[0];
+            Func<bool> byWindow = () => windows.Any(w => take("窗口图标 0x" + w.ToInt64().ToString("X"), Ask(WindowIcon, w), "window icon 0x" + w.ToInt64().ToString("X")));
+            Func<bool> byPackage = () => !string.IsNullOrEmpty(r.AppId) && take("包图标 " + r.AppId, Ask(PackageIcon, r.AppId), "package icon");
+            Func<bool> byShortcut = () => take("开始菜单快捷方式", Ask(ShortcutIcon, r), "Start menu shortcut");
             if (IsHostExe(r.Exe))
             {
                 // A UWP host's exe and frame windows show the host, not the app: the package
                 // comes first and the exe is never asked.
-                if ((!string.IsNullOrEmpty(r.AppId) && take("包图标 " + r.AppId, Ask(PackageIcon, r.AppId), "package icon"))
-                    || take("开始菜单快捷方式", Ask(ShortcutIcon, r), "Start menu shortcut")
-                    || windows.Any(w => take("窗口图标 0x" + w.ToInt64().ToString("X"), Ask(WindowIcon, w), "window icon 0x" + w.ToInt64().ToString("X"))))
-                { source = from; return found; }
+                if (byPackage() || byShortcut() || byWindow()) { source = from; return found; }
                 return null;
             }
             bool hasExe = !string.IsNullOrEmpty(r.Exe);
@@ -101,12 +100,10 @@ namespace ClearDesk
                 ImageSource exe = Ask(ExeIcon, r.Exe);
                 // The shell's generic "application" icon is only a last resort.
                 bool generic = !IsBlank(exe) && Ask(IsGenericExe, r.Exe);
-                if (generic && note != null) note("exe 图标 " + r.Exe, exe, "系统通用图标，留作最后手段");
+                if (generic) { if (note != null) note("exe 图标 " + r.Exe, exe, "系统通用图标，留作最后手段"); }
                 else if (take("exe 图标 " + r.Exe, exe, "exe icon")) { source = from; return found; }
             }
-            if (windows.Any(w => take("窗口图标 0x" + w.ToInt64().ToString("X"), Ask(WindowIcon, w), "window icon 0x" + w.ToInt64().ToString("X")))
-                || (!string.IsNullOrEmpty(r.AppId) && take("包图标 " + r.AppId, Ask(PackageIcon, r.AppId), "package icon"))
-                || take("开始菜单快捷方式", Ask(ShortcutIcon, r), "Start menu shortcut")
+            if (byWindow() || byPackage() || byShortcut()
                 // Asked again rather than kept: a lookup that failed a moment ago may work now.
                 || (hasExe && take("exe 图标（通用）" + r.Exe, Ask(ExeIcon, r.Exe), "exe icon (generic)")))
             { source = from; return found; }
@@ -116,7 +113,7 @@ namespace ClearDesk
         /// <summary>A hook that throws counts as one that found nothing.</summary>
         static T Ask<TIn, T>(Func<TIn, T> hook, TIn value)
         {
-            try { return hook != null ? hook(value) : default(T); } catch { return default(T); }
+            try { return hook(value); } catch { return default(T); }
         }
 
         internal static bool IsHostExe(string exe) { return AppIconRules.IsHostExe(exe); }
@@ -155,7 +152,8 @@ namespace ClearDesk
             string glyph = AppIconRules.Letter(name);
             Color tone = Tones[AppIconRules.Tone(name, Tones.Length)];
             string key = glyph + "|" + tone;
-            lock (letters) { ImageSource known; if (letters.TryGetValue(key, out known)) return known; }
+            ImageSource known;
+            if (letters.TryGetValue(key, out known)) return known;
             var visual = new DrawingVisual();
             using (DrawingContext dc = visual.RenderOpen())
             {
@@ -169,7 +167,8 @@ namespace ClearDesk
             var tile = new RenderTargetBitmap(128, 128, 96, 96, PixelFormats.Pbgra32);
             tile.Render(visual);
             tile.Freeze();
-            lock (letters) { if (letters.Count >= 256) letters.Clear(); letters[key] = tile; }
+            if (letters.Count >= 256) letters.Clear();
+            letters[key] = tile;
             return tile;
         }
 

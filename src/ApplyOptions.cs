@@ -11,7 +11,6 @@ namespace ClearDesk
         public string Data = "";           // --data：数据文件夹（日志、备份、结果）
         public string FromVersion = "";    // --from
         public string ToVersion = "";      // --to
-        /// <summary>A field, not a property: ParseArgs fills it with int.TryParse(v, out o.Pid).</summary>
         public int Pid;                    // --pid：要等它退出的旧进程
         /// <summary>最多等旧版本退出这么久，之后结束它。</summary>
         public int WaitMs = 15000;

@@ -110,7 +110,7 @@ namespace ClearDesk
             bool ok = true;
             try
             {
-                Run((pass, name) => { if (!pass) ok = false; lock (report) report.AppendLine((pass ? "PASS " : "FAIL ") + name); }).GetAwaiter().GetResult();
+                Run((pass, name) => { if (!pass) ok = false; report.AppendLine((pass ? "PASS " : "FAIL ") + name); }).GetAwaiter().GetResult();
                 ok &= LiveQQ(report);
                 ok &= LiveNetEase(report);
             }
@@ -173,8 +173,8 @@ namespace ClearDesk
                     foreach (var track in ClientLyrics.Tracks(ClientLyrics.Json(path, 4194304)).Take(200))
                     {
                         tracks++;
-                        string lyric = Path.Combine(dir, "lyric", ClientLyrics.Str(track, "id"));
-                        if (!Regex.IsMatch(ClientLyrics.Str(track, "id"), @"^\d{1,20}$") || !File.Exists(lyric)) continue;
+                        string id = ClientLyrics.Str(track, "id"), lyric = Path.Combine(dir, "lyric", id);
+                        if (!Regex.IsMatch(id, @"^\d{1,20}$") || !File.Exists(lyric)) continue;
                         files++;
                         try { if (ClientLyrics.ParseNetEaseLyric(Encoding.UTF8.GetString(ClientLyrics.ReadBounded(lyric)).TrimStart('\uFEFF')) != null) parsed++; } catch { }
                         if (reader.Read(ClientLyrics.NetEaseTrack(track), CancellationToken.None) != null) matched++;

@@ -35,7 +35,6 @@ namespace ClearDesk
         /// </summary>
         internal static bool SetDefault(string deviceId)
         {
-            if (string.IsNullOrEmpty(deviceId)) return false;
             object client = null;
             try
             {
@@ -74,11 +73,11 @@ namespace ClearDesk
         }
 
         /// <summary>The active output devices: id → friendly name.</summary>
-        internal static List<KeyValuePair<string, string>> Outputs(IMMDeviceEnumerator devices)
+        internal static List<KeyValuePair<string, string>> Outputs()
         {
             var list = new List<KeyValuePair<string, string>>();
             IMMDeviceCollection collection;
-            devices.EnumAudioEndpoints(Render, Active, out collection);
+            Enumerator().EnumAudioEndpoints(Render, Active, out collection);
             try
             {
                 uint count; collection.GetCount(out count);
@@ -164,8 +163,6 @@ namespace ClearDesk
         void EnumAudioEndpoints(int flow, uint stateMask, out IMMDeviceCollection devices);
         void GetDefaultAudioEndpoint(int flow, int role, out IMMDevice device);
         void GetDevice([MarshalAs(UnmanagedType.LPWStr)] string id, out IMMDevice device);
-        void RegisterEndpointNotificationCallback(IntPtr client);
-        void UnregisterEndpointNotificationCallback(IntPtr client);
     }
 
     [ComImport, Guid("0BD7A1BE-7A1A-44DB-8397-CC5392387B5E"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
@@ -181,7 +178,6 @@ namespace ClearDesk
         void Activate(ref Guid iid, uint context, IntPtr parameters, [MarshalAs(UnmanagedType.IUnknown)] out object instance);
         void OpenPropertyStore(uint access, out IPropertyStore store);
         void GetId([MarshalAs(UnmanagedType.LPWStr)] out string id);
-        void GetState(out uint state);
     }
 
     [ComImport, Guid("886D8EEB-8CF2-4446-8D02-CDBA1DBDCF99"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
@@ -190,8 +186,6 @@ namespace ClearDesk
         void GetCount(out uint count);
         void GetAt(uint index, out PROPERTYKEY key);
         void GetValue(ref PROPERTYKEY key, out PROPVARIANT value);
-        void SetValue(ref PROPERTYKEY key, ref PROPVARIANT value);
-        void Commit();
     }
 
     [ComImport, Guid("5CDF2C82-841E-4546-9722-0CF74078229A"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]

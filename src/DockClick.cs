@@ -14,22 +14,20 @@ namespace ClearDesk
         internal static Action Decide(IList<IntPtr> windows, IntPtr preferred, IntPtr lastForeground,
             Func<IntPtr, bool> isMinimized, Func<IntPtr, IntPtr> rootOwner, out IntPtr target)
         {
-            if (lastForeground != IntPtr.Zero && windows != null)
+            if (lastForeground != IntPtr.Zero)
             {
                 // The foreground window itself when it is one of the app's, else its root owner,
                 // so a dialog or popup of the app resolves to the app's window.
-                IntPtr front = windows.Contains(lastForeground) ? lastForeground
-                             : rootOwner != null ? rootOwner(lastForeground) : IntPtr.Zero;
+                IntPtr front = windows.Contains(lastForeground) ? lastForeground : rootOwner(lastForeground);
                 // A minimized window is never minimized again: the click restores it instead.
-                if (front != IntPtr.Zero && windows.Contains(front) && (isMinimized == null || !isMinimized(front)))
+                if (windows.Contains(front) && !isMinimized(front))
                 {
                     target = front;
                     return Action.Minimize;
                 }
             }
             // The last active window of the app, else the foremost one.
-            target = windows != null && windows.Contains(preferred) ? preferred
-                   : windows != null && windows.Count > 0 ? windows[0] : preferred;
+            target = windows.Contains(preferred) ? preferred : windows[0];
             return Action.Activate;
         }
     }

@@ -77,15 +77,10 @@ namespace ClearDesk
             if (data.View == null) data.View = "list";
             // The heading is the card's title: it shows the chosen folder's name.
             title = Heading;
-            title.TextTrimming = TextTrimming.CharacterEllipsis;
 
             grid = new WrapPanel();
-            scroller = new ScrollViewer
-            {
-                Content = grid, Focusable = false,
-                VerticalScrollBarVisibility = ScrollBarVisibility.Hidden,
-                HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled
-            };
+            scroller = ToolWidget.Scroller(grid);
+            scroller.VerticalScrollBarVisibility = ScrollBarVisibility.Hidden;
             scroller.PreviewMouseWheel += ScrollerWheel;
             note = new TextBlock { FontSize = 11.5, Foreground = Dim, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(2, 0, 2, 6), Visibility = Visibility.Collapsed };
             emptyPanel = new StackPanel { VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center };

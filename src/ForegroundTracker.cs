@@ -48,7 +48,7 @@ namespace ClearDesk
         /// owns it. Zero for a window that no longer exists.</summary>
         internal static IntPtr RootOwner(IntPtr window)
         {
-            return window == IntPtr.Zero ? IntPtr.Zero : GetAncestor(window, GA_ROOTOWNER);
+            return GetAncestor(window, GA_ROOTOWNER);
         }
     }
 }

@@ -46,7 +46,7 @@ namespace ClearDesk
         private Point placedAt = new Point(double.NaN, double.NaN);
         private DateTime settleUntil;
         private DispatcherTimer settleTimer, toastTimer;
-        private double corner = 22, edgePad = 20, scale = 1, extraWidth, extraHeight;
+        private double corner = 22, edgePad = WidgetLook.PadBase, scale = 1, extraWidth, extraHeight;
         private readonly RectangleGeometry clip = new RectangleGeometry();
         private readonly Grid backLayer = new Grid { IsHitTestVisible = false, Visibility = Visibility.Collapsed };
         private readonly Border picture = new Border(), dim = new Border();
@@ -127,7 +127,6 @@ namespace ClearDesk
             ApplyLook();
             ShowBackground();
             if (Scalable) AddGrip();
-            FitSize();
             SetCollapsed();
 
             LocationChanged += Moved;
@@ -135,7 +134,7 @@ namespace ClearDesk
             MouseMove += PointerMove;
             MouseLeftButtonUp += delegate { EndDrag(); };
             LostMouseCapture += delegate { EndDrag(); };
-            MouseLeave += delegate { if (Surface != null) Surface.Leave(); };
+            MouseLeave += delegate { Surface.Leave(); };
             Header.MouseLeftButtonDown += (s, e) =>
             {
                 if (e.ClickCount != 2 || !HeaderDoubleClickCollapses) return;
@@ -221,7 +220,6 @@ namespace ClearDesk
         /// <summary>Proportional resize: the design size times the scale, clamped to 0.6–4.</summary>
         internal void SetScale(double scale, bool save)
         {
-            if (double.IsNaN(scale)) return;
             double s = Math.Max(MinScale, Math.Min(MaxScale, scale));
             if (Math.Abs(s - 1) < 0.001) { ResetSize(save); return; }
             SetCustomSize(DefaultWidth * s, DefaultHeight * s, save);
@@ -229,7 +227,7 @@ namespace ClearDesk
 
         internal void SetCustomSize(double width, double height, bool save = true)
         {
-            if (!Scalable || double.IsNaN(width) || double.IsNaN(height)) return;
+            if (!Scalable) return;
             State.CustomW = Math.Max(MinCustomW, width);
             State.CustomH = Math.Max(MinCustomH, height);
             State.Scale = 1;
@@ -251,7 +249,7 @@ namespace ClearDesk
         /// </summary>
         private void FitSize()
         {
-            if (!Scalable || applying || Frame == null) return;
+            if (!Scalable || applying) return;
             applying = true;
             try
             {
@@ -483,7 +481,7 @@ namespace ClearDesk
         private void PointerMove(object sender, MouseEventArgs e)
         {
             if (dragging) { DragTo(CursorInfo.Dip(this), (Keyboard.Modifiers & ModifierKeys.Alt) != 0); return; }
-            if (Surface != null && Surface.IsVisible) Surface.Pointer(e.GetPosition(Surface), Surface.ActualWidth, Surface.ActualHeight);
+            if (Surface.IsVisible) Surface.Pointer(e.GetPosition(Surface), Surface.ActualWidth, Surface.ActualHeight);
         }
 
         /// <summary>
@@ -556,7 +554,7 @@ namespace ClearDesk
         {
             State.Material = material == "frosted" ? "frosted" : "liquid";
             State.MaterialSelected = true;
-            if (Surface != null) Surface.SetMaterial(State.Material);
+            Surface.SetMaterial(State.Material);
             Program.Save();
         }
 
@@ -581,7 +579,7 @@ namespace ClearDesk
         private void ApplyLook()
         {
             bool bare = State.Frameless;
-            if (Surface != null) Surface.Visibility = bare ? Visibility.Collapsed : Visibility.Visible;
+            Surface.Visibility = bare ? Visibility.Collapsed : Visibility.Visible;
             if (!Shell) Frame.BorderThickness = new Thickness(bare ? 0 : 1);
             Layout.Effect = bare && !State.NoTextShadow ? WidgetLook.TextShadow() : null;
         }
@@ -604,7 +602,7 @@ namespace ClearDesk
 
         internal bool DropBackground(IDataObject data)
         {
-            if (data == null || !WidgetLook.Droppable(data)) return false;
+            if (!WidgetLook.Droppable(data)) return false;
             var files = data.GetDataPresent(DataFormats.FileDrop) ? data.GetData(DataFormats.FileDrop) as string[] : null;
             // Dropped files decide alone: the first one that is a usable picture wins.
             if (files != null) return files.Where(AlbumLogic.IsImage).Any(SetBackgroundFile);
@@ -619,7 +617,8 @@ namespace ClearDesk
 
         private bool UseBackground(string stored)
         {
-            if (stored == null || WidgetLook.Load(stored) == null) return false;
+            // CopyIn has already checked that the picture decodes.
+            if (stored == null) return false;
             string old = BackgroundPath;
             State.BgImage = Path.GetFileName(stored);
             // The previous copy belongs to this widget alone, so it goes.
@@ -836,8 +835,8 @@ namespace ClearDesk
         /// </summary>
         protected void Tick(int milliseconds, Action tick)
         {
-            var timer = new DispatcherTimer(DispatcherPriority.Background) { Interval = TimeSpan.FromMilliseconds(Math.Max(1, milliseconds)) };
-            timer.Tick += delegate { if (IsVisible && !State.Collapsed && !WasClosed) tick(); };
+            var timer = new DispatcherTimer(DispatcherPriority.Background) { Interval = TimeSpan.FromMilliseconds(milliseconds) };
+            timer.Tick += delegate { if (IsVisible && !State.Collapsed) tick(); };
             Timer = timer;
             timer.Start();
             Closed += delegate { timer.Stop(); };

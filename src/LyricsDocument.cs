@@ -37,7 +37,7 @@ namespace ClearDesk
             var timed = new List<KeyValuePair<long, string>>();
             var untimed = new List<string>();
             long offset = 0;
-            foreach (string raw in (lrcText ?? "").Replace("\r\n", "\n").Split('\n', '\r'))
+            foreach (string raw in (lrcText ?? "").Split('\n', '\r'))
             {
                 string line = raw.Trim().TrimStart('\uFEFF');
                 var stamps = new List<long>();

@@ -24,6 +24,7 @@ namespace ClearDesk
         /// <summary>Deadline of one online lookup; it surfaces as a cancellation the caller did not ask for.</summary>
         const int TimeoutMs = 15000;
         const int CacheSize = 200;
+        const string NotFound = "未找到歌词，可右键导入 LRC";
         static readonly Lazy<HttpClient> Http = new Lazy<HttpClient>(MakeClient);
         readonly Func<string, CancellationToken, Task<string>> fetch;
         readonly ClientLyrics client;
@@ -72,7 +73,6 @@ namespace ClearDesk
                     try { online = await ReadQQOnline(song, deadline.Token).ConfigureAwait(false) ?? online; }
                     catch (Exception e) when (!(e is OperationCanceledException)) { }
             }
-            if (online == null) online = new LyricsDocument { Message = "未找到歌词，可右键导入 LRC" };
             Store(key, online);
             return online;
         }
@@ -130,7 +130,7 @@ namespace ClearDesk
         /// </summary>
         internal static LyricsDocument Decode(string title, string artist, double seconds, string lrclibJson)
         {
-            if (string.IsNullOrWhiteSpace(lrclibJson)) return new LyricsDocument { Message = "未找到歌词，可右键导入 LRC" };
+            if (string.IsNullOrWhiteSpace(lrclibJson)) return new LyricsDocument { Message = NotFound };
             object root = new JavaScriptSerializer { MaxJsonLength = 4 * ClientLyrics.Limit, RecursionLimit = 32 }.DeserializeObject(lrclibJson.TrimStart('\uFEFF'));
             var records = root is Dictionary<string, object> single ? new List<Dictionary<string, object>> { single }
                 : root is IEnumerable list && !(root is string) ? list.OfType<Dictionary<string, object>>().ToList()
@@ -148,7 +148,7 @@ namespace ClearDesk
                 if (score > bestScore) { best = record; bestScore = score; }
             }
             if (best == null)
-                return new LyricsDocument { Message = records.Count == 0 ? "未找到歌词，可右键导入 LRC" : "在线歌词与当前歌曲不符，已忽略；可右键导入" };
+                return new LyricsDocument { Message = records.Count == 0 ? NotFound : "在线歌词与当前歌曲不符，已忽略；可右键导入" };
             string synced = ClientLyrics.Str(best, "syncedLyrics"), plain = ClientLyrics.Str(best, "plainLyrics");
             LyricsDocument document = LyricsDocument.Parse(synced);
             if (document.Lines.Count == 0) document = LyricsDocument.Parse(plain);
@@ -156,7 +156,7 @@ namespace ClearDesk
             if (string.IsNullOrWhiteSpace(document.Plain) && best.TryGetValue("instrumental", out instrumental) && instrumental is bool && (bool)instrumental)
                 document = new LyricsDocument { Message = "纯音乐，请欣赏", Plain = "纯音乐" };
             else if (string.IsNullOrWhiteSpace(document.Plain))
-                return new LyricsDocument { Message = "未找到歌词，可右键导入 LRC" };
+                return new LyricsDocument { Message = NotFound };
             document.Credit = "LRCLIB · 在线歌词";
             return document;
         }

@@ -24,20 +24,16 @@ namespace ClearDesk
 
         static void Report(StringBuilder o)
         {
-            var devices = CoreAudio.Enumerator();
-            string defaultId = null;
-            try
-            {
-                IMMDevice current; devices.GetDefaultAudioEndpoint(CoreAudio.Render, CoreAudio.Multimedia, out current);
-                current.GetId(out defaultId); Marshal.ReleaseComObject(current);
-            }
-            catch (COMException) { o.AppendLine("没有默认输出设备。"); }
+            string defaultId;
             using (var volume = new OutputVolume())
+            {
+                defaultId = volume.DeviceId;
                 o.AppendLine(volume.Available
                     ? "主音量：" + QuickLogic.Percent(volume.Level) + (volume.Muted ? "（静音）" : "") + "，设备 " + volume.DeviceName
                     : "主音量：没有可用的输出设备");
+            }
 
-            var outputs = CoreAudio.Outputs(devices);
+            var outputs = CoreAudio.Outputs();
             o.AppendLine("输出设备 " + outputs.Count + " 个：");
             foreach (var output in outputs)
             {
@@ -45,7 +41,7 @@ namespace ClearDesk
                 o.AppendLine("[" + output.Value + "]" + (output.Key == defaultId ? " ★默认" : ""));
                 o.AppendLine("  id " + output.Key);
                 IMMDevice device;
-                try { devices.GetDevice(output.Key, out device); }
+                try { CoreAudio.Enumerator().GetDevice(output.Key, out device); }
                 catch (COMException ex) { o.AppendLine("  打不开：" + ex.Message); continue; }
                 try
                 {

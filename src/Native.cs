@@ -89,6 +89,7 @@ namespace ClearDesk
         public static extern IntPtr FindWindow(string cls, string title);
         [DllImport("user32.dll")] public static extern IntPtr GetParent(IntPtr h);
         [DllImport("user32.dll")] public static extern IntPtr WindowFromPoint(POINT p);
+        [DllImport("user32.dll")] public static extern bool ScreenToClient(IntPtr h, ref POINT p);
         [DllImport("user32.dll")]
         public static extern IntPtr SetWinEventHook(uint min, uint max, IntPtr mod, EventProc proc, uint pid, uint thread, uint flags);
         [DllImport("user32.dll")] public static extern bool UnhookWinEvent(IntPtr hook);
@@ -126,7 +127,6 @@ namespace ClearDesk
         [DllImport("user32.dll", EntryPoint = "FindWindowExW", CharSet = CharSet.Unicode)]
         static extern IntPtr FindWindowEx(IntPtr parent, IntPtr after, string cls, string title);
         [DllImport("user32.dll")] static extern IntPtr GetAncestor(IntPtr h, uint flags);
-        [DllImport("user32.dll")] static extern bool ScreenToClient(IntPtr h, ref POINT p);
         [DllImport("user32.dll")]
         static extern IntPtr SendMessageTimeout(IntPtr h, uint msg, IntPtr w, IntPtr l, uint flags, uint timeout, out IntPtr result);
         [DllImport("user32.dll")] static extern bool DestroyIcon(IntPtr icon);

@@ -34,29 +34,26 @@ namespace ClearDesk
         /// <summary>Pictures inserted into notes are copied here; NoteImage.File is relative to it.</summary>
         internal static string ImageFolder { get { return Path.Combine(Program.Data, "note-images"); } }
 
-        readonly BoxData data;
         readonly TextBox box;
         readonly ScrollViewer scroller;
         readonly StackPanel images;
         readonly Border tint;
         readonly MenuItem colors;
         readonly DispatcherTimer autosave;
-        bool deleted;
 
-        internal BoxData Data { get { return data; } }
+        internal BoxData Data { get { return State; } }
         internal TextBox TestBox { get { return box; } }
         internal ScrollViewer TestScroller { get { return scroller; } }
         internal int TestImageCount { get { return images.Children.Count; } }
 
         public NoteWindow(BoxData data) : base(data, string.IsNullOrEmpty(data.Title) ? "便签" : data.Title, false)
         {
-            this.data = data;
             if (data.Images == null) data.Images = new List<NoteImage>();
 
             // The colour lies over the glass, under a background picture and the text, and never takes
             // the mouse.
             tint = new Border { IsHitTestVisible = false };
-            Root.Children.Insert(Math.Min(1, Root.Children.Count), tint);
+            Root.Children.Insert(1, tint);
 
             box = new TextBox
             {
@@ -83,16 +80,16 @@ namespace ClearDesk
             box.PreviewKeyDown += (s, e) =>
             {
                 if (e.Key != Key.V || Keyboard.Modifiers != ModifierKeys.Control) return;
-                try { if (Clipboard.ContainsImage()) { var img = Clipboard.GetImage(); if (img != null) { AddImageBitmap(img); e.Handled = true; } } }
-                catch (Exception ex) { Program.Log(ex); }
+                var img = WidgetLook.ClipboardImage();
+                if (img != null) { AddImageBitmap(img); e.Handled = true; }
             };
-            Closed += delegate { if (autosave.IsEnabled) { autosave.Stop(); if (!deleted) Program.Save(); } };
+            Closed += delegate { if (autosave.IsEnabled) { autosave.Stop(); Program.Save(); } };
 
             colors = new MenuItem { Header = "颜色" };
             foreach (var entry in Palette)
             {
                 string name = entry[0];
-                var item = Item(entry[1], () => SetColor(name), data.NoteColor == name);
+                var item = Item(entry[1], () => SetColor(name));
                 item.Tag = name;
                 colors.Items.Add(item);
             }
@@ -112,8 +109,12 @@ namespace ClearDesk
         internal static void DeleteImages(BoxData data)
         {
             if (data == null || data.Images == null) return;
-            foreach (var img in data.Images)
-                try { string p = Path.Combine(ImageFolder, img.File); if (File.Exists(p)) File.Delete(p); } catch (Exception ex) { Program.Log(ex); }
+            foreach (var img in data.Images) DeleteFile(img);
+        }
+
+        static void DeleteFile(NoteImage image)
+        {
+            try { string p = Path.Combine(ImageFolder, image.File); if (File.Exists(p)) File.Delete(p); } catch (Exception ex) { Program.Log(ex); }
         }
 
         /// <summary>
@@ -123,12 +124,11 @@ namespace ClearDesk
         internal bool Delete(bool confirm)
         {
             if (confirm && NeedsConfirm(box.Text)
-                && MessageBox.Show("永久删除这张便签？\n\n便签中的文字" + (data.Images.Count > 0 ? "和图片" : "") + "将被删除，无法恢复。",
+                && MessageBox.Show("永久删除这张便签？\n\n便签中的文字" + (State.Images.Count > 0 ? "和图片" : "") + "将被删除，无法恢复。",
                     "删除便签", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return false;
-            deleted = true;
             autosave.Stop();
-            Program.S.Notes.Remove(data);
-            DeleteImages(data);
+            Program.S.Notes.Remove(State);
+            DeleteImages(State);
             Program.Save();
             Close();
             return true;
@@ -136,14 +136,14 @@ namespace ClearDesk
 
         internal void SetColor(string color)
         {
-            data.NoteColor = color;
+            State.NoteColor = color;
             ApplyColor();
             Program.Save();
         }
 
         void ApplyColor()
         {
-            var entry = Palette.FirstOrDefault(p => p[0] == data.NoteColor);
+            var entry = Palette.FirstOrDefault(p => p[0] == State.NoteColor);
             // An unknown or the plain entry leaves the glass as it is.
             if (entry == null || entry[2].Length == 0) { tint.Background = null; return; }
             var c = (Color)ColorConverter.ConvertFromString(entry[2]);
@@ -156,9 +156,9 @@ namespace ClearDesk
             try
             {
                 Directory.CreateDirectory(ImageFolder);
-                string name = data.Id + "-" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".png";
+                string name = State.Id + "-" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".png";
                 File.WriteAllBytes(Path.Combine(ImageFolder, name), ClipboardWindow.EncodePng(image));
-                data.Images.Add(new NoteImage { File = name });
+                State.Images.Add(new NoteImage { File = name });
                 ShowImages();
                 Program.Save();
             }
@@ -167,8 +167,8 @@ namespace ClearDesk
 
         internal void RemoveImage(NoteImage image)
         {
-            data.Images.Remove(image);
-            try { string p = Path.Combine(ImageFolder, image.File); if (File.Exists(p)) File.Delete(p); } catch (Exception ex) { Program.Log(ex); }
+            State.Images.Remove(image);
+            DeleteFile(image);
             ShowImages();
             Program.Save();
         }
@@ -195,7 +195,7 @@ namespace ClearDesk
         void ShowImages()
         {
             images.Children.Clear();
-            foreach (var img in data.Images)
+            foreach (var img in State.Images)
             {
                 var pic = img;
                 string path = Path.Combine(ImageFolder, pic.File);

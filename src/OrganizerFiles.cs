@@ -34,8 +34,8 @@ namespace ClearDesk
         internal static bool ValidName(string name)
         {
             if (string.IsNullOrWhiteSpace(name) || name.Length > 240) return false;
-            if (name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || name.IndexOfAny(new[] { '\\', '/', ':', '*', '?', '"', '<', '>', '|' }) >= 0) return false;
-            if (name.Any(c => c < 32)) return false;
+            // Spelled out rather than Path.GetInvalidFileNameChars, which off Windows lists only '/' and '\0'.
+            if (name.IndexOfAny(new[] { '\\', '/', ':', '*', '?', '"', '<', '>', '|' }) >= 0 || name.Any(c => c < 32)) return false;
             if (name.EndsWith(".") || name.EndsWith(" ") || name.StartsWith(" ")) return false;
             string stem = name.Split('.')[0].Trim();
             return !Reserved.Contains(stem, StringComparer.OrdinalIgnoreCase);
@@ -48,7 +48,6 @@ namespace ClearDesk
         /// </summary>
         internal static string Create(BoxData box, string name, bool folder)
         {
-            name = (name ?? "").Trim();
             if (!ValidName(name)) throw new ArgumentException("名称不能用：" + name, "name");
             string dir = Folder(box);
             Directory.CreateDirectory(dir);
@@ -58,8 +57,7 @@ namespace ClearDesk
             if (folder) Directory.CreateDirectory(path);
             // FileMode.CreateNew fails instead of truncating if the name was taken in the meantime.
             else using (new FileStream(path, FileMode.CreateNew, FileAccess.Write)) { }
-            bool onDesktop = box.Desktop && string.Equals(Path.GetFullPath(dir).TrimEnd('\\'),
-                Path.GetFullPath(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory)).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase);
+            bool onDesktop = box.Desktop && !Program.Preview;   // Folder gave the desktop itself
             if (!onDesktop && !box.Items.Contains(path, StringComparer.OrdinalIgnoreCase)) box.Items.Add(path);
             box.Excluded.RemoveAll(p => string.Equals(p, path, StringComparison.OrdinalIgnoreCase));
             return path;
@@ -73,22 +71,22 @@ namespace ClearDesk
         internal static void Prompt(Window owner, BoxData box, string suggestedName, bool folder, Action done)
         {
             var dialog = new Window { Title = folder ? "新建文件夹" : "新建文件", Width = 360, Height = 185,
-                WindowStartupLocation = owner != null ? WindowStartupLocation.CenterOwner : WindowStartupLocation.CenterScreen,
+                WindowStartupLocation = WindowStartupLocation.CenterScreen,
                 Background = new SolidColorBrush(Color.FromRgb(25, 32, 43)), ResizeMode = ResizeMode.NoResize, ShowInTaskbar = false };
-            try { if (owner != null && owner.IsVisible) dialog.Owner = owner; } catch { dialog.WindowStartupLocation = WindowStartupLocation.CenterScreen; }
+            if (owner.IsVisible) { dialog.Owner = owner; dialog.WindowStartupLocation = WindowStartupLocation.CenterOwner; }
             var panel = new StackPanel { Margin = new Thickness(20) };
-            var name = new TextBox { Text = suggestedName ?? "" };
+            var name = new TextBox { Text = suggestedName };
             var error = Program.Text("", 12, "#FF8A80");
             error.Margin = new Thickness(0, 6, 0, 0);
             Action commit = () =>
             {
-                string text = (name.Text ?? "").Trim();
+                string text = name.Text.Trim();
                 if (!ValidName(text)) { error.Text = "名称不能为空，不能含 \\ / : * ? \" < > |，也不能是系统保留名。"; return; }
                 try { Create(box, text, folder); }
                 catch (Exception e) { Program.Log(e); error.Text = "创建失败：" + e.Message; return; }
                 Program.Save();
                 dialog.Close();
-                if (done != null) done();
+                done();
             };
             name.KeyDown += (s, e) =>
             {

@@ -95,7 +95,6 @@ namespace ClearDesk
         public void SetLevel(float level)
         {
             var e = Endpoint(); if (e == null) return;
-            if (float.IsNaN(level)) return;
             try { e.SetMasterVolumeLevelScalar(Math.Max(0f, Math.Min(1f, level)), ref context); }
             catch (COMException) { }
         }
@@ -110,8 +109,7 @@ namespace ClearDesk
         /// <summary>The active output devices: Key = device id (for CoreAudio.SetDefault), Value = name.</summary>
         public IEnumerable<KeyValuePair<string, string>> Outputs()
         {
-            if (disposed) return new KeyValuePair<string, string>[0];
-            try { return CoreAudio.Outputs(CoreAudio.Enumerator()); }
+            try { return CoreAudio.Outputs(); }
             catch (COMException) { return new KeyValuePair<string, string>[0]; }
         }
 

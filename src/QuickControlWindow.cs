@@ -60,11 +60,8 @@ namespace ClearDesk {
 
       speaker = new Path { Stroke = Brushes.White, StrokeThickness = 1.3, StrokeLineJoin = PenLineJoin.Round,
         Width = 18, Height = 16, Stretch = Stretch.None, Data = Geometry.Parse("M2,5.5 H5 L9,2 V14 L5,10.5 H2 Z") };
-      muteButton = new Button { Content = speaker, Template = Flat(), Width = 36, Height = 36, Padding = new Thickness(0),
-        Background = new SolidColorBrush(Color.FromArgb(30, 255, 255, 255)), Cursor = Cursors.Hand, Focusable = false,
-        ToolTip = "\u9759\u97f3" };
-      AutomationName(muteButton, "\u9759\u97f3");
-      muteButton.Click += (s, e) => { ToggleMute(); e.Handled = true; };
+      // 静音按钮与其他图标按钮相同，只是图标换成扬声器图形。
+      muteButton = IconButton("\uE767", "\u9759\u97f3", ToggleMute); muteButton.Content = speaker;
 
       bar = new Grid { Height = 28, Background = Brushes.Transparent, Cursor = Cursors.Hand, Margin = new Thickness(10, 0, 10, 0) };
       AutomationName(bar, "\u97f3\u91cf");

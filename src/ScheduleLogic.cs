@@ -31,7 +31,7 @@ namespace ClearDesk
     /// <summary>纯逻辑：快捷输入的解析与回写、某一天的日程、.ics 导入与清理旧日程。</summary>
     internal static class ScheduleLogic
     {
-        internal const string TimeFormat = "yyyy-MM-dd HH:mm";
+        const string TimeFormat = "yyyy-MM-dd HH:mm";
 
         static readonly Regex DayToken = new Regex(@"^(?:(今天|明天|后天)|(\d{4})[-/](\d{1,2})[-/](\d{1,2})(?!\S)|(\d{1,2})[-/](\d{1,2})(?!\S)|(\d{1,2})月(\d{1,2})[日号]?)\s*");
         static readonly Regex TimeToken = new Regex(@"^(\d{1,2}):(\d{2})(?!\d)\s*");

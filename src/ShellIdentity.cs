@@ -40,7 +40,6 @@ namespace ClearDesk
         [DllImport("shell32.dll")] static extern int SHGetNameFromIDList(IntPtr pidl, uint sigdn, out IntPtr name);
         [DllImport("ole32.dll")] static extern int PropVariantClear(ref PROPVARIANT value);
 
-        static readonly Guid IID_IPropertyStore = new Guid("886D8EEB-8CF2-4446-8D02-CDBA1DBDCF99");
         static readonly PROPERTYKEY AppUserModelId = new PROPERTYKEY { fmtid = new Guid("9F4C2855-9F79-4B39-A8D0-E1D42DE1D5F3"), pid = 5 };
         const ushort VT_LPWSTR = 31;
         const uint SIGDN_DESKTOPABSOLUTEPARSING = 0x80028000;
@@ -53,7 +52,7 @@ namespace ClearDesk
             IPropertyStore store = null;
             try
             {
-                Guid iid = IID_IPropertyStore;
+                Guid iid = typeof(IPropertyStore).GUID;
                 if (SHGetPropertyStoreForWindow(window, ref iid, out store) != 0 || store == null) return null;
                 return ReadString(store, AppUserModelId);
             }
@@ -175,8 +174,6 @@ namespace ClearDesk
         [DllImport("gdi32.dll")] static extern IntPtr CreateCompatibleDC(IntPtr dc);
         [DllImport("gdi32.dll")] static extern bool DeleteDC(IntPtr dc);
 
-        static readonly Guid IID_IShellItem = new Guid("43826D1E-E718-42EE-BC55-A1E261C37BFE");
-        static readonly Guid IID_IShellItemImageFactory = new Guid("BCC18B79-BA16-442F-80C4-8A59C30C463B");
         const uint SIGDN_NORMALDISPLAY = 0, SIIGBF_BIGGERSIZEOK = 1, SIIGBF_ICONONLY = 4;
 
         /// <summary>Names found are kept 10 minutes, misses 30 seconds; the Dock asks on every
@@ -195,7 +192,7 @@ namespace ClearDesk
             object item = null;
             try
             {
-                Guid iid = IID_IShellItem;
+                Guid iid = typeof(IShellItem).GUID;
                 if (SHCreateItemFromParsingName(ShellIdentity.AppsFolder + aumid, IntPtr.Zero, ref iid, out item) == 0 && item != null)
                 {
                     IntPtr text;
@@ -233,7 +230,7 @@ namespace ClearDesk
             IntPtr bitmap = IntPtr.Zero;
             try
             {
-                Guid iid = IID_IShellItemImageFactory;
+                Guid iid = typeof(IShellItemImageFactory).GUID;
                 if (SHCreateItemFromParsingName(parsingName, IntPtr.Zero, ref iid, out item) != 0 || item == null) return null;
                 if (((IShellItemImageFactory)item).GetImage(new SIZE { cx = size, cy = size }, SIIGBF_BIGGERSIZEOK | SIIGBF_ICONONLY, out bitmap) != 0) return null;
                 return FromBitmap(bitmap);

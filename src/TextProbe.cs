@@ -25,21 +25,13 @@ namespace ClearDesk
         private static readonly Color Back = Color.FromRgb(120, 120, 110);
 
         /// <summary>
-        /// With a widget: its content as laid out now. Without one: a probe line of digits and
-        /// CJK text at several scales, once under a plain scale transform (2.2.2) and once
-        /// converted by CrispText (2.2.3), whatever CrispText.Enabled says.
+        /// A probe line of digits and CJK text at several scales, once under a plain scale
+        /// transform (2.2.2) and once converted by CrispText (2.2.3), whatever CrispText.Enabled
+        /// says. The probe needs no widget; the tests pass null.
         /// </summary>
         internal static async Task<List<string>> Measure(GlassWindow window)
         {
             var lines = new List<string>();
-            if (window != null)
-            {
-                var root = (FrameworkElement)window.Content;
-                root.UpdateLayout();
-                Score(Render(root), Back);
-                lines.Add(string.Format("{0}: solid-ink share {1:F3}", window.ExportName, LastInk));
-                return lines;
-            }
             bool enabled = CrispText.Enabled, disabled = CrispText.TestDisable;
             try
             {

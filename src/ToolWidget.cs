@@ -33,22 +33,13 @@ namespace ClearDesk
         }
 
         /// <summary>
-        /// Places the tool by a named slot of the work area ("slot-center", or a slot naming left,
-        /// right, top or bottom) instead of by coordinates. The glyph is not drawn: tool headers
-        /// carry only their title.
+        /// Places the tool by a named slot instead of by coordinates; "slot-center", the only slot
+        /// in use, centres it in the work area. The glyph is not drawn: tool headers carry only
+        /// their title.
         /// </summary>
         protected ToolWidget(string title, string glyph, string kind, string slot, double w, double h)
-            : this(kind, title, SlotAt(slot, w, h).X, SlotAt(slot, w, h).Y, w, h) { }
-
-        // A side named in the slot puts the window 20 px from that edge; otherwise it is centred.
-        private static Point SlotAt(string slot, double w, double h)
-        {
-            Rect area = SystemParameters.WorkArea;
-            string s = (slot ?? "").ToLowerInvariant();
-            double x = s.Contains("left") ? area.Left + 20 : s.Contains("right") ? area.Right - w - 20 : area.Left + (area.Width - w) / 2;
-            double y = s.Contains("top") ? area.Top + 20 : s.Contains("bottom") ? area.Bottom - h - 20 : area.Top + (area.Height - h) / 2;
-            return new Point(x, y);
-        }
+            : this(kind, title, SystemParameters.WorkArea.Left + (SystemParameters.WorkArea.Width - w) / 2,
+                SystemParameters.WorkArea.Top + (SystemParameters.WorkArea.Height - h) / 2, w, h) { }
 
         // Called once the widget has closed.
         protected virtual void OnWidgetClosed() { }
@@ -241,7 +232,7 @@ namespace ClearDesk
         // A small dimmed label above a value.
         protected static TextBlock Caption(string text, double size)
         {
-            return new TextBlock { Text = text, FontSize = size, Foreground = Scheme.SubText };
+            return Label(text, size, Dim);
         }
 
         protected static TextBlock Value(string text, double size, TextAlignment align, bool wrap, bool bold)

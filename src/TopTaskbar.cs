@@ -104,7 +104,7 @@ namespace ClearDesk
         {
             if (spans == null) return null;
             var merged = new List<int[]>();
-            foreach (int[] s in spans.Where(s => s != null && s.Length >= 2 && s[1] > s[0]).OrderBy(s => s[0]))
+            foreach (int[] s in spans.Where(s => s[1] > s[0]).OrderBy(s => s[0]))
             {
                 int[] last = merged.Count > 0 ? merged[merged.Count - 1] : null;
                 if (last != null && s[0] - last[1] <= gap) last[1] = Math.Max(last[1], s[1]);

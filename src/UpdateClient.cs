@@ -30,7 +30,6 @@ namespace ClearDesk
 
         const int AttemptsPerUrl = 3;
         const string TooLong = "下载的数据比清单上的大小多，已删除。";
-        const int MaxText = 512 * 1024;
         static readonly Regex Scheme = new Regex(@"^[A-Za-z][A-Za-z0-9+.\-]*:");
 
         static HttpWebRequest Request(string url, int timeoutMs)
@@ -39,7 +38,6 @@ namespace ClearDesk
             req.UserAgent = "ClearDesk/" + BuildInfo.Version;
             req.Timeout = timeoutMs;
             req.ReadWriteTimeout = 30000;
-            req.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
             return req;
         }
 
@@ -47,23 +45,17 @@ namespace ClearDesk
         {
             if (TextFetcher != null) return TextFetcher(url);
             HttpWebRequest req = Request(url, 15000);
+            req.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
             if (url.StartsWith(UpdateSources.GithubApi, StringComparison.OrdinalIgnoreCase)) req.Accept = "application/vnd.github+json";
             using (var resp = (HttpWebResponse)req.GetResponse())
             using (var reader = new StreamReader(resp.GetResponseStream(), Encoding.UTF8, true))
-            {
-                var buf = new char[MaxText + 1];
-                int n = 0, r;
-                while (n < buf.Length && (r = reader.Read(buf, n, buf.Length - n)) > 0) n += r;
-                if (n > MaxText) throw new InvalidDataException("返回的内容过大。");
-                return new string(buf, 0, n);
-            }
+                return reader.ReadToEnd();
         }
 
         static KeyValuePair<int, Stream> Open(string url, long start)
         {
             if (StreamOpener != null) return StreamOpener(url, start);
             HttpWebRequest req = Request(url, 20000);
-            req.AutomaticDecompression = DecompressionMethods.None;
             if (start > 0) req.AddRange(start);
             try
             {
@@ -97,7 +89,7 @@ namespace ClearDesk
                 if (!UpdateCrypto.VerifyManifest(m, publicKey)) { result.Log.Add(url + "：签名无效，已跳过"); error = "更新清单签名无效，已拒绝。"; continue; }
                 m.Signed = true;
                 m.SourceUrl = url;
-                if (m.PageUrl.Length == 0) m.PageUrl = Resolve(url, m.Notes) ?? (UpdateSources.IsHttpUrl(m.Github) ? m.Github : "");
+                m.PageUrl = Resolve(url, m.Notes) ?? (UpdateSources.IsHttpUrl(m.Github) ? m.Github : "");
                 result.Log.Add(url + "：" + m.Latest);
                 return Found(result, m, url, currentVersion);
             }
@@ -133,11 +125,7 @@ namespace ClearDesk
         {
             var d = new JavaScriptSerializer().DeserializeObject(releaseJson) as Dictionary<string, object>;
             if (d == null) throw new FormatException("GitHub 返回的内容无法读取。");
-            Func<Dictionary<string, object>, string, string> str = (x, k) =>
-            {
-                object v;
-                return x.TryGetValue(k, out v) && v != null ? Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture).Trim() : "";
-            };
+            Func<Dictionary<string, object>, string, string> str = UpdateManifest.Str;
             string version = str(d, "tag_name").TrimStart('v', 'V');
             UpdateVersion.Parsed parsed;
             if (!UpdateVersion.TryParse(version, out parsed)) throw new FormatException("GitHub 发布的版本号无效：" + str(d, "tag_name"));
@@ -167,7 +155,7 @@ namespace ClearDesk
                         if (assets.TryGetValue(m.FileName, out file)) m.File = file;
                         m.Signed = true;
                         m.SourceUrl = manifestUrl;
-                        if (m.PageUrl.Length == 0) m.PageUrl = page;
+                        m.PageUrl = page;
                         if (m.NotesText.Length == 0) m.NotesText = str(d, "body");
                         return m;
                     }
@@ -294,7 +282,7 @@ namespace ClearDesk
         static string Attempt(string url, string part, long size, Action<long, long> progress, CancellationToken cancellation)
         {
             long start = File.Exists(part) ? new FileInfo(part).Length : 0;
-            if (start == size && size > 0) return null;
+            if (start == size) return null;
             KeyValuePair<int, Stream> r;
             try { r = Open(url, start); }
             catch (Exception e) { return "无法连接下载服务器：" + e.Message; }

@@ -34,7 +34,7 @@ namespace ClearDesk
         /// </summary>
         internal const long MaxPackage = 250L * 1024 * 1024;
 
-        static string Str(Dictionary<string, object> d, string key)
+        internal static string Str(Dictionary<string, object> d, string key)
         {
             object v;
             // A missing key or a JSON null both read as "". Numbers and booleans are formatted

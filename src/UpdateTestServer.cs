@@ -77,7 +77,7 @@ namespace ClearDesk
                 int colon = lines[i].IndexOf(':');
                 if (colon > 0) headers[lines[i].Substring(0, colon).Trim()] = lines[i].Substring(colon + 1).Trim();
             }
-            if (request.Length < 3 || (request[0] != "GET" && request[0] != "HEAD")) { Reply(net, 405, "text/plain", null, 0, 0, 0, "GET"); return; }
+            if (request.Length < 3 || (request[0] != "GET" && request[0] != "HEAD")) { Reply(net, 405, "text/plain", null, 0, 0, 0); return; }
             bool body = request[0] == "GET";
             string target = request[1];
             int q = target.IndexOfAny(new[] { '?', '#' });
@@ -89,7 +89,7 @@ namespace ClearDesk
             if (path == "/quit")
             {
                 byte[] bye = Encoding.ASCII.GetBytes("bye");
-                Reply(net, 200, "text/plain", new MemoryStream(bye), 0, bye.Length, bye.Length, null);
+                Reply(net, 200, "text/plain", new MemoryStream(bye), 0, bye.Length, bye.Length);
                 log(200);
                 quit.Set();
                 return;
@@ -97,7 +97,7 @@ namespace ClearDesk
             // 与更新包里的路径同一套规则：跳出 root 的路径一律 404。
             string rel = UpdatePackage.SafeRelative(path.TrimStart('/'));
             string file = rel == null ? null : Path.Combine(root, rel.Replace('/', Path.DirectorySeparatorChar));
-            if (file == null || !File.Exists(file)) { Reply(net, 404, "text/plain", null, 0, 0, 0, null); log(404); return; }
+            if (file == null || !File.Exists(file)) { Reply(net, 404, "text/plain", null, 0, 0, 0); log(404); return; }
 
             using (FileStream fs = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
@@ -109,7 +109,7 @@ namespace ClearDesk
                     long a, z;
                     if (span.Length == 2 && long.TryParse(span[0], out a))
                     {
-                        if (a >= length) { Reply(net, 416, "text/plain", null, 0, 0, length, null); log(416); return; }
+                        if (a >= length) { Reply(net, 416, "text/plain", null, 0, 0, length); log(416); return; }
                         from = a;
                         if (span[1].Length > 0 && long.TryParse(span[1], out z) && z < to) to = z;
                         code = 206;
@@ -117,12 +117,12 @@ namespace ClearDesk
                 }
                 string type = file.EndsWith(".json", StringComparison.OrdinalIgnoreCase) ? "application/json; charset=utf-8"
                             : file.EndsWith(".zip", StringComparison.OrdinalIgnoreCase) ? "application/zip" : "application/octet-stream";
-                Reply(net, code, type, body ? fs : null, from, to - from + 1, length, null);
+                Reply(net, code, type, body ? fs : null, from, to - from + 1, length);
                 log(code);
             }
         }
 
-        static void Reply(Stream net, int code, string type, Stream data, long from, long count, long total, string allow)
+        static void Reply(Stream net, int code, string type, Stream data, long from, long count, long total)
         {
             string reason = code == 200 ? "OK" : code == 206 ? "Partial Content" : code == 404 ? "Not Found"
                           : code == 416 ? "Range Not Satisfiable" : "Method Not Allowed";
@@ -133,7 +133,7 @@ namespace ClearDesk
             sb.Append("Accept-Ranges: bytes\r\n");
             if (code == 206) sb.Append("Content-Range: bytes ").Append(from).Append('-').Append(from + count - 1).Append('/').Append(total).Append("\r\n");
             if (code == 416) sb.Append("Content-Range: bytes */").Append(total).Append("\r\n");
-            if (allow != null) sb.Append("Allow: ").Append(allow).Append("\r\n");
+            if (code == 405) sb.Append("Allow: GET\r\n");
             sb.Append("Connection: close\r\n\r\n");
             byte[] h = Encoding.ASCII.GetBytes(sb.ToString());
             net.Write(h, 0, h.Length);

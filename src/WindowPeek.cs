@@ -21,7 +21,6 @@ namespace ClearDesk
 
         [DllImport("user32.dll")] static extern bool SetLayeredWindowAttributes(IntPtr h, uint key, byte alpha, uint flags);
         [DllImport("user32.dll")] static extern bool GetLayeredWindowAttributes(IntPtr h, out uint key, out byte alpha, out uint flags);
-        [DllImport("user32.dll")] static extern bool ScreenToClient(IntPtr h, ref Native.POINT p);
         [DllImport("user32.dll")] static extern IntPtr ChildWindowFromPointEx(IntPtr parent, Native.POINT p, uint flags);
         [DllImport("user32.dll")] static extern bool GetWindowPlacement(IntPtr h, ref PLACEMENT p);
         [DllImport("user32.dll")] static extern bool SetWindowPlacement(IntPtr h, ref PLACEMENT p);
@@ -33,7 +32,7 @@ namespace ClearDesk
         const int WS_EX_LAYERED = 0x80000;
         const uint LWA_ALPHA = 0x2;
         const int SW_SHOWMINNOACTIVE = 7, SW_SHOWNOACTIVATE = 4;
-        const uint WM_MOUSEMOVE = 0x200, WM_LBUTTONDOWN = 0x201, WM_LBUTTONUP = 0x202;
+        const uint WM_MOUSEMOVE = 0x200, WM_LBUTTONUP = 0x202;
 
         /// <summary>
         /// Runs action with the window restored. A window that is already shown runs it as it is.
@@ -121,17 +120,17 @@ namespace ClearDesk
             for (int depth = 0; depth < 16; depth++)
             {
                 var inside = screen;
-                if (!ScreenToClient(target, ref inside)) break;
+                if (!Native.ScreenToClient(target, ref inside)) break;
                 // CWP_SKIPINVISIBLE | CWP_SKIPDISABLED | CWP_SKIPTRANSPARENT
                 IntPtr child = ChildWindowFromPointEx(target, inside, 0x1 | 0x2 | 0x4);
                 if (child == IntPtr.Zero || child == target) break;
                 target = child;
             }
             var point = screen;
-            if (!ScreenToClient(target, ref point)) { Last += "; click: no client point"; return false; }
+            if (!Native.ScreenToClient(target, ref point)) { Last += "; click: no client point"; return false; }
             IntPtr at = new IntPtr(((point.Y & 0xFFFF) << 16) | (point.X & 0xFFFF));
             bool sent = Native.PostMessage(target, WM_MOUSEMOVE, IntPtr.Zero, at)
-                && Native.PostMessage(target, WM_LBUTTONDOWN, new IntPtr(1), at)      // MK_LBUTTON
+                && Native.PostMessage(target, Native.WM_LBUTTONDOWN, new IntPtr(1), at)      // MK_LBUTTON
                 && Native.PostMessage(target, WM_LBUTTONUP, IntPtr.Zero, at);
             Last += "; click " + x + "," + y + " → " + Native.Class(target) + " 0x" + target.ToInt64().ToString("X")
                 + " at " + point.X + "," + point.Y + (sent ? "" : " not posted");

@@ -130,7 +130,7 @@ namespace Lunar
         static string Cycle(int index) { return Stems[index % 10] + Branches[index % 12]; }
 
         /// <summary>The sun's apparent ecliptic longitude in degrees [0, 360) at a UTC instant (Meeus, ch. 25).</summary>
-        internal static double SolarLongitude(DateTime utc)
+        static double SolarLongitude(DateTime utc)
         {
             // Julian day in Terrestrial Time: about 69 s ahead of UTC in these decades.
             double jd = 2440587.5 + (utc - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalDays + 69.0 / 86400;

@@ -1,7 +1,6 @@
 // Stand-in for the Windows Runtime (Windows.ApplicationModel, Windows.Management.Deployment): the package
 // look-up src/ClearDesk.cs does for the Windows 11 context menu's status. This PC has no package installed
 // for any user.
-using System;
 using System.Collections.Generic;
 using Windows.ApplicationModel;
 using Windows.Storage;
@@ -10,7 +9,7 @@ namespace Windows.ApplicationModel
 {
     public sealed class PackageId
     {
-        internal PackageId(string name) { Name = name; }
+        PackageId() { }
 
         public string Name { get; }
     }
@@ -18,11 +17,7 @@ namespace Windows.ApplicationModel
     /// <summary>An installed package. The stand-in's package manager finds none, so none is ever made.</summary>
     public sealed class Package
     {
-        internal Package(PackageId id, StorageFolder effectiveExternalLocation)
-        {
-            Id = id;
-            EffectiveExternalLocation = effectiveExternalLocation;
-        }
+        Package() { }
 
         public PackageId Id { get; }
 
@@ -35,12 +30,9 @@ namespace Windows.Management.Deployment
 {
     public sealed class PackageManager
     {
-        public PackageManager() { }
-
-        /// <summary>The packages installed for the user (the current user for an empty SID).</summary>
+        /// <summary>The packages installed for the user (the current user for an empty SID): none on this PC.</summary>
         public IEnumerable<Package> FindPackagesForUser(string userSecurityId)
         {
-            if (userSecurityId == null) throw new ArgumentNullException(nameof(userSecurityId));
             return new Package[0];
         }
     }

@@ -1,10 +1,12 @@
 // Stand-in for the Windows Runtime (Windows.Devices.Bluetooth and its GenericAttributeProfile): the device
 // selectors src/QuickControlWindow.cs and src/DeviceBattery.cs use, and what DeviceBattery needs to read a
-// Bluetooth LE device's Battery Level over GATT. This PC has no Bluetooth device: no id opens one.
+// Bluetooth LE device's Battery Level over GATT. This PC has no Bluetooth device: no id opens one, so no
+// device, service, characteristic or GATT result is ever made.
 using System;
 using System.Collections.Generic;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using Windows.Foundation;
+using Windows.Storage.Streams;
 
 namespace Windows.Devices.Bluetooth
 {
@@ -13,20 +15,10 @@ namespace Windows.Devices.Bluetooth
         Connected = 1,
     }
 
-    /// <summary>AQS filters over the association endpoints of one Bluetooth protocol.</summary>
+    /// <summary>The AQS filter over the association endpoints of one Bluetooth protocol with a property true or false.</summary>
     static class Selector
     {
-        internal static string ByConnection(string protocolId, BluetoothConnectionStatus status)
-        {
-            return Of(protocolId, "IsConnected", status == BluetoothConnectionStatus.Connected);
-        }
-
-        internal static string ByPairing(string protocolId, bool paired)
-        {
-            return Of(protocolId, "IsPaired", paired);
-        }
-
-        static string Of(string protocolId, string property, bool value)
+        internal static string Of(string protocolId, string property, bool value)
         {
             return "System.Devices.Aep.ProtocolId:=\"" + protocolId + "\" AND System.Devices.Aep." + property
                 + ":=System.StructuredQueryType.Boolean#" + (value ? "True" : "False");
@@ -34,22 +26,20 @@ namespace Windows.Devices.Bluetooth
     }
 
     /// <summary>A classic (BR/EDR) Bluetooth device.</summary>
-    public sealed class BluetoothDevice
+    public static class BluetoothDevice
     {
         const string Protocol = "{e0cbf06c-cd8b-4647-bb8a-263b43f0f974}";
-
-        BluetoothDevice() { }
 
         /// <summary>The AQS filter for classic Bluetooth devices with the given connection status.</summary>
         public static string GetDeviceSelectorFromConnectionStatus(BluetoothConnectionStatus connectionStatus)
         {
-            return Selector.ByConnection(Protocol, connectionStatus);
+            return Selector.Of(Protocol, "IsConnected", connectionStatus == BluetoothConnectionStatus.Connected);
         }
 
         /// <summary>The AQS filter for classic Bluetooth devices that are (or are not) paired.</summary>
         public static string GetDeviceSelectorFromPairingState(bool pairingState)
         {
-            return Selector.ByPairing(Protocol, pairingState);
+            return Selector.Of(Protocol, "IsPaired", pairingState);
         }
     }
 
@@ -57,39 +47,34 @@ namespace Windows.Devices.Bluetooth
     public sealed class BluetoothLEDevice : IDisposable
     {
         const string Protocol = "{bb7bb05e-5972-42b5-94fc-76eaa7084d49}";
-        bool disposed;
 
-        internal BluetoothLEDevice() { }
+        BluetoothLEDevice() { }
 
         /// <summary>The AQS filter for Bluetooth LE devices with the given connection status.</summary>
         public static string GetDeviceSelectorFromConnectionStatus(BluetoothConnectionStatus connectionStatus)
         {
-            return Selector.ByConnection(Protocol, connectionStatus);
+            return Selector.Of(Protocol, "IsConnected", connectionStatus == BluetoothConnectionStatus.Connected);
         }
 
         /// <summary>The AQS filter for Bluetooth LE devices that are (or are not) paired.</summary>
         public static string GetDeviceSelectorFromPairingState(bool pairingState)
         {
-            return Selector.ByPairing(Protocol, pairingState);
+            return Selector.Of(Protocol, "IsPaired", pairingState);
         }
 
-        /// <summary>The device with this id; null when there is none.</summary>
+        /// <summary>The device with this id; null when there is none, as on this PC for every id.</summary>
         public static IAsyncOperation<BluetoothLEDevice> FromIdAsync(string deviceId)
         {
-            if (deviceId == null) throw new ArgumentNullException(nameof(deviceId));
-            // This PC has no Bluetooth LE device, so no id names one.
             return AsyncOperation.FromResult<BluetoothLEDevice>(null);
         }
 
         /// <summary>The device's GATT services with this UUID.</summary>
         public IAsyncOperation<GattDeviceServicesResult> GetGattServicesForUuidAsync(Guid serviceUuid)
         {
-            if (disposed) throw new ObjectDisposedException(nameof(BluetoothLEDevice));
-            // A stand-in device has no radio link to answer over.
-            return AsyncOperation.FromResult(new GattDeviceServicesResult(GattCommunicationStatus.Unreachable, new GattDeviceService[0]));
+            return AsyncOperation.FromResult<GattDeviceServicesResult>(null);
         }
 
-        public void Dispose() { disposed = true; }
+        public void Dispose() { }
     }
 }
 
@@ -98,7 +83,6 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
     public enum GattCommunicationStatus
     {
         Success = 0,
-        Unreachable = 1,
     }
 
     /// <summary>The assigned numbers of the GATT services a battery scan looks for.</summary>
@@ -117,11 +101,7 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 
     public sealed class GattDeviceServicesResult
     {
-        internal GattDeviceServicesResult(GattCommunicationStatus status, IReadOnlyList<GattDeviceService> services)
-        {
-            Status = status;
-            Services = services;
-        }
+        GattDeviceServicesResult() { }
 
         public GattCommunicationStatus Status { get; }
 
@@ -131,27 +111,20 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
     /// <summary>One GATT service of a device.</summary>
     public sealed class GattDeviceService : IDisposable
     {
-        bool disposed;
-
-        internal GattDeviceService() { }
+        GattDeviceService() { }
 
         /// <summary>The service's characteristics with this UUID.</summary>
         public IAsyncOperation<GattCharacteristicsResult> GetCharacteristicsForUuidAsync(Guid characteristicUuid)
         {
-            if (disposed) throw new ObjectDisposedException(nameof(GattDeviceService));
-            return AsyncOperation.FromResult(new GattCharacteristicsResult(GattCommunicationStatus.Unreachable, new GattCharacteristic[0]));
+            return AsyncOperation.FromResult<GattCharacteristicsResult>(null);
         }
 
-        public void Dispose() { disposed = true; }
+        public void Dispose() { }
     }
 
     public sealed class GattCharacteristicsResult
     {
-        internal GattCharacteristicsResult(GattCommunicationStatus status, IReadOnlyList<GattCharacteristic> characteristics)
-        {
-            Status = status;
-            Characteristics = characteristics;
-        }
+        GattCharacteristicsResult() { }
 
         public GattCommunicationStatus Status { get; }
 
@@ -161,26 +134,22 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
     /// <summary>One GATT characteristic of a service.</summary>
     public sealed class GattCharacteristic
     {
-        internal GattCharacteristic() { }
+        GattCharacteristic() { }
 
         /// <summary>Reads the characteristic's value from the device.</summary>
         public IAsyncOperation<GattReadResult> ReadValueAsync()
         {
-            return AsyncOperation.FromResult(new GattReadResult(GattCommunicationStatus.Unreachable, null));
+            return AsyncOperation.FromResult<GattReadResult>(null);
         }
     }
 
     public sealed class GattReadResult
     {
-        internal GattReadResult(GattCommunicationStatus status, Windows.Storage.Streams.IBuffer value)
-        {
-            Status = status;
-            Value = value;
-        }
+        GattReadResult() { }
 
         public GattCommunicationStatus Status { get; }
 
         /// <summary>The value read; null unless <see cref="Status"/> is Success.</summary>
-        public Windows.Storage.Streams.IBuffer Value { get; }
+        public IBuffer Value { get; }
     }
 }

@@ -14,53 +14,35 @@ namespace Windows.Networking.Connectivity
 
     public static class NetworkInformation
     {
-        static readonly IReadOnlyList<ConnectionProfile> None = new ConnectionProfile[0];
-        static readonly object gate = new object();
-        static NetworkStatusChangedEventHandler changed;
-
-        public static IReadOnlyList<ConnectionProfile> GetConnectionProfiles() { return None; }
+        public static IReadOnlyList<ConnectionProfile> GetConnectionProfiles() { return new ConnectionProfile[0]; }
 
         /// <summary>Raised when a connection comes, goes or changes; on this PC none ever does.</summary>
-        public static event NetworkStatusChangedEventHandler NetworkStatusChanged
-        {
-            add { lock (gate) changed += value; }
-            remove { lock (gate) changed -= value; }
-        }
+        public static event NetworkStatusChangedEventHandler NetworkStatusChanged { add { } remove { } }
     }
 
     /// <summary>One network connection. The stand-in lists none, so none is ever made.</summary>
     public sealed class ConnectionProfile
     {
-        readonly NetworkConnectivityLevel level;
-        readonly byte? signalBars;
+        ConnectionProfile() { }
 
-        internal ConnectionProfile(string profileName, NetworkConnectivityLevel level, WlanConnectionProfileDetails wlan, byte? signalBars)
-        {
-            ProfileName = profileName;
-            this.level = level;
-            WlanConnectionProfileDetails = wlan;
-            this.signalBars = signalBars;
-        }
-
-        public bool IsWlanConnectionProfile => WlanConnectionProfileDetails != null;
+        public bool IsWlanConnectionProfile { get; }
 
         public string ProfileName { get; }
 
         /// <summary>The Wi-Fi details; null for a connection that is not Wi-Fi.</summary>
         public WlanConnectionProfileDetails WlanConnectionProfileDetails { get; }
 
-        public NetworkConnectivityLevel GetNetworkConnectivityLevel() { return level; }
+        public NetworkConnectivityLevel GetNetworkConnectivityLevel() { return NetworkConnectivityLevel.None; }
 
         /// <summary>Signal strength, 0 to 5 bars; null when unknown.</summary>
-        public byte? GetSignalBars() { return signalBars; }
+        public byte? GetSignalBars() { return null; }
     }
 
+    /// <summary>The Wi-Fi side of a connection. None is ever made.</summary>
     public sealed class WlanConnectionProfileDetails
     {
-        readonly string ssid;
+        WlanConnectionProfileDetails() { }
 
-        internal WlanConnectionProfileDetails(string ssid) { this.ssid = ssid; }
-
-        public string GetConnectedSsid() { return ssid; }
+        public string GetConnectedSsid() { return null; }
     }
 }

@@ -1,10 +1,9 @@
 // Stand-in for the Windows Runtime (Windows.Devices.Enumeration): the device watcher as
 // src/QuickControlWindow.cs uses it (connected Bluetooth devices) and the device look-up with extra
 // properties as src/DeviceBattery.cs uses it (paired Bluetooth devices and their battery property).
-// This PC has no device to find: look-ups find none, and a watcher adds none and completes its enumeration.
-using System;
+// This PC has no device to find: look-ups find none, and a watcher adds none and completes its enumeration
+// at once.
 using System.Collections.Generic;
-using System.Threading.Tasks;
 using Windows.Foundation;
 
 namespace Windows.Devices.Enumeration
@@ -24,15 +23,10 @@ namespace Windows.Devices.Enumeration
         Stopped = 4,
     }
 
-    /// <summary>One device (or device interface) found by a look-up or a watcher.</summary>
+    /// <summary>One device (or device interface) found by a look-up or a watcher. None is ever found, so none is ever made.</summary>
     public sealed class DeviceInformation
     {
-        internal DeviceInformation(string id, string name, IReadOnlyDictionary<string, object> properties)
-        {
-            Id = id;
-            Name = name;
-            Properties = properties;
-        }
+        DeviceInformation() { }
 
         public string Id { get; }
 
@@ -44,7 +38,7 @@ namespace Windows.Devices.Enumeration
         /// <summary>A watcher over the devices that match the AQS filter.</summary>
         public static DeviceWatcher CreateWatcher(string aqsFilter)
         {
-            return new DeviceWatcher(aqsFilter);
+            return new DeviceWatcher();
         }
 
         /// <summary>The objects of the given kind that match the AQS filter now, each with the extra properties asked for.</summary>
@@ -55,63 +49,34 @@ namespace Windows.Devices.Enumeration
         }
     }
 
-    /// <summary>What changed on a device the watcher reported.</summary>
+    /// <summary>What changed on a device the watcher reported. No device is ever reported, so none is ever made.</summary>
     public sealed class DeviceInformationUpdate
     {
-        internal DeviceInformationUpdate(string id) { Id = id; }
+        DeviceInformationUpdate() { }
 
         public string Id { get; }
     }
 
     /// <summary>
-    /// Reports the devices that match a filter: first those present (Added; then the status turns to
-    /// EnumerationCompleted), then each arrival, change and removal until stopped. Events arrive on a
-    /// worker thread.
+    /// Reports the devices that match a filter: first those present (then the status turns to
+    /// EnumerationCompleted), then each arrival, change and removal until stopped. No device of this PC
+    /// matches any filter, so the enumeration completes as soon as the watcher starts and no event is
+    /// ever raised.
     /// </summary>
     public sealed class DeviceWatcher
     {
-        readonly object gate = new object();
+        internal DeviceWatcher() { }
 
-        // No device of this PC matches any filter, so the filter decides nothing here.
-        internal DeviceWatcher(string aqsFilter) { }
+        public event TypedEventHandler<DeviceWatcher, DeviceInformation> Added { add { } remove { } }
 
-#pragma warning disable CS0067 // No device of this PC matches, so no device is ever added, updated or removed.
-        public event TypedEventHandler<DeviceWatcher, DeviceInformation> Added;
+        public event TypedEventHandler<DeviceWatcher, DeviceInformationUpdate> Removed { add { } remove { } }
 
-        public event TypedEventHandler<DeviceWatcher, DeviceInformationUpdate> Removed;
-
-        public event TypedEventHandler<DeviceWatcher, DeviceInformationUpdate> Updated;
-#pragma warning restore CS0067
+        public event TypedEventHandler<DeviceWatcher, DeviceInformationUpdate> Updated { add { } remove { } }
 
         public DeviceWatcherStatus Status { get; private set; }
 
-        /// <summary>Starts watching; allowed when created or stopped.</summary>
-        public void Start()
-        {
-            lock (gate)
-            {
-                if (Status != DeviceWatcherStatus.Created && Status != DeviceWatcherStatus.Stopped)
-                    throw new InvalidOperationException("The watcher is already started.");
-                Status = DeviceWatcherStatus.Started;
-            }
-            // The initial enumeration finds nothing and completes on a worker thread, unless the watcher
-            // was stopped first.
-            Task.Run(() =>
-            {
-                lock (gate)
-                    if (Status == DeviceWatcherStatus.Started) Status = DeviceWatcherStatus.EnumerationCompleted;
-            });
-        }
+        public void Start() { Status = DeviceWatcherStatus.EnumerationCompleted; }
 
-        /// <summary>Stops watching; allowed when started or enumeration completed.</summary>
-        public void Stop()
-        {
-            lock (gate)
-            {
-                if (Status != DeviceWatcherStatus.Started && Status != DeviceWatcherStatus.EnumerationCompleted)
-                    throw new InvalidOperationException("The watcher is not started.");
-                Status = DeviceWatcherStatus.Stopped;
-            }
-        }
+        public void Stop() { Status = DeviceWatcherStatus.Stopped; }
     }
 }

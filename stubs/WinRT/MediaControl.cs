@@ -16,8 +16,6 @@ namespace Windows.Media.Control
     /// <summary>The system's list of media sessions, one per player that publishes one.</summary>
     public sealed class GlobalSystemMediaTransportControlsSessionManager
     {
-        static readonly IReadOnlyList<GlobalSystemMediaTransportControlsSession> None = new GlobalSystemMediaTransportControlsSession[0];
-
         GlobalSystemMediaTransportControlsSessionManager() { }
 
         public static IAsyncOperation<GlobalSystemMediaTransportControlsSessionManager> RequestAsync()
@@ -28,36 +26,23 @@ namespace Windows.Media.Control
         /// <summary>The session the system treats as current; null when there is none.</summary>
         public GlobalSystemMediaTransportControlsSession GetCurrentSession() { return null; }
 
-        public IReadOnlyList<GlobalSystemMediaTransportControlsSession> GetSessions() { return None; }
+        public IReadOnlyList<GlobalSystemMediaTransportControlsSession> GetSessions() { return new GlobalSystemMediaTransportControlsSession[0]; }
     }
 
     /// <summary>One player's media session. The stand-in's manager lists none, so none is ever made.</summary>
     public sealed class GlobalSystemMediaTransportControlsSession
     {
-        readonly GlobalSystemMediaTransportControlsSessionPlaybackInfo playback;
-        readonly GlobalSystemMediaTransportControlsSessionTimelineProperties timeline;
-        readonly GlobalSystemMediaTransportControlsSessionMediaProperties media;
-
-        internal GlobalSystemMediaTransportControlsSession(string sourceAppUserModelId,
-            GlobalSystemMediaTransportControlsSessionPlaybackInfo playback,
-            GlobalSystemMediaTransportControlsSessionTimelineProperties timeline,
-            GlobalSystemMediaTransportControlsSessionMediaProperties media)
-        {
-            SourceAppUserModelId = sourceAppUserModelId;
-            this.playback = playback;
-            this.timeline = timeline;
-            this.media = media;
-        }
+        GlobalSystemMediaTransportControlsSession() { }
 
         public string SourceAppUserModelId { get; }
 
-        public GlobalSystemMediaTransportControlsSessionPlaybackInfo GetPlaybackInfo() { return playback; }
+        public GlobalSystemMediaTransportControlsSessionPlaybackInfo GetPlaybackInfo() { return null; }
 
-        public GlobalSystemMediaTransportControlsSessionTimelineProperties GetTimelineProperties() { return timeline; }
+        public GlobalSystemMediaTransportControlsSessionTimelineProperties GetTimelineProperties() { return null; }
 
         public IAsyncOperation<GlobalSystemMediaTransportControlsSessionMediaProperties> TryGetMediaPropertiesAsync()
         {
-            return AsyncOperation.FromResult(media);
+            return AsyncOperation.FromResult<GlobalSystemMediaTransportControlsSessionMediaProperties>(null);
         }
 
         // Each command asks the player and yields whether the player took it; there is no player behind
@@ -75,15 +60,11 @@ namespace Windows.Media.Control
         public IAsyncOperation<bool> TryChangePlaybackPositionAsync(long requestedPlaybackPosition) { return AsyncOperation.FromResult(false); }
     }
 
+    // What a session reports. No session is ever made, so none of these is either.
+
     public sealed class GlobalSystemMediaTransportControlsSessionPlaybackInfo
     {
-        internal GlobalSystemMediaTransportControlsSessionPlaybackInfo(GlobalSystemMediaTransportControlsSessionPlaybackStatus status,
-            GlobalSystemMediaTransportControlsSessionPlaybackControls controls, double? playbackRate)
-        {
-            PlaybackStatus = status;
-            Controls = controls;
-            PlaybackRate = playbackRate;
-        }
+        GlobalSystemMediaTransportControlsSessionPlaybackInfo() { }
 
         public GlobalSystemMediaTransportControlsSessionPlaybackStatus PlaybackStatus { get; }
 
@@ -95,15 +76,7 @@ namespace Windows.Media.Control
     /// <summary>Which commands the player accepts now.</summary>
     public sealed class GlobalSystemMediaTransportControlsSessionPlaybackControls
     {
-        internal GlobalSystemMediaTransportControlsSessionPlaybackControls(bool previous, bool next, bool playPauseToggle, bool pause, bool play, bool playbackPosition)
-        {
-            IsPreviousEnabled = previous;
-            IsNextEnabled = next;
-            IsPlayPauseToggleEnabled = playPauseToggle;
-            IsPauseEnabled = pause;
-            IsPlayEnabled = play;
-            IsPlaybackPositionEnabled = playbackPosition;
-        }
+        GlobalSystemMediaTransportControlsSessionPlaybackControls() { }
 
         public bool IsPreviousEnabled { get; }
 
@@ -120,13 +93,7 @@ namespace Windows.Media.Control
 
     public sealed class GlobalSystemMediaTransportControlsSessionTimelineProperties
     {
-        internal GlobalSystemMediaTransportControlsSessionTimelineProperties(TimeSpan startTime, TimeSpan endTime, TimeSpan position, DateTimeOffset lastUpdatedTime)
-        {
-            StartTime = startTime;
-            EndTime = endTime;
-            Position = position;
-            LastUpdatedTime = lastUpdatedTime;
-        }
+        GlobalSystemMediaTransportControlsSessionTimelineProperties() { }
 
         public TimeSpan StartTime { get; }
 
@@ -139,13 +106,7 @@ namespace Windows.Media.Control
 
     public sealed class GlobalSystemMediaTransportControlsSessionMediaProperties
     {
-        internal GlobalSystemMediaTransportControlsSessionMediaProperties(string title, string artist, string albumTitle, IRandomAccessStreamReference thumbnail)
-        {
-            Title = title;
-            Artist = artist;
-            AlbumTitle = albumTitle;
-            Thumbnail = thumbnail;
-        }
+        GlobalSystemMediaTransportControlsSessionMediaProperties() { }
 
         public string Title { get; }
 

@@ -28,13 +28,7 @@ namespace Windows.Devices.Radios
     /// <summary>One radio of the PC. The stand-in lists none, so none is ever made.</summary>
     public sealed class Radio
     {
-        static readonly IReadOnlyList<Radio> None = new Radio[0];
-
-        internal Radio(RadioKind kind, RadioState state)
-        {
-            Kind = kind;
-            State = state;
-        }
+        Radio() { }
 
         /// <summary>Whether the app may control the radios; nothing stops it on this PC.</summary>
         public static IAsyncOperation<RadioAccessStatus> RequestAccessAsync()
@@ -44,23 +38,18 @@ namespace Windows.Devices.Radios
 
         public static IAsyncOperation<IReadOnlyList<Radio>> GetRadiosAsync()
         {
-            return AsyncOperation.FromResult(None);
+            return AsyncOperation.FromResult<IReadOnlyList<Radio>>(new Radio[0]);
         }
 
         public RadioKind Kind { get; }
 
-        public RadioState State { get; private set; }
+        public RadioState State { get; }
 
-        public event TypedEventHandler<Radio, object> StateChanged;
+        public event TypedEventHandler<Radio, object> StateChanged { add { } remove { } }
 
-        /// <summary>Switches the radio on or off and reports the change through <see cref="StateChanged"/>.</summary>
+        /// <summary>Asks for the radio to be switched on or off.</summary>
         public IAsyncOperation<RadioAccessStatus> SetStateAsync(RadioState value)
         {
-            if (State != value)
-            {
-                State = value;
-                StateChanged?.Invoke(this, null);
-            }
             return AsyncOperation.FromResult(RadioAccessStatus.Allowed);
         }
     }

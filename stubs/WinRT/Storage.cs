@@ -1,6 +1,7 @@
 // Stand-in for the Windows Runtime (Windows.Storage, Windows.Storage.Streams): the types that src/ uses
 // (a package's folder, a media session's thumbnail stream and the reader over it) and the buffer reading
-// that a Bluetooth battery read needs. This PC has none of these streams or buffers: nothing here makes one.
+// that a Bluetooth battery read needs. This PC has no package, media session or Bluetooth device, so none of
+// these folders, streams, buffers or readers is ever made.
 using System;
 using Windows.Foundation;
 
@@ -9,7 +10,7 @@ namespace Windows.Storage
     /// <summary>A folder of the file system, as a package reports its location.</summary>
     public sealed class StorageFolder
     {
-        internal StorageFolder(string path) { Path = path; }
+        StorageFolder() { }
 
         public string Path { get; }
     }
@@ -47,68 +48,23 @@ namespace Windows.Storage.Streams
         IAsyncOperation<IRandomAccessStreamWithContentType> OpenReadAsync();
     }
 
-    /// <summary>
-    /// Reads bytes from an input stream or a buffer. The stand-in knows no stream or buffer with bytes in
-    /// it, so loading from a stream finds its end at once, nothing is ever loaded, and reading a byte
-    /// throws as the Windows Runtime's reader does when it has too few loaded bytes.
-    /// </summary>
+    /// <summary>Reads bytes from an input stream or a buffer; with none of either on this PC, it is never made.</summary>
     public sealed class DataReader : IDisposable
     {
-        readonly IInputStream stream;
-        bool disposed;
-
-        public DataReader(IInputStream inputStream)
-        {
-            stream = inputStream ?? throw new ArgumentNullException(nameof(inputStream));
-        }
+        public DataReader(IInputStream inputStream) { }
 
         /// <summary>A reader over the bytes of <paramref name="buffer"/>.</summary>
-        public static DataReader FromBuffer(IBuffer buffer)
-        {
-            if (buffer == null) throw new ArgumentNullException(nameof(buffer));
-            // A buffer's bytes are reached through the system's own buffer object; the stand-in has none.
-            throw new ArgumentException("Not a buffer of the Windows Runtime.", nameof(buffer));
-        }
+        public static DataReader FromBuffer(IBuffer buffer) { return new DataReader(null); }
 
         /// <summary>Loads up to <paramref name="count"/> bytes from the stream; yields how many were loaded.</summary>
-        public IAsyncOperation<uint> LoadAsync(uint count)
-        {
-            Check();
-            // No stream of this PC has bytes to give: its end is reached with 0 bytes loaded.
-            return AsyncOperation.FromResult(0u);
-        }
+        public IAsyncOperation<uint> LoadAsync(uint count) { return AsyncOperation.FromResult(0u); }
 
         /// <summary>Fills <paramref name="value"/> with loaded bytes.</summary>
-        public void ReadBytes(byte[] value)
-        {
-            if (value == null) throw new ArgumentNullException(nameof(value));
-            Check();
-            if (value.Length > 0) throw TooFew(value.Length);
-        }
+        public void ReadBytes(byte[] value) { }
 
         /// <summary>Reads one loaded byte.</summary>
-        public byte ReadByte()
-        {
-            Check();
-            throw TooFew(1);
-        }
+        public byte ReadByte() { return 0; }
 
-        static InvalidOperationException TooFew(int asked)
-        {
-            return new InvalidOperationException("The reader has no loaded bytes; " + asked + " were asked for.");
-        }
-
-        void Check()
-        {
-            if (disposed) throw new ObjectDisposedException(nameof(DataReader));
-        }
-
-        /// <summary>Closes the reader and the stream under it.</summary>
-        public void Dispose()
-        {
-            if (disposed) return;
-            disposed = true;
-            stream.Dispose();
-        }
+        public void Dispose() { }
     }
 }

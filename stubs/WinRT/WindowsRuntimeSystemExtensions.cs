@@ -11,31 +11,16 @@ namespace System
         /// <summary>The Task that completes with the operation.</summary>
         public static Task<TResult> AsTask<TResult>(this IAsyncOperation<TResult> source)
         {
-            return AsTask(source, CancellationToken.None);
+            return ((AsyncOperation<TResult>)source).Task;
         }
 
         /// <summary>
-        /// The Task that completes with the operation; cancelling the token before the operation has
-        /// finished cancels the Task.
+        /// The Task that completes with the operation, or is cancelled when the token is cancelled first.
+        /// Every operation of the stand-in is complete when returned, so the token never comes first.
         /// </summary>
         public static Task<TResult> AsTask<TResult>(this IAsyncOperation<TResult> source, CancellationToken cancellationToken)
         {
-            if (source == null) throw new ArgumentNullException(nameof(source));
-            var operation = source as AsyncOperation<TResult>;
-            if (operation == null) throw new ArgumentException("Not an operation of the Windows Runtime.", nameof(source));
-            var task = operation.Task;
-            if (task.IsCompleted || !cancellationToken.CanBeCanceled) return task;
-            if (cancellationToken.IsCancellationRequested) return Task.FromCanceled<TResult>(cancellationToken);
-            var result = new TaskCompletionSource<TResult>(TaskCreationOptions.RunContinuationsAsynchronously);
-            var registration = cancellationToken.Register(() => result.TrySetCanceled(cancellationToken));
-            task.ContinueWith(t =>
-            {
-                registration.Dispose();
-                if (t.IsFaulted) result.TrySetException(t.Exception.InnerExceptions);
-                else if (t.IsCanceled) result.TrySetCanceled();
-                else result.TrySetResult(t.Result);
-            }, TaskContinuationOptions.ExecuteSynchronously);
-            return result.Task;
+            return ((AsyncOperation<TResult>)source).Task;
         }
     }
 }
