@@ -38,8 +38,6 @@ namespace ClearDesk
     /// fakes: exe → its windows → package → Start menu shortcut → the exe's generic icon.</summary>
     internal static class AppIcons
     {
-        [DllImport("user32.dll")]
-        static extern IntPtr SendMessageTimeout(IntPtr h, uint msg, IntPtr w, IntPtr l, uint flags, uint timeout, out IntPtr result);
         [DllImport("user32.dll", EntryPoint = "GetClassLongPtrW")] static extern IntPtr GetClassLongPtr64(IntPtr h, int index);
         [DllImport("user32.dll", EntryPoint = "GetClassLongW")] static extern IntPtr GetClassLongPtr32(IntPtr h, int index);
         const uint WM_GETICON = 0x7F, SMTO_ABORTIFHUNG = 2;
@@ -180,7 +178,7 @@ namespace ClearDesk
             foreach (int kind in new[] { ICON_BIG, ICON_SMALL2, ICON_SMALL })
             {
                 // A hung window is not waited on for more than 200 ms.
-                if (SendMessageTimeout(window, WM_GETICON, (IntPtr)kind, IntPtr.Zero, SMTO_ABORTIFHUNG, 200, out icon) != IntPtr.Zero && icon != IntPtr.Zero) break;
+                if (Native.SendMessageTimeout(window, WM_GETICON, (IntPtr)kind, IntPtr.Zero, SMTO_ABORTIFHUNG, 200, out icon) != IntPtr.Zero && icon != IntPtr.Zero) break;
                 icon = IntPtr.Zero;
             }
             if (icon == IntPtr.Zero) icon = ClassLong(window, GCLP_HICON);
@@ -224,13 +222,7 @@ namespace ClearDesk
             {
                 if (links != null && DateTime.UtcNow - linksAt < TimeSpan.FromMinutes(5)) return links;
                 var found = new List<KeyValuePair<string, AppIdentity>>();
-                foreach (string folder in new[] { Environment.GetFolderPath(Environment.SpecialFolder.StartMenu),
-                                                  Environment.GetFolderPath(Environment.SpecialFolder.CommonStartMenu) })
-                {
-                    string[] files;
-                    try { files = Directory.GetFiles(folder, "*.lnk", SearchOption.AllDirectories); } catch { continue; }
-                    foreach (string file in files) found.Add(new KeyValuePair<string, AppIdentity>(file, ShellIdentity.Resolve(file)));
-                }
+                foreach (string file in RunningApps.StartMenuLinks()) found.Add(new KeyValuePair<string, AppIdentity>(file, ShellIdentity.Resolve(file)));
                 links = found; linksAt = DateTime.UtcNow;
                 return links;
             }

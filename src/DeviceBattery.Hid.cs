@@ -277,7 +277,7 @@ namespace ClearDesk
         /// Battery Voltage (0x1001) GetBatteryInfo: millivolts (big endian), flags; bit 7 external
         /// power, then the low bits 0 charging, 1 full. No percent is made from the voltage.
         /// </summary>
-        internal static void ApplyVoltage(byte[] p, BatteryReading r)
+        static void ApplyVoltage(byte[] p, BatteryReading r)
         {
             bool external = (p[2] & 0x80) != 0;
             int state = p[2] & 0x07;

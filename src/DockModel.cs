@@ -627,7 +627,7 @@ namespace ClearDesk
             return existing ?? entry.Identity.LaunchPath;
         }
 
-        static IEnumerable<string> StartMenuLinks()
+        internal static IEnumerable<string> StartMenuLinks()
         {
             var roots = new List<string>();
             foreach (string folder in new[] { Environment.GetFolderPath(Environment.SpecialFolder.StartMenu),

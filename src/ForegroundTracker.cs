@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.Runtime.InteropServices;
 
 namespace ClearDesk
 {
@@ -8,7 +7,6 @@ namespace ClearDesk
     /// tell which app was frontmost before the Dock itself took the click.</summary>
     internal static class ForegroundTracker
     {
-        [DllImport("user32.dll")] static extern IntPtr GetAncestor(IntPtr h, uint flags);
         const uint GA_ROOTOWNER = 3;
 
         static readonly uint ownPid = (uint)Process.GetCurrentProcess().Id;
@@ -48,7 +46,7 @@ namespace ClearDesk
         /// owns it. Zero for a window that no longer exists.</summary>
         internal static IntPtr RootOwner(IntPtr window)
         {
-            return GetAncestor(window, GA_ROOTOWNER);
+            return Native.GetAncestor(window, GA_ROOTOWNER);
         }
     }
 }

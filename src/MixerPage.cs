@@ -57,7 +57,7 @@ namespace ClearDesk
 
             // 标题行：返回、标题、系统的应用音量设置。
             var head = new DockPanel { Margin = new Thickness(0, 0, 0, 8), LastChildFill = true };
-            var backButton = Flat(Glyph("\uE72B", 13), "返回", back);
+            var backButton = Flat(QuickControlWindow.Glyph("\uE72B", 13), "返回", back);
             DockPanel.SetDock(backButton, Dock.Left); head.Children.Add(backButton);
             var more = Flat(Program.Text("应用音量设置", 11, "#D3DAE6"), "打开 Windows 应用音量设置", appSettings);
             DockPanel.SetDock(more, Dock.Right); head.Children.Add(more);
@@ -77,13 +77,13 @@ namespace ClearDesk
                 v.SetLevel((float)e.NewValue); UpdateMaster(); masterChanged?.Invoke();
             };
             masterPercent = Program.Text("", 11, "#D3DAE6");
-            masterMute = Flat(Glyph("\uE767", 14), "静音", () =>
+            masterMute = Flat(QuickControlWindow.Glyph("\uE767", 14), "静音", () =>
             {
                 var v = master();
                 if (v == null || !v.Available) return;
                 v.SetMuted(!v.Muted); UpdateMaster(); masterChanged?.Invoke();
             });
-            Children.Add(Row(Glyph("\uE7F5", 16), masterName, masterSlider, masterPercent, masterMute));
+            Children.Add(Row(QuickControlWindow.Glyph("\uE7F5", 16), masterName, masterSlider, masterPercent, masterMute));
 
             var line = new Border { Height = 1, Margin = new Thickness(0, 6, 0, 6), Background = new SolidColorBrush(Color.FromArgb(40, 255, 255, 255)) };
             Children.Add(line);
@@ -91,12 +91,6 @@ namespace ClearDesk
             empty.Margin = new Thickness(4, 6, 0, 6);
             Children.Add(empty);
             Children.Add(apps);
-        }
-
-        static TextBlock Glyph(string g, double size)
-        {
-            return new TextBlock { Text = g, FontFamily = new FontFamily("Segoe Fluent Icons, Segoe MDL2 Assets"), FontSize = size,
-                Foreground = Brushes.White, VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center };
         }
 
         // 圆角扁平按钮，悬停时变亮。
@@ -272,7 +266,7 @@ namespace ClearDesk
                     }
                 }
                 catch { }
-            return Glyph(key == "system" ? "\uE7F4" : "\uE8D6", 15);
+            return QuickControlWindow.Glyph(key == "system" ? "\uE7F4" : "\uE8D6", 15);
         }
 
         AppRow NewRow(string key, List<IAudioSessionControl2> sessions)
@@ -282,7 +276,7 @@ namespace ClearDesk
             name.TextTrimming = TextTrimming.CharacterEllipsis; name.TextWrapping = TextWrapping.NoWrap;
             row.Slider = NewSlider();
             row.Percent = Program.Text("", 11, "#D3DAE6");
-            row.Mute = Flat(Glyph("\uE767", 14), "静音 " + name.Text, () =>
+            row.Mute = Flat(QuickControlWindow.Glyph("\uE767", 14), "静音 " + name.Text, () =>
             {
                 bool muted = Muted(row);
                 foreach (var session in row.Sessions) Try(() => ((ISimpleAudioVolume)session).SetMute(!muted, ref context));

@@ -134,7 +134,7 @@ namespace ClearDesk {
 
     static void AutomationName(UIElement e, string name) { AutomationProperties.SetName(e, name); }
 
-    static TextBlock Glyph(string g, double size) {
+    internal static TextBlock Glyph(string g, double size) {
       return new TextBlock { Text = g, FontFamily = new FontFamily("Segoe Fluent Icons, Segoe MDL2 Assets"),
         FontSize = size, Foreground = Brushes.White, VerticalAlignment = VerticalAlignment.Center,
         HorizontalAlignment = HorizontalAlignment.Center };
