@@ -84,7 +84,7 @@ namespace ClearDesk
             AddMenuItem("清空相册", ClearAll);
             AddMenuItem("移除当前图片", delegate { RemoveCurrent(); });
             var interval = new MenuItem { Header = "翻页间隔" };
-            int[] steps = { 5, 8, 15, 30, 60, 300 };
+            int[] steps = AlbumLogic.IntervalChoices;
             foreach (int sec in steps)
                 interval.Items.Add(Item(sec < 60 ? sec + " 秒" : sec / 60 + " 分钟", delegate { SetInterval(sec); }, data.IntervalSeconds == sec));
             // Ticks follow the stored interval whenever the submenu opens.

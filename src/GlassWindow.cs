@@ -201,12 +201,13 @@ namespace ClearDesk
         // ---------------------------------------------------------------- size and scale
 
         /// <summary>
-        /// Widgets that scale size themselves to their content: a width set from outside becomes
-        /// the custom width, a height re-applies the saved size (this is also where an old Scale
+        /// Widgets that scale size themselves to their content: their Width reads as the design
+        /// width, and a width or height set from outside that differs from the design size becomes
+        /// the custom size; either re-applies the saved size (this is also where an old Scale
         /// migrates).
         /// </summary>
-        public new double Width { get { return base.Width; } set { base.Width = value; if (Scalable && !applying && !(State.Scale > 0 && Math.Abs(State.Scale - 1) > 0.001)) State.CustomW = value; FitSize(); } }
-        public new double Height { get { return base.Height; } set { base.Height = value; FitSize(); } }
+        public new double Width { get { return Scalable ? DefaultWidth : base.Width; } set { base.Width = value; if (Scalable && !applying && Math.Abs(value - DefaultWidth) > 0.001) State.CustomW = value; FitSize(); } }
+        public new double Height { get { return base.Height; } set { base.Height = value; if (Scalable && !applying && Math.Abs(value - DefaultHeight) > 0.001) State.CustomH = value; FitSize(); } }
 
         internal double DefaultWidth { get { return State.Width; } }
         internal double DefaultHeight { get { return State.Height; } }
@@ -581,8 +582,11 @@ namespace ClearDesk
             bool bare = State.Frameless;
             Surface.Visibility = bare ? Visibility.Collapsed : Visibility.Visible;
             if (!Shell) Frame.BorderThickness = new Thickness(bare ? 0 : 1);
-            Layout.Effect = bare && !State.NoTextShadow ? WidgetLook.TextShadow() : null;
+            TextLayer.Effect = bare && !State.NoTextShadow ? WidgetLook.TextShadow() : null;
         }
+
+        /// <summary>What shows the widget's text: Layout, or what a subclass shows in its place.</summary>
+        protected virtual UIElement TextLayer { get { return Layout; } }
 
         internal void ApplyCrispText()
         {

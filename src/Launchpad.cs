@@ -236,7 +236,7 @@ public class LaunchpadWindow : GlassWindow {
         }
         if (items.Count == 0) restore.Items.Add(new MenuItem { Header = "（没有已移除的项目）", IsEnabled = false });
     }
-    internal ContextMenu TestBlankMenu() { return Menu(); }
+    internal ContextMenu TestBlankMenu() { return ContextMenu; }
     private bool OwnsPopup(IntPtr h) {
         if (h == IntPtr.Zero) return false;
         IntPtr window = new System.Windows.Interop.WindowInteropHelper(this).Handle;

@@ -270,14 +270,15 @@ namespace ClearDesk
 
         /// <summary>
         /// The path's index in the system image list, or -1 when the shell has none (e.g. the file
-        /// does not exist). A system item ("shell:::{CLSID}", e.g. the Recycle Bin, which shows
-        /// whether it is full) is a shell folder, not a file, and is looked up by its parsing name.
+        /// does not exist). A "shell:" path (a system item such as the Recycle Bin, which shows
+        /// whether it is full, or an app in shell:AppsFolder) is a shell item, not a file, and is
+        /// looked up by its parsing name.
         /// </summary>
         static int IconIndex(string path, uint attributes, uint flags)
         {
             var info = new FILEINFO();
             uint size = (uint)Marshal.SizeOf(typeof(FILEINFO));
-            if (SystemItems.IsSystem(path))
+            if (path.StartsWith("shell:", StringComparison.OrdinalIgnoreCase))
             {
                 if (SHParseDisplayName(SystemItems.ParsingName(path), IntPtr.Zero, out IntPtr pidl, 0, out uint found) != 0) return -1;
                 try { return SHGetFileInfo(pidl, 0, ref info, size, SHGFI_SYSICONINDEX | SHGFI_PIDL) == IntPtr.Zero ? -1 : info.index; }

@@ -20,6 +20,7 @@ namespace ClearDesk{
 /// </summary>
 public class OrganizerWindow:GlassWindow{
  readonly FluidGrid items=new FluidGrid();readonly Border searchBox;readonly TextBox search;readonly Button foldButton;readonly Grid chrome=new Grid();DispatcherTimer debounce;List<string> all=new List<string>();readonly List<System.IO.FileSystemWatcher> watchers=new List<System.IO.FileSystemWatcher>();bool searchOpen;MenuItem systemMenu;bool? binFull;
+ protected override UIElement TextLayer{get{return chrome;}}
  public OrganizerWindow(BoxData state):base(state,state.Title,false){
   // Layout and Header are detached from the base tree first, because a WPF element can have only
   // one parent and Header is re-added into chrome below.

@@ -235,7 +235,7 @@ namespace ClearDesk
 
                 List<string> urls = DownloadUrls(manifest, extraSources);
                 if (urls.Count == 0) { result.Error = "清单里没有可用的下载地址。"; return result; }
-                string error = "下载失败。";
+                string error = "下载失败。", mismatch = null;
                 int tries = 0;
                 foreach (string url in urls)
                 {
@@ -257,7 +257,7 @@ namespace ClearDesk
                                 return result;
                             }
                             File.Delete(part);
-                            error = "下载的更新包与清单的 SHA256 不一致，已删除。";
+                            mismatch = "下载的更新包与清单的 SHA256 不一致，已删除。";
                             break;
                         }
                         error = step;
@@ -265,7 +265,7 @@ namespace ClearDesk
                     }
                 }
                 Discard(part, side);
-                result.Error = error;
+                result.Error = mismatch ?? error;
             }
             catch (OperationCanceledException) { result.Error = "下载已取消。"; }
             catch (Exception e) { result.Error = "下载失败：" + e.Message; }

@@ -117,7 +117,6 @@ namespace ClearDesk
             panel.Children.Add(source);
             Body.Children.Add(panel);
 
-            ContextMenu.Items.Insert(0, Item("刷新天气", Refresh, false));
             ContextMenu.Items.Insert(0, Item("重新定位并刷新", RelocateAndRefresh, false));
 
             System.Net.NetworkInformation.NetworkChange.NetworkAddressChanged += OnNetworkEvent;

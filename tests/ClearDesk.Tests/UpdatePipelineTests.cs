@@ -187,8 +187,9 @@ namespace ClearDesk.Tests
             File.Delete(ok.Path);
 
             var bad = (byte[])zip.Clone(); bad[100] ^= 1;
-            UpdateClient.StreamOpener = (url, start) => new KeyValuePair<int, Stream>(200, new MemoryStream(bad));
-            var d1 = UpdateClient.Download(m, null, folder, null, CancellationToken.None);
+            // The first source serves a tampered package, the mirror only 404s: the hash failure is what is reported.
+            UpdateClient.StreamOpener = (url, start) => url.StartsWith("http://127.0.0.1/") ? new KeyValuePair<int, Stream>(200, new MemoryStream(bad)) : new KeyValuePair<int, Stream>(404, null);
+            var d1 = UpdateClient.Download(m, new[] { "http://127.0.0.1:1/" }, folder, null, CancellationToken.None);
             Assert.False(d1.Ok);
             Assert.Contains("SHA256", d1.Error);
 
