@@ -28,7 +28,7 @@ namespace ClearDesk
             get
             {
                 if (!string.IsNullOrEmpty(AppId)) return "appicon:" + AppId.ToLowerInvariant();
-                if (!string.IsNullOrEmpty(Exe) && !AppIconRules.IsHostExe(Exe)) return "appicon:" + Exe.ToLowerInvariant();
+                if (!string.IsNullOrEmpty(Exe) && !AppIconLogic.IsHostExe(Exe)) return "appicon:" + Exe.ToLowerInvariant();
                 return "appicon:name:" + (Name ?? LaunchPath ?? "").ToLowerInvariant();
             }
         }
@@ -114,7 +114,7 @@ namespace ClearDesk
             try { return hook(value); } catch { return default(T); }
         }
 
-        internal static bool IsHostExe(string exe) { return AppIconRules.IsHostExe(exe); }
+        internal static bool IsHostExe(string exe) { return AppIconLogic.IsHostExe(exe); }
 
         /// <summary>Null, empty and fully transparent images are blank.</summary>
         internal static bool IsBlank(ImageSource image)
@@ -130,7 +130,7 @@ namespace ClearDesk
                 int stride = bgra.PixelWidth * 4;
                 var pixels = new byte[stride * bgra.PixelHeight];
                 bgra.CopyPixels(pixels, stride, 0);
-                return AppIconRules.IsBlank(pixels);
+                return AppIconLogic.IsBlank(pixels);
             }
             catch { return true; }
         }
@@ -147,8 +147,8 @@ namespace ClearDesk
         /// an icon cannot be found. Always an image, even for an empty name.</summary>
         internal static ImageSource Letter(string name)
         {
-            string glyph = AppIconRules.Letter(name);
-            Color tone = Tones[AppIconRules.Tone(name, Tones.Length)];
+            string glyph = AppIconLogic.Letter(name);
+            Color tone = Tones[AppIconLogic.Tone(name, Tones.Length)];
             string key = glyph + "|" + tone;
             ImageSource known;
             if (letters.TryGetValue(key, out known)) return known;

@@ -23,7 +23,6 @@ namespace ClearDesk
     {
         /// <summary>Deadline of one online lookup; it surfaces as a cancellation the caller did not ask for.</summary>
         const int TimeoutMs = 15000;
-        const int CacheSize = 200;
         const string NotFound = "未找到歌词，可右键导入 LRC";
         static readonly Lazy<HttpClient> Http = new Lazy<HttpClient>(MakeClient);
         readonly Func<string, CancellationToken, Task<string>> fetch;
@@ -58,7 +57,7 @@ namespace ClearDesk
                 if (local != null)
                 {
                     local.FromClient = true;
-                    Store(key, local);
+                    lock (cache) cache[key] = local;
                     return local;
                 }
             }
@@ -73,7 +72,7 @@ namespace ClearDesk
                     try { online = await ReadQQOnline(song, deadline.Token).ConfigureAwait(false) ?? online; }
                     catch (Exception e) when (!(e is OperationCanceledException)) { }
             }
-            Store(key, online);
+            lock (cache) cache[key] = online;
             return online;
         }
 
@@ -81,15 +80,6 @@ namespace ClearDesk
         {
             string key = TrackKey(song);
             lock (cache) cache.Remove(key);
-        }
-
-        void Store(string key, LyricsDocument document)
-        {
-            lock (cache)
-            {
-                if (cache.Count >= CacheSize && !cache.ContainsKey(key)) cache.Clear();
-                cache[key] = document;
-            }
         }
 
         static bool Answered(LyricsDocument document)
@@ -131,7 +121,7 @@ namespace ClearDesk
         internal static LyricsDocument Decode(string title, string artist, double seconds, string lrclibJson)
         {
             if (string.IsNullOrWhiteSpace(lrclibJson)) return new LyricsDocument { Message = NotFound };
-            object root = new JavaScriptSerializer { MaxJsonLength = 4 * ClientLyrics.Limit, RecursionLimit = 32 }.DeserializeObject(lrclibJson.TrimStart('\uFEFF'));
+            object root = new JavaScriptSerializer().DeserializeObject(lrclibJson.TrimStart('\uFEFF'));
             var records = root is Dictionary<string, object> single ? new List<Dictionary<string, object>> { single }
                 : root is IEnumerable list && !(root is string) ? list.OfType<Dictionary<string, object>>().ToList()
                 : new List<Dictionary<string, object>>();
@@ -209,8 +199,7 @@ namespace ClearDesk
             if (string.IsNullOrWhiteSpace(text)) return null;
             int start = text.IndexOf('{'), end = text.LastIndexOf('}');
             if (start < 0 || end < start) return null;
-            return new JavaScriptSerializer { MaxJsonLength = 4 * ClientLyrics.Limit, RecursionLimit = 32 }
-                .DeserializeObject(text.Substring(start, end - start + 1)) as Dictionary<string, object>;
+            return new JavaScriptSerializer().DeserializeObject(text.Substring(start, end - start + 1)) as Dictionary<string, object>;
         }
 
         static Dictionary<string, object> Child(Dictionary<string, object> map, string key)
@@ -223,10 +212,7 @@ namespace ClearDesk
         {
             try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12; } catch { }
             var http = new HttpClient(new HttpClientHandler { AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate, UseProxy = true })
-            {
-                Timeout = TimeSpan.FromSeconds(12),
-                MaxResponseContentBufferSize = 4 * ClientLyrics.Limit
-            };
+            { Timeout = TimeSpan.FromSeconds(12) };
             // LRCLIB asks clients to name themselves.
             http.DefaultRequestHeaders.UserAgent.ParseAdd("ClearDesk/" + BuildInfo.Version);
             return http;

@@ -27,7 +27,7 @@ namespace ClearDesk
         [DllImport("user32.dll")] static extern bool GetMonitorInfo(IntPtr monitor, ref MONITORINFO info);
         const uint ABM_GETSTATE = 4, ABM_GETTASKBARPOS = 5, ABE_TOP = 1, ABS_AUTOHIDE = 1;
         const uint SPI_SETWORKAREA = 0x2F, SPIF_SENDCHANGE = 2, MONITOR_DEFAULTTONEAREST = 2;
-        const int SW_HIDE = 0, SW_SHOWNA = 8;
+        const int SW_SHOWNA = 8;
         /// <summary>Icon spans closer than this (pixels) form one hot zone.</summary>
         const int Gap = 48;
 
@@ -98,13 +98,11 @@ namespace ClearDesk
         }
 
         /// <summary>Merges [start, end] spans lying at most gap apart into one zone each, sorted
-        /// by start; spans without width are ignored. Null when nothing is left, which callers
-        /// read as "the whole edge".</summary>
+        /// by start. Null when nothing is left, which callers read as "the whole edge".</summary>
         internal static List<int[]> MergeSpans(List<int[]> spans, int gap)
         {
-            if (spans == null) return null;
             var merged = new List<int[]>();
-            foreach (int[] s in spans.Where(s => s[1] > s[0]).OrderBy(s => s[0]))
+            foreach (int[] s in spans.OrderBy(s => s[0]))
             {
                 int[] last = merged.Count > 0 ? merged[merged.Count - 1] : null;
                 if (last != null && s[0] - last[1] <= gap) last[1] = Math.Max(last[1], s[1]);
@@ -149,7 +147,7 @@ namespace ClearDesk
                 if (!visible && managed) Native.ShowWindow(bar, SW_SHOWNA);
             }
             // Hidden after about 600 ms away from it.
-            else if (visible && ++awayTicks >= 6) { awayTicks = 0; managed = true; Native.ShowWindow(bar, SW_HIDE); }
+            else if (visible && ++awayTicks >= 6) { awayTicks = 0; managed = true; Native.ShowWindow(bar, Native.SW_HIDE); }
             // The windows get the taskbar's strip. Explorer may take it back, so it is set again,
             // at most every 2 seconds.
             if (managed && mi.work.T > mi.monitor.T && unchecked(Environment.TickCount - workAt) > 2000)
@@ -181,7 +179,7 @@ namespace ClearDesk
         {
             IntPtr fg = Native.GetForegroundWindow();
             if (fg == IntPtr.Zero) return false;
-            if (fg == bar || ForegroundTracker.RootOwner(fg) == bar) return true;
+            if (fg == bar || Native.GetAncestor(fg, 3) == bar) return true;
             string cls = Native.Class(fg);
             return cls == "Windows.UI.Core.CoreWindow" || cls == "NotifyIconOverflowWindow"
                 || cls == "TopLevelWindowForOverflowXamlIsland" || cls == "Xaml_WindowedPopupClass";

@@ -45,8 +45,6 @@ namespace ClearDesk
         {
             if (TextFetcher != null) return TextFetcher(url);
             HttpWebRequest req = Request(url, 15000);
-            req.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
-            if (url.StartsWith(UpdateSources.GithubApi, StringComparison.OrdinalIgnoreCase)) req.Accept = "application/vnd.github+json";
             using (var resp = (HttpWebResponse)req.GetResponse())
             using (var reader = new StreamReader(resp.GetResponseStream(), Encoding.UTF8, true))
                 return reader.ReadToEnd();
@@ -125,11 +123,10 @@ namespace ClearDesk
         {
             var d = new JavaScriptSerializer().DeserializeObject(releaseJson) as Dictionary<string, object>;
             if (d == null) throw new FormatException("GitHub 返回的内容无法读取。");
-            Func<Dictionary<string, object>, string, string> str = UpdateManifest.Str;
-            string version = str(d, "tag_name").TrimStart('v', 'V');
+            string version = UpdateManifest.Str(d, "tag_name").TrimStart('v', 'V');
             UpdateVersion.Parsed parsed;
-            if (!UpdateVersion.TryParse(version, out parsed)) throw new FormatException("GitHub 发布的版本号无效：" + str(d, "tag_name"));
-            string page = UpdateSources.IsHttpUrl(str(d, "html_url")) ? str(d, "html_url") : UpdateSources.GithubPage;
+            if (!UpdateVersion.TryParse(version, out parsed)) throw new FormatException("GitHub 发布的版本号无效：" + UpdateManifest.Str(d, "tag_name"));
+            string page = UpdateSources.IsHttpUrl(UpdateManifest.Str(d, "html_url")) ? UpdateManifest.Str(d, "html_url") : UpdateSources.GithubPage;
 
             var assets = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             object list;
@@ -138,7 +135,7 @@ namespace ClearDesk
                 {
                     var a = o as Dictionary<string, object>;
                     if (a == null) continue;
-                    string name = str(a, "name"), url = str(a, "browser_download_url");
+                    string name = UpdateManifest.Str(a, "name"), url = UpdateManifest.Str(a, "browser_download_url");
                     if (name.Length > 0 && UpdateSources.IsHttpUrl(url) && !assets.ContainsKey(name)) assets[name] = url;
                 }
 
@@ -156,18 +153,18 @@ namespace ClearDesk
                         m.Signed = true;
                         m.SourceUrl = manifestUrl;
                         m.PageUrl = page;
-                        if (m.NotesText.Length == 0) m.NotesText = str(d, "body");
+                        if (m.NotesText.Length == 0) m.NotesText = UpdateManifest.Str(d, "body");
                         return m;
                     }
                 }
                 catch { /* 附带的清单不可用：退回仅提醒 */ }
             }
 
-            string date = str(d, "published_at");
+            string date = UpdateManifest.Str(d, "published_at");
             return new UpdateManifest
             {
                 Latest = version, Date = date.Length >= 10 ? date.Substring(0, 10) : date,
-                PageUrl = page, Github = page, NotesText = str(d, "body"),
+                PageUrl = page, Github = page, NotesText = UpdateManifest.Str(d, "body"),
                 SourceUrl = UpdateSources.GithubApi, NotifyOnly = true
             };
         }

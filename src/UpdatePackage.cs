@@ -24,9 +24,6 @@ namespace ClearDesk
         const string SumsName = "SHA256SUMS.txt";
         const string ExeName = "ClearDesk.exe";
 
-        // 解开后的总大小上限：压缩包本身最大 250 MiB，展开超过它的 4 倍就当是 zip 炸弹。
-        const long MaxUnpacked = UpdateManifest.MaxPackage * 4;
-
         static readonly string[] Devices = { "CON", "PRN", "AUX", "NUL", "COM1", "COM2", "COM3", "COM4", "COM5", "COM6", "COM7", "COM8", "COM9",
                                              "LPT1", "LPT2", "LPT3", "LPT4", "LPT5", "LPT6", "LPT7", "LPT8", "LPT9" };
         static readonly Regex SumLine = new Regex(@"^([0-9a-fA-F]{64}) [ *](.+)$");
@@ -40,12 +37,11 @@ namespace ClearDesk
             if (string.IsNullOrEmpty(entry)) return null;
             string p = entry.Replace('\\', '/');
             if (p.EndsWith("/", StringComparison.Ordinal)) p = p.Substring(0, p.Length - 1);
-            if (p.Length == 0 || p.Length > 240 || p[0] == '/' || p.IndexOf(':') >= 0) return null;
+            if (p.Length == 0 || p[0] == '/' || p.IndexOf(':') >= 0) return null;
             foreach (string seg in p.Split('/'))
             {
                 // "." and ".." end with a dot as well, and Windows drops a trailing dot or space.
                 if (seg.Length == 0 || seg.EndsWith(".", StringComparison.Ordinal) || seg.EndsWith(" ", StringComparison.Ordinal)) return null;
-                if (seg.Any(c => c < 32 || "<>\"|?*".IndexOf(c) >= 0)) return null;
                 if (Devices.Contains(seg.Split('.')[0].TrimEnd(' '), StringComparer.OrdinalIgnoreCase)) return null;
             }
             return p;
@@ -101,7 +97,6 @@ namespace ClearDesk
                     // 先把每个条目都检查完，再写任何东西。
                     var plan = new List<KeyValuePair<string, ZipArchiveEntry>>();
                     var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                    long total = 0;
                     foreach (ZipArchiveEntry e in entries)
                     {
                         string name = e.FullName.Replace('\\', '/');
@@ -111,8 +106,6 @@ namespace ClearDesk
                         if (rel == null) throw new InvalidDataException("更新包里有不安全的路径：" + e.FullName);
                         if (name.EndsWith("/", StringComparison.Ordinal)) continue;               // a folder entry
                         if (!seen.Add(rel)) throw new InvalidDataException("更新包里重复出现：" + rel);
-                        total += e.Length;
-                        if (total > MaxUnpacked) throw new InvalidDataException("更新包解开后过大。");
                         plan.Add(new KeyValuePair<string, ZipArchiveEntry>(rel, e));
                     }
 

@@ -77,8 +77,7 @@ namespace ClearDesk
                 int colon = lines[i].IndexOf(':');
                 if (colon > 0) headers[lines[i].Substring(0, colon).Trim()] = lines[i].Substring(colon + 1).Trim();
             }
-            if (request.Length < 3 || (request[0] != "GET" && request[0] != "HEAD")) { Reply(net, 405, "text/plain", null, 0, 0, 0); return; }
-            bool body = request[0] == "GET";
+            if (request.Length < 3 || request[0] != "GET") { Reply(net, 405, "text/plain", null, 0, 0, 0); return; }
             string target = request[1];
             int q = target.IndexOfAny(new[] { '?', '#' });
             string path = Uri.UnescapeDataString(q >= 0 ? target.Substring(0, q) : target);
@@ -117,7 +116,7 @@ namespace ClearDesk
                 }
                 string type = file.EndsWith(".json", StringComparison.OrdinalIgnoreCase) ? "application/json; charset=utf-8"
                             : file.EndsWith(".zip", StringComparison.OrdinalIgnoreCase) ? "application/zip" : "application/octet-stream";
-                Reply(net, code, type, body ? fs : null, from, to - from + 1, length);
+                Reply(net, code, type, fs, from, to - from + 1, length);
                 log(code);
             }
         }

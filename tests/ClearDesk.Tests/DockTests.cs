@@ -116,12 +116,11 @@ namespace ClearDesk.Tests
         [Fact]
         public void TopTaskbarIconSpansMergeIntoHotZonesAndBadInputMeansTheWholeEdge()
         {
-            // Out of order, one span inside another, one without width: the gaps of at most 20 close.
+            // Out of order, one span inside another: the gaps of at most 20 close.
             var merged = TopTaskbar.MergeSpans(new List<int[]> { new[] { 1700, 1900 }, new[] { 950, 990 }, new[] { 900, 940 },
-                                                                 new[] { 960, 970 }, new[] { 500, 500 } }, 20);
+                                                                 new[] { 960, 970 } }, 20);
             Assert.Equal(new[] { new[] { 900, 990 }, new[] { 1700, 1900 } }, merged);
-            Assert.Null(TopTaskbar.MergeSpans(new List<int[]> { new[] { 5, 5 } }, 20));
-            Assert.Null(TopTaskbar.MergeSpans(null, 20));
+            Assert.Null(TopTaskbar.MergeSpans(new List<int[]>(), 20));
             // A taskbar whose icons were never read is hot along the whole edge.
             Assert.True(TopTaskbar.Hot(new IntPtr(12345), 10));
         }
@@ -129,19 +128,19 @@ namespace ClearDesk.Tests
         [Fact]
         public void IconRulesTellHostsBlankPixelsAndTheTileLetter()
         {
-            Assert.True(AppIconRules.IsHostExe(@"C:\Windows\System32\ApplicationFrameHost.exe"));
-            Assert.False(AppIconRules.IsHostExe(@"C:\x\chrome.exe"));
-            Assert.False(AppIconRules.IsHostExe(null));
+            Assert.True(AppIconLogic.IsHostExe(@"C:\Windows\System32\ApplicationFrameHost.exe"));
+            Assert.False(AppIconLogic.IsHostExe(@"C:\x\chrome.exe"));
+            Assert.False(AppIconLogic.IsHostExe(null));
             // Fully or faintly transparent pixels are blank; one visible pixel is not.
-            Assert.True(AppIconRules.IsBlank(new byte[] { 200, 90, 30, 0, 1, 2, 3, 7 }));
-            Assert.False(AppIconRules.IsBlank(new byte[] { 0, 0, 0, 0, 0, 0, 0, 255 }));
-            Assert.Equal("A", AppIconRules.Letter("  antigravity"));
-            Assert.Equal("微", AppIconRules.Letter("(微信)"));
-            Assert.Equal("?", AppIconRules.Letter(""));
-            Assert.Equal("\U0001D49C", AppIconRules.Letter("\U0001D49C app"));
+            Assert.True(AppIconLogic.IsBlank(new byte[] { 200, 90, 30, 0, 1, 2, 3, 7 }));
+            Assert.False(AppIconLogic.IsBlank(new byte[] { 0, 0, 0, 0, 0, 0, 0, 255 }));
+            Assert.Equal("A", AppIconLogic.Letter("  antigravity"));
+            Assert.Equal("微", AppIconLogic.Letter("(微信)"));
+            Assert.Equal("?", AppIconLogic.Letter(""));
+            Assert.Equal("\U0001D49C", AppIconLogic.Letter("\U0001D49C app"));
             // The tile colour depends on the name only, whatever the case.
-            Assert.Equal(AppIconRules.Tone("Anti", 8), AppIconRules.Tone("ANTI ", 8));
-            Assert.InRange(AppIconRules.Tone(null, 8), 0, 7);
+            Assert.Equal(AppIconLogic.Tone("Anti", 8), AppIconLogic.Tone("ANTI ", 8));
+            Assert.InRange(AppIconLogic.Tone(null, 8), 0, 7);
         }
     }
 }

@@ -5,7 +5,7 @@ namespace ClearDesk
 {
     /// <summary>The parts of the icon rules that need no image: which executables are hosts,
     /// when pixels count as blank, and the letter and tone of the letter tile.</summary>
-    internal static class AppIconRules
+    internal static class AppIconLogic
     {
         /// <summary>Processes that show other apps' windows; their own icon is never the app's.</summary>
         static readonly string[] Hosts = { "applicationframehost.exe", "wwahost.exe" };
