@@ -96,7 +96,6 @@ namespace ClearDesk
             AddMenuItem("包含子文件夹", delegate { data.Subfolders = !data.Subfolders; Save(); Reload(); Toast("\uE8B7", data.Subfolders ? "包含子文件夹" : "只看所选文件夹"); });
             AddMenuItem("随机播放", delegate { data.Shuffle = !data.Shuffle; Save(); Reload(); Toast("\uE8B1", data.Shuffle ? "随机播放" : "顺序播放"); });
             AddMenuItem("铺满 / 完整显示", delegate { SetFill(!data.Fill); });
-            AddMenuItem("粘贴图片", delegate { PasteImage(); });
 
             // Files, folders and pictures dragged from a browser can be dropped on the card.
             AllowDrop = true;
@@ -106,10 +105,6 @@ namespace ClearDesk
                 int n = AddFromData(e.Data);
                 if (n > 0) Toast("\uE710", "已添加 " + n + " 项");
                 e.Handled = true;
-            };
-            KeyDown += (s, e) =>
-            {
-                if (e.Key == System.Windows.Input.Key.V && (System.Windows.Input.Keyboard.Modifiers & System.Windows.Input.ModifierKeys.Control) != 0) { PasteImage(); e.Handled = true; }
             };
 
             Reload();

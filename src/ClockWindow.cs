@@ -9,8 +9,8 @@ namespace ClearDesk
         readonly TextBlock time, seconds, date;
 
         /// <summary>
-        /// Large hours and minutes with smaller seconds beside them, and the date, weekday and
-        /// lunar date underneath; refreshed every second while shown.
+        /// Large hours and minutes with smaller seconds beside them, and the date and weekday
+        /// underneath; refreshed every second while shown.
         /// </summary>
         public ClockWindow()
             : base(Program.Widget("clock", SystemParameters.WorkArea.Right - 370, 60, 350, 180), "时钟", false)
@@ -37,7 +37,7 @@ namespace ClearDesk
             time.Text = now.ToString("HH:mm");
             seconds.Text = now.ToString("ss");
             // The date line only changes at midnight, so it is rewritten only when it differs.
-            string d = now.ToString("M月d日 dddd", System.Globalization.CultureInfo.GetCultureInfo("zh-CN")) + "  " + CalendarWindow.Lunar(now);
+            string d = now.ToString("M月d日 dddd", System.Globalization.CultureInfo.GetCultureInfo("zh-CN"));
             if (date.Text != d) date.Text = d;
         }
 

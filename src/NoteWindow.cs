@@ -77,12 +77,6 @@ namespace ClearDesk
             box.TextChanged += delegate { data.Text = box.Text; autosave.Stop(); autosave.Start(); };
             // The text box would swallow the wheel although it never scrolls itself.
             box.PreviewMouseWheel += (s, e) => { scroller.ScrollToVerticalOffset(scroller.VerticalOffset - e.Delta / 3.0); e.Handled = true; };
-            box.PreviewKeyDown += (s, e) =>
-            {
-                if (e.Key != Key.V || Keyboard.Modifiers != ModifierKeys.Control) return;
-                var img = WidgetLook.ClipboardImage();
-                if (img != null) { AddImageBitmap(img); e.Handled = true; }
-            };
             Closed += delegate { if (autosave.IsEnabled) { autosave.Stop(); Program.Save(); } };
 
             colors = new MenuItem { Header = "颜色" };

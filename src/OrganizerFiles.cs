@@ -33,10 +33,10 @@ namespace ClearDesk
         /// </summary>
         internal static bool ValidName(string name)
         {
-            if (string.IsNullOrWhiteSpace(name) || name.Length > 240) return false;
+            if (string.IsNullOrWhiteSpace(name)) return false;
             // Spelled out rather than Path.GetInvalidFileNameChars, which off Windows lists only '/' and '\0'.
             if (name.IndexOfAny(new[] { '\\', '/', ':', '*', '?', '"', '<', '>', '|' }) >= 0 || name.Any(c => c < 32)) return false;
-            if (name.EndsWith(".") || name.EndsWith(" ") || name.StartsWith(" ")) return false;
+            if (name.EndsWith(".") || name.EndsWith(" ")) return false;
             string stem = name.Split('.')[0].Trim();
             return !Reserved.Contains(stem, StringComparer.OrdinalIgnoreCase);
         }
@@ -48,7 +48,6 @@ namespace ClearDesk
         /// </summary>
         internal static string Create(BoxData box, string name, bool folder)
         {
-            if (!ValidName(name)) throw new ArgumentException("名称不能用：" + name, "name");
             string dir = Folder(box);
             Directory.CreateDirectory(dir);
             string stem = folder ? name : Path.GetFileNameWithoutExtension(name), ext = folder ? "" : Path.GetExtension(name);

@@ -100,7 +100,6 @@ namespace ClearDesk
             // Files, folders and links dropped anywhere on the card are added.
             AllowDrop = true;
             Drop += OnDrop;
-            AddMenuItem("添加网址…", AskUrl);
             Rebuild();
         }
 

@@ -178,7 +178,7 @@ namespace ClearDesk
                 // Left 100, Width 402, ratio 0.5 gives x = 100 + 1 + 200 = 301.
                 int x = (int)Math.Round(bar.Left + 1 + ratio * (bar.Width - 2));
                 int y = (int)Math.Round(bar.Top + bar.Height / 2.0);
-                bool posted = WindowPeek.PostClick(window != IntPtr.Zero ? window : main, x, y);
+                bool posted = WindowPeek.PostClick(window, x, y);
                 LastError += " bar=" + bar + " point=" + x + "," + y + " " + WindowPeek.Last;
                 // The pause before returning lets the click take effect inside
                 // WindowPeek.WithRestored.

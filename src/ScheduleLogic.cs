@@ -33,17 +33,17 @@ namespace ClearDesk
     {
         const string TimeFormat = "yyyy-MM-dd HH:mm";
 
-        static readonly Regex DayToken = new Regex(@"^(?:(今天|明天|后天)|(\d{4})[-/](\d{1,2})[-/](\d{1,2})(?!\S)|(\d{1,2})[-/](\d{1,2})(?!\S)|(\d{1,2})月(\d{1,2})[日号]?)\s*");
+        static readonly Regex DayToken = new Regex(@"^(?:(今天|明天|后天)|(\d{4})[-/](\d{1,2})[-/](\d{1,2})(?!\S)|(\d{1,2})[-/](\d{1,2})(?!\S))\s*");
         static readonly Regex TimeToken = new Regex(@"^(\d{1,2}):(\d{2})(?!\d)\s*");
 
         /// <summary>
-        /// "[今天|明天|后天|10/28|2026-10-28|10月28日] [14:00] 标题"。没写日期就是今天；没写时间就是全天，
+        /// "[今天|明天|后天|10/28|2026-10-28] [14:00] 标题"。没写日期就是今天；没写时间就是全天，
         /// 从 0 点开始。不带年份的日期已经过去时算明年。没有标题、日期或时间不存在时返回 false。
         /// </summary>
         internal static bool ParseQuick(string text, DateTime now, out DateTime start, out string title, out bool allDay)
         {
             start = default(DateTime); title = ""; allDay = false;
-            string s = (text ?? "").Trim().Replace('：', ':').Replace('／', '/').Replace('－', '-');
+            string s = (text ?? "").Trim();
             DateTime day = now.Date;
             Match d = DayToken.Match(s);
             if (d.Success)
@@ -52,7 +52,7 @@ namespace ClearDesk
                 else if (d.Groups[2].Success) { if (!TryDate(Num(d.Groups[2]), Num(d.Groups[3]), Num(d.Groups[4]), out day)) return false; }
                 else
                 {
-                    int m = Num(d.Groups[5].Success ? d.Groups[5] : d.Groups[7]), dd = Num(d.Groups[6].Success ? d.Groups[6] : d.Groups[8]);
+                    int m = Num(d.Groups[5]), dd = Num(d.Groups[6]);
                     if (!TryDate(now.Year, m, dd, out day)) return false;
                     // A month/day already gone this year means the next one.
                     if (day < now.Date && !TryDate(now.Year + 1, m, dd, out day)) return false;

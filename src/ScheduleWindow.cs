@@ -39,7 +39,6 @@ namespace ClearDesk
             data = ToolStore.Load<ScheduleData>(State.Id);
             // 启动时顺手清掉早已结束的日程，文件不会越攒越大。
             if (ScheduleLogic.Prune(data, Now()) > 0) Save();
-            AddHeaderButton(IconButton("\uE8B5", "导入 .ics 日历", ImportIcs, 12));
             AddMenuItem("导入 .ics 日历…", ImportIcs);
             AddMenuItem("读取 Windows 日历？", ShowWindowsCalendarHint);
 

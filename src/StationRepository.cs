@@ -7,7 +7,7 @@ namespace ClearDesk;
 /// Cached and LastReport are read without awaiting; only ReadAsync can be cancelled.
 /// </summary>
 internal interface IWeatherService {
-    Task<WeatherReading> ReadAsync(bool force, CancellationToken cancellation = default);
+    Task<WeatherReading> ReadAsync(bool force, CancellationToken cancellation);
     WeatherReading Cached { get; }
     void NetworkChanged();
     string LastReport { get; }

@@ -110,12 +110,14 @@ namespace ClearDesk
         /// Clicks the screen point x, y in the window without moving the pointer or activating
         /// anything: the deepest child of the window under the point (the player's render surface)
         /// gets a posted move, button down and button up at the point in its own client
-        /// coordinates. False when the window is gone or the messages could not be posted.
+        /// coordinates. An empty window means the window under the point. False when the window is
+        /// gone or the messages could not be posted.
         /// </summary>
         internal static bool PostClick(IntPtr window, int x, int y)
         {
-            if (window == IntPtr.Zero || !Native.IsWindow(window)) { Last += "; click: no window"; return false; }
             var screen = new Native.POINT { X = x, Y = y };
+            if (window == IntPtr.Zero) window = Native.WindowFromPoint(screen);
+            if (window == IntPtr.Zero || !Native.IsWindow(window)) { Last += "; click: no window"; return false; }
             IntPtr target = window;
             for (int depth = 0; depth < 16; depth++)
             {

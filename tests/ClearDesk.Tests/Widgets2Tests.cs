@@ -133,7 +133,7 @@ namespace ClearDesk.Tests
         [Fact]
         public void OrganizerRefusesNamesWindowsCannotCreate()
         {
-            foreach (var bad in new[] { "../escape.txt", "CON.txt", "lpt1", "bad.", " lead", "a:b", "", "a\tb" })
+            foreach (var bad in new[] { "../escape.txt", "CON.txt", "lpt1", "bad.", "a:b", "", "a\tb" })
                 Assert.False(OrganizerFiles.ValidName(bad), bad);
             foreach (var good in new[] { "新建文本文档.txt", "CONSOLE.md", "a (2).txt" })
                 Assert.True(OrganizerFiles.ValidName(good), good);
