@@ -104,6 +104,7 @@ namespace ClearDesk.Tests
         {
             var ancestors = new[] { "/c/tools/launcher.exe", "/c/windows/explorer.exe" };
             Assert.True(DockRestorer.AncestorMatch("/C/Tools/Launcher.exe", ancestors));
+            Assert.False(DockRestorer.AncestorMatch("/c/tools/other.exe", ancestors));
             Assert.False(DockRestorer.AncestorMatch("/c/windows/explorer.exe", ancestors));
             Assert.False(DockRestorer.AncestorMatch("", ancestors));
             // Hidden main-window fallback: titled, captioned, unowned, not a tool window, 120x80 or more.

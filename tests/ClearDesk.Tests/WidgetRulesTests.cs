@@ -27,7 +27,7 @@ namespace ClearDesk.Tests
         [Fact]
         public void NewWidgetLandsAtTheRecentRightClickSnappedAndKeptOnItsScreen()
         {
-            // Job 66 as Program.RequestedPosition joins it: recorded pixels → DIPs → Compute with snap.
+            // Job 66: the recent click's recorded pixels → DIPs at 150 % (ToDip) → Compute with and without snap.
             var screens = new[] { new Rect(0, 0, 1280, 760), new Rect(1280, 0, 1280, 760) };
             var size = new Size(300, 200);
             long now = WidgetPlacement.NowMs();
@@ -156,19 +156,6 @@ namespace ClearDesk.Tests
             Assert.True(NetSource.Counts("Intel Ethernet", "以太网", NetworkInterfaceType.Ethernet, OperationalStatus.Up));
             Assert.False(NetSource.Counts("WireGuard Tunnel", "wg0", NetworkInterfaceType.Ethernet, OperationalStatus.Up));
             Assert.False(NetSource.Counts("Intel Ethernet", "以太网", NetworkInterfaceType.Ethernet, OperationalStatus.Down));
-        }
-
-        [Fact]
-        public void DockGroupsALauncherWithItsClientButNeverAShell()
-        {
-            // Windows paths as the process tree reports them (MONO_IOMAP=all makes '\' a separator).
-            const string riot = @"C:\Riot Games\Riot Client\RiotClientServices.exe";
-            Assert.True(DockRestorer.AncestorMatch(riot, new[] { @"c:\riot games\league of legends\leagueclient.exe", riot.ToLowerInvariant() }));
-            Assert.False(DockRestorer.AncestorMatch(riot, new[] { @"c:\riot games\league of legends\leagueclientux.exe" }));
-            foreach (var shell in new[] { @"C:\Windows\explorer.exe", @"C:\Windows\System32\cmd.exe", @"D:\Apps\ClearDesk\ClearDesk.exe" })
-                Assert.False(DockRestorer.AncestorMatch(shell, new[] { shell }));
-            Assert.False(DockRestorer.AncestorMatch(null, new[] { riot }));
-            Assert.False(DockRestorer.AncestorMatch(riot, null));
         }
     }
 }

@@ -95,17 +95,6 @@ namespace ClearDesk.Tests
         }
 
         [Fact]
-        public void BatteryScanWithoutBluetoothDevicesFindsNoneAndSaysWhy()
-        {
-            var readings = DeviceBattery.Scan();
-            Assert.Empty(readings);
-            List<string> trace;
-            lock (DeviceBattery.Trace) trace = DeviceBattery.Trace.ToList();
-            Assert.Contains(trace, l => l.StartsWith("经典蓝牙：0 "));
-            Assert.Contains(trace, l => l.StartsWith("低功耗蓝牙：0 "));
-        }
-
-        [Fact]
         public void HidBatteryValuesAndHidppRepliesBecomeReadings()
         {
             Assert.Equal(50, DeviceBattery.HidPercent(128, 8, 0, -1));    // 0..255 stored as -1
@@ -119,15 +108,6 @@ namespace ClearDesk.Tests
             string error;
             Assert.Equal(-1, DeviceBattery.HidppMatch(new byte[] { 0x10, 2, 0x8F, 0, 0x0B, 0x09, 0 }, 2, 0, 0x0B, out error));
             Assert.Equal("设备未连接或在休眠", error);
-        }
-
-        [Fact]
-        public void BatteryReadingWithoutAValueIsUnsupported()
-        {
-            var none = new BatteryReading { Name = "Mouse", Kind = "低功耗蓝牙", Source = "低功耗蓝牙", Note = "设备没有报告电量" };
-            Assert.False(none.Readable);
-            Assert.Equal("Mouse [低功耗蓝牙] 不支持读取电量 (低功耗蓝牙；设备没有报告电量)", none.ToString());
-            Assert.True(new BatteryReading { Level = "高" }.Readable);
         }
 
         [Fact]

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace ClearDesk.Tests
 {
-    public class NativeTests
+    public class WindowPeekTests
     {
         [Fact]
         public void SeekWaitAsksAgainUntilTheAnswerIsAcceptedOrTimeRunsOut()
