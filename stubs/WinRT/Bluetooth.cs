@@ -1,7 +1,8 @@
 // Stand-in for the Windows Runtime (Windows.Devices.Bluetooth and its GenericAttributeProfile): the device
 // selectors src/QuickControlWindow.cs and src/DeviceBattery.cs use, and what DeviceBattery needs to read a
 // Bluetooth LE device's Battery Level over GATT. This PC has no Bluetooth device: no id opens one, so no
-// device, service, characteristic or GATT result is ever made.
+// device, service, characteristic or GATT result is ever made. The selectors are empty: the stand-in's look-ups
+// and watchers (Enumeration.cs) read no filter.
 using System;
 using System.Collections.Generic;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
@@ -15,51 +16,37 @@ namespace Windows.Devices.Bluetooth
         Connected = 1,
     }
 
-    /// <summary>The AQS filter over the association endpoints of one Bluetooth protocol with a property true or false.</summary>
-    static class Selector
-    {
-        internal static string Of(string protocolId, string property, bool value)
-        {
-            return "System.Devices.Aep.ProtocolId:=\"" + protocolId + "\" AND System.Devices.Aep." + property
-                + ":=System.StructuredQueryType.Boolean#" + (value ? "True" : "False");
-        }
-    }
-
     /// <summary>A classic (BR/EDR) Bluetooth device.</summary>
     public static class BluetoothDevice
     {
-        const string Protocol = "{e0cbf06c-cd8b-4647-bb8a-263b43f0f974}";
-
         /// <summary>The AQS filter for classic Bluetooth devices with the given connection status.</summary>
         public static string GetDeviceSelectorFromConnectionStatus(BluetoothConnectionStatus connectionStatus)
         {
-            return Selector.Of(Protocol, "IsConnected", connectionStatus == BluetoothConnectionStatus.Connected);
+            return "";
         }
 
         /// <summary>The AQS filter for classic Bluetooth devices that are (or are not) paired.</summary>
         public static string GetDeviceSelectorFromPairingState(bool pairingState)
         {
-            return Selector.Of(Protocol, "IsPaired", pairingState);
+            return "";
         }
     }
 
     /// <summary>A Bluetooth Low Energy device.</summary>
     public sealed class BluetoothLEDevice : IDisposable
     {
-        const string Protocol = "{bb7bb05e-5972-42b5-94fc-76eaa7084d49}";
-
         BluetoothLEDevice() { }
 
         /// <summary>The AQS filter for Bluetooth LE devices with the given connection status.</summary>
         public static string GetDeviceSelectorFromConnectionStatus(BluetoothConnectionStatus connectionStatus)
         {
-            return Selector.Of(Protocol, "IsConnected", connectionStatus == BluetoothConnectionStatus.Connected);
+            return "";
         }
 
         /// <summary>The AQS filter for Bluetooth LE devices that are (or are not) paired.</summary>
         public static string GetDeviceSelectorFromPairingState(bool pairingState)
         {
-            return Selector.Of(Protocol, "IsPaired", pairingState);
+            return "";
         }
 
         /// <summary>The device with this id; null when there is none, as on this PC for every id.</summary>

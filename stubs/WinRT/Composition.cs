@@ -13,7 +13,7 @@ namespace Windows.UI.Composition
         internal CompositionObject() { }
 
         /// <summary>Runs <paramref name="animation"/> on the named property.</summary>
-        public void StartAnimation(string propertyName, CompositionAnimation animation) { }
+        public void StartAnimation(string propertyName, ScalarKeyFrameAnimation animation) { }
 
         /// <summary>Stops the animation running on the named property, if any.</summary>
         public void StopAnimation(string propertyName) { }
@@ -21,48 +21,28 @@ namespace Windows.UI.Composition
         public void Dispose() { }
     }
 
-    public class CompositionAnimation : CompositionObject
-    {
-        internal CompositionAnimation() { }
-    }
-
-    public sealed class ScalarKeyFrameAnimation : CompositionAnimation
+    public sealed class ScalarKeyFrameAnimation : CompositionObject
     {
         internal ScalarKeyFrameAnimation() { }
 
         public TimeSpan Duration { get; set; }
 
         /// <summary>Sets the value at a point of the animation (0 = start, 1 = end), eased from the previous key frame.</summary>
-        public void InsertKeyFrame(float normalizedProgressKey, float value, CompositionEasingFunction easingFunction) { }
+        public void InsertKeyFrame(float normalizedProgressKey, float value, CubicBezierEasingFunction easingFunction) { }
     }
 
-    public class CompositionEasingFunction : CompositionObject
-    {
-        internal CompositionEasingFunction() { }
-    }
-
-    public sealed class CubicBezierEasingFunction : CompositionEasingFunction
+    public sealed class CubicBezierEasingFunction : CompositionObject
     {
         internal CubicBezierEasingFunction() { }
     }
 
-    public class CompositionBrush : CompositionObject
-    {
-        internal CompositionBrush() { }
-    }
-
     /// <summary>A brush that paints what lies behind the window, blurred.</summary>
-    public sealed class CompositionBackdropBrush : CompositionBrush
+    public sealed class CompositionBackdropBrush : CompositionObject
     {
         internal CompositionBackdropBrush() { }
     }
 
-    public class CompositionGeometry : CompositionObject
-    {
-        internal CompositionGeometry() { }
-    }
-
-    public sealed class CompositionRoundedRectangleGeometry : CompositionGeometry
+    public sealed class CompositionRoundedRectangleGeometry : CompositionObject
     {
         internal CompositionRoundedRectangleGeometry() { }
 
@@ -71,13 +51,8 @@ namespace Windows.UI.Composition
         public Vector2 CornerRadius { get; set; }
     }
 
-    public class CompositionClip : CompositionObject
-    {
-        internal CompositionClip() { }
-    }
-
     /// <summary>A clip to the outline of a geometry.</summary>
-    public sealed class CompositionGeometricClip : CompositionClip
+    public sealed class CompositionGeometricClip : CompositionObject
     {
         internal CompositionGeometricClip() { }
     }
@@ -90,14 +65,14 @@ namespace Windows.UI.Composition
 
         public float Opacity { get; set; }
 
-        public CompositionClip Clip { get; set; }
+        public CompositionGeometricClip Clip { get; set; }
     }
 
     public sealed class SpriteVisual : Visual
     {
         internal SpriteVisual() { }
 
-        public CompositionBrush Brush { get; set; }
+        public CompositionBackdropBrush Brush { get; set; }
     }
 
     /// <summary>Makes the composition objects of one thread.</summary>
@@ -109,7 +84,7 @@ namespace Windows.UI.Composition
 
         public CompositionRoundedRectangleGeometry CreateRoundedRectangleGeometry() { return new CompositionRoundedRectangleGeometry(); }
 
-        public CompositionGeometricClip CreateGeometricClip(CompositionGeometry geometry) { return new CompositionGeometricClip(); }
+        public CompositionGeometricClip CreateGeometricClip(CompositionRoundedRectangleGeometry geometry) { return new CompositionGeometricClip(); }
 
         public ScalarKeyFrameAnimation CreateScalarKeyFrameAnimation() { return new ScalarKeyFrameAnimation(); }
 

@@ -17,10 +17,8 @@ namespace Windows.Devices.Enumeration
 
     public enum DeviceWatcherStatus
     {
-        Created = 0,
         Started = 1,
         EnumerationCompleted = 2,
-        Stopped = 4,
     }
 
     /// <summary>One device (or device interface) found by a look-up or a watcher. None is ever found, so none is ever made.</summary>
@@ -77,6 +75,6 @@ namespace Windows.Devices.Enumeration
 
         public void Start() { Status = DeviceWatcherStatus.EnumerationCompleted; }
 
-        public void Stop() { Status = DeviceWatcherStatus.Stopped; }
+        public void Stop() { }
     }
 }
