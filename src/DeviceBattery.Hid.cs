@@ -1,10 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
-using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Win32.SafeHandles;
 
 namespace ClearDesk
@@ -25,17 +26,17 @@ namespace ClearDesk
         static readonly ushort[][] BatteryUsages = { new ushort[] { 0x06, 0x20 }, new ushort[] { 0x85, 0x65 }, new ushort[] { 0x85, 0x66 } };
         const ushort BatterySystemPage = 0x85, ChargingUsage = 0x44;
 
-        static void ScanHid(List<BatteryReading> found, HashSet<string> bluetooth)
+        // Returns the HID nodes it read, for the Logitech pass.
+        static List<HidNode> ScanHid(List<BatteryReading> found, HashSet<string> bluetooth)
         {
             List<HidNode> nodes;
-            try { nodes = HidNodes(); }
-            catch (Exception e) { Note(HidKind + "：列举 HID 设备失败（" + e.Message + "）"); return; }
+            // Bluetooth HID devices were listed (or skipped as disconnected) by the Bluetooth passes.
+            try { nodes = HidNodes().Where(n => !IsBluetoothPath(n.Path) && (n.Container == null || !bluetooth.Contains(n.Container))).ToList(); }
+            catch (Exception e) { Note(HidKind + "：列举 HID 设备失败（" + e.Message + "）"); return new List<HidNode>(); }
             Note(HidKind + "：" + nodes.Count + " 个 HID 接口");
             var listed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var n in nodes)
             {
-                // Bluetooth HID devices were listed (or skipped as disconnected) by the Bluetooth passes.
-                if (IsBluetoothPath(n.Path) || n.Container != null && bluetooth.Contains(n.Container)) continue;
                 string group = n.Container ?? n.Parent ?? n.Path;
                 if (listed.Contains(group)) continue;
                 try
@@ -48,6 +49,7 @@ namespace ClearDesk
                 }
                 catch (Exception e) { Note("  " + n.Path + "：读取失败（" + e.Message + "）"); }
             }
+            return nodes;
         }
 
         // Null when the collection has no battery usage.
@@ -76,30 +78,20 @@ namespace ClearDesk
                     else if (status != HidpOk) r.Note = "读取用法值失败（0x" + status.ToString("X8") + "）";
                     else if ((r.Percent = HidPercent(raw, battery.BitSize, battery.LogicalMin, battery.LogicalMax)) == null)
                         r.Note = "报告值 " + raw + " 不在逻辑范围 " + battery.LogicalMin + "…" + battery.LogicalMax + " 内";
-                    r.Charging = HidCharging(h, pp, caps, values, reports);
+                    r.Charging = HidCharging(h, pp, caps, reports);
                     return r;
                 }
                 finally { HidD_FreePreparsedData(pp); }
             }
         }
 
-        // Battery System Charging (0x85/0x44): a one-bit field (a button cap) or a value; null when absent or unreadable.
-        static bool? HidCharging(SafeFileHandle h, IntPtr pp, byte[] caps, List<HidCap> values, Dictionary<int, byte[]> reports)
+        // Battery System Charging (0x85/0x44): a one-bit field (a button cap); null when absent or unreadable.
+        static bool? HidCharging(SafeFileHandle h, IntPtr pp, byte[] caps, Dictionary<int, byte[]> reports)
         {
-            var value = values.FirstOrDefault(c => c.Has(BatterySystemPage, ChargingUsage));
-            if (value != null)
-            {
-                var report = Report(h, caps, value, reports);
-                uint raw;
-                if (report != null && HidP_GetUsageValue(value.Type, BatterySystemPage, value.Link, ChargingUsage, out raw, pp, report, report.Length) == HidpOk) return raw != 0;
-                return null;
-            }
             var button = Caps(pp, caps, true).FirstOrDefault(c => c.Has(BatterySystemPage, ChargingUsage));
-            if (button == null) return null;
-            var data = Report(h, caps, button, reports);
-            if (data == null) return null;
+            var data = button == null ? null : Report(h, caps, button, reports);
             var usages = new ushort[64]; int count = usages.Length;
-            if (HidP_GetUsages(button.Type, BatterySystemPage, button.Link, usages, ref count, pp, data, data.Length) != HidpOk) return null;
+            if (data == null || HidP_GetUsages(button.Type, BatterySystemPage, button.Link, usages, ref count, pp, data, data.Length) != HidpOk) return null;
             return usages.Take(count).Contains(ChargingUsage);
         }
 
@@ -140,14 +132,13 @@ namespace ClearDesk
 
         // ---- Logitech receiver, HID++ 2.0 ----
 
-        static void ScanLogitech(List<BatteryReading> found, HashSet<string> bluetooth)
+        static void ScanLogitech(List<BatteryReading> found, List<HidNode> nodes)
         {
             var receivers = new Dictionary<string, List<HidNode>>(StringComparer.OrdinalIgnoreCase);
             try
             {
-                foreach (var n in HidNodes())
+                foreach (var n in nodes)
                 {
-                    if (IsBluetoothPath(n.Path) || n.Container != null && bluetooth.Contains(n.Container)) continue;
                     using (var h = OpenHid(n.Path, 0, false))
                     {
                         if (h == null) continue;
@@ -155,7 +146,7 @@ namespace ClearDesk
                         if (!HidD_GetAttributes(h, ref a) || a.VendorId != 0x046D) continue;
                         var caps = HidCapsOf(h);
                         if (caps == null || BitConverter.ToUInt16(caps, 2) != 0xFF00) continue;
-                        n.OutLength = BitConverter.ToUInt16(caps, 6); n.InLength = BitConverter.ToUInt16(caps, 4);
+                        n.OutLength = BitConverter.ToUInt16(caps, 6);
                         if (n.OutLength != 7 && n.OutLength != 20) continue;
                         n.Name = ProductName(h);
                         string key = n.Parent ?? n.Container ?? n.Path;
@@ -169,12 +160,12 @@ namespace ClearDesk
             Note(LogitechKind + "：" + receivers.Count + " 个 HID++ 接收器");
             foreach (var pair in receivers)
             {
-                var nodes = pair.Value;
-                string name = nodes.Select(n => n.Name).FirstOrDefault(s => !string.IsNullOrEmpty(s)) ?? "罗技接收器";
-                string key = nodes[0].Container ?? pair.Key;
+                var list = pair.Value;
+                string name = list.Select(n => n.Name).FirstOrDefault(s => !string.IsNullOrEmpty(s)) ?? "罗技接收器";
+                string key = list[0].Container ?? pair.Key;
                 try
                 {
-                    using (var channel = Hidpp.Open(nodes.FirstOrDefault(n => n.OutLength == 7), nodes.FirstOrDefault(n => n.OutLength == 20)))
+                    using (var channel = Hidpp.Open(list.FirstOrDefault(n => n.OutLength == 7), list.FirstOrDefault(n => n.OutLength == 20)))
                     {
                         if (channel == null) { Note("  " + name + "：无法打开 HID++ 接口，跳过"); continue; }
                         for (byte index = 1; index <= 6; index++)
@@ -196,11 +187,10 @@ namespace ClearDesk
             int unified = ch.Feature(index, 0x1004);
             if (unified < 0) { Note(where + ch.Error + "，跳过"); return null; }
             var r = new BatteryReading { Key = key + "#" + index, Kind = LogitechKind, Name = LogitechName(ch, index) ?? receiver + " · 设备 " + index };
-            // Unified Battery first, then Battery Level Status, then Battery Voltage.
-            int level = 0, voltage = 0;
-            if (unified == 0 && (level = ch.Feature(index, 0x1000)) == 0) voltage = ch.Feature(index, 0x1001);
+            // Unified Battery first, then Battery Level Status.
+            int level = unified == 0 ? ch.Feature(index, 0x1000) : 0;
             r.Source = "HID++";
-            if (level < 0 || voltage < 0) { r.Note = "电池功能查询失败（" + ch.Error + "）"; return r; }
+            if (level < 0) { r.Note = "电池功能查询失败（" + ch.Error + "）"; return r; }
             byte[] reply = null;
             if (unified > 0)
             {
@@ -212,11 +202,6 @@ namespace ClearDesk
             {
                 r.Source = "HID++ 电量状态 (0x1000)";
                 if ((reply = ch.Ask(index, (byte)level, 0)) != null) ApplyLevelStatus(reply, r);
-            }
-            else if (voltage > 0)
-            {
-                r.Source = "HID++ 电池电压 (0x1001)";
-                if ((reply = ch.Ask(index, (byte)voltage, 0)) != null) ApplyVoltage(reply, r);
             }
             else { r.Note = "设备没有电池功能"; return r; }
             if (reply == null) r.Note = "电量读取失败（" + ch.Error + "）";
@@ -274,19 +259,6 @@ namespace ClearDesk
         }
 
         /// <summary>
-        /// Battery Voltage (0x1001) GetBatteryInfo: millivolts (big endian), flags; bit 7 external
-        /// power, then the low bits 0 charging, 1 full. No percent is made from the voltage.
-        /// </summary>
-        static void ApplyVoltage(byte[] p, BatteryReading r)
-        {
-            bool external = (p[2] & 0x80) != 0;
-            int state = p[2] & 0x07;
-            r.Charging = external && state == 0;
-            if (external && state == 1) r.Level = "满";
-            r.Note = "电池电压 " + (p[0] << 8 | p[1]) + " mV";
-        }
-
-        /// <summary>
         /// Whether a HID++ report answers the request (device index, feature index, function and
         /// software id): 1 the reply, -1 an error (HID++ 2.0 0xFF or HID++ 1.0 0x8F, error set), 0 another report.
         /// </summary>
@@ -307,21 +279,35 @@ namespace ClearDesk
             code == 0x01 ? "设备不支持 HID++ 2.0" : code == 0x08 ? "该编号没有配对设备" : code == 0x09 ? "设备未连接或在休眠" : "接收器错误 " + code;
 
         // One receiver's HID++ collections: requests go out as long reports where there is a long
-        // collection, replies (and HID++ 1.0 errors, which come as short reports) are read from both.
+        // collection, replies (and HID++ 1.0 errors, which come as short reports) are read from both,
+        // with one read kept pending on each until taken.
         sealed class Hidpp : IDisposable
         {
-            readonly Pipe shortPipe, longPipe;
-            readonly Pipe[] pipes;
+            readonly FileStream shortPipe, longPipe;
+            readonly FileStream[] pipes;
+            readonly Task<byte[]>[] reads;
             internal string Error;
 
-            Hidpp(Pipe s, Pipe l) { shortPipe = s; longPipe = l; pipes = new[] { s, l }.Where(p => p != null).ToArray(); }
+            Hidpp(FileStream s, FileStream l) { shortPipe = s; longPipe = l; pipes = new[] { s, l }.Where(p => p != null).ToArray(); reads = new Task<byte[]>[pipes.Length]; }
 
             internal static Hidpp Open(HidNode s, HidNode l)
             {
-                Pipe ps = s == null ? null : Pipe.Open(s), pl = l == null ? null : Pipe.Open(l);
+                FileStream ps = Pipe(s), pl = Pipe(l);
                 if (ps == null && pl == null) return null;
                 return new Hidpp(ps, pl);
             }
+
+            static FileStream Pipe(HidNode n)
+            {
+                var h = n == null ? null : OpenHid(n.Path, GenericRead | GenericWrite, true);
+                return h == null ? null : new FileStream(h, FileAccess.ReadWrite, 64, true);
+            }
+
+            // 64 bytes, as a read shorter than the stream's buffer would not be overlapped.
+            static async Task<byte[]> Read(FileStream s) { var b = new byte[64]; int n = await s.ReadAsync(b, 0, b.Length).ConfigureAwait(false); return b.Take(n).ToArray(); }
+
+            // Starts a read on each pipe without one; a failed read stays, so that pipe is read no more.
+            void Post() { for (int i = 0; i < pipes.Length; i++) if (reads[i] == null) reads[i] = Read(pipes[i]); }
 
             // Root feature (index 0) GetFeature: the feature's index, 0 when the device lacks it, -1 without an answer.
             internal int Feature(byte device, ushort id)
@@ -337,21 +323,24 @@ namespace ClearDesk
                 var pipe = longPipe ?? shortPipe;
                 if (pipe == shortPipe && args.Length > 3) { Error = "没有长报告接口"; return null; }
                 byte functionSw = (byte)(function << 4 | SoftwareId);
-                var request = new byte[pipe.OutLength];
+                var request = new byte[pipe == longPipe ? 20 : 7];
                 request[0] = (byte)(pipe == longPipe ? 0x11 : 0x10); request[1] = device; request[2] = feature; request[3] = functionSw;
                 Array.Copy(args, 0, request, 4, args.Length);
-                foreach (var p in pipes) p.Post();
-                if (!pipe.Write(request, HidppTimeoutMs)) { Error = "写入失败"; return null; }
+                Post();
+                try { pipe.Write(request, 0, request.Length); pipe.Flush(); }
+                catch (IOException) { Error = "写入失败"; return null; }
                 var deadline = DateTime.UtcNow.AddMilliseconds(HidppTimeoutMs);
                 while (true)
                 {
-                    var live = pipes.Where(p => p.Post()).ToArray();
+                    Post();
+                    var live = reads.Where(t => !t.IsFaulted && !t.IsCanceled).ToArray();
                     int left = (int)(deadline - DateTime.UtcNow).TotalMilliseconds;
                     if (live.Length == 0) { Error = "读取失败"; return null; }
-                    int i = left <= 0 ? WaitHandle.WaitTimeout : WaitHandle.WaitAny(live.Select(p => p.Done).ToArray(), left);
-                    if (i == WaitHandle.WaitTimeout) { Error = HidppTimeoutMs / 1000.0 + " 秒内没有回应"; return null; }
-                    var reply = live[i].Take();
-                    if (reply == null) continue;
+                    int i = left <= 0 ? -1 : Task.WaitAny(live, left);
+                    if (i < 0) { Error = HidppTimeoutMs / 1000.0 + " 秒内没有回应"; return null; }
+                    if (live[i].Status != TaskStatus.RanToCompletion) continue;
+                    var reply = live[i].Result;
+                    reads[Array.IndexOf(reads, live[i])] = null;
                     string error;
                     int match = HidppMatch(reply, device, feature, functionSw, out error);
                     if (match > 0) return reply.Skip(4).ToArray();
@@ -362,85 +351,9 @@ namespace ClearDesk
             public void Dispose() { foreach (var p in pipes) p.Dispose(); }
         }
 
-        // An overlapped HID handle with one read kept pending in unmanaged memory until taken or cancelled.
-        sealed class Pipe : IDisposable
-        {
-            readonly SafeFileHandle handle;
-            readonly ManualResetEvent done = new ManualResetEvent(false), wrote = new ManualResetEvent(false);
-            readonly IntPtr readOverlapped, readBuffer;
-            readonly int inLength;
-            bool pending, broken;
-            internal readonly int OutLength;
-            internal WaitHandle Done => done;
-
-            Pipe(SafeFileHandle h, int inLength, int outLength)
-            {
-                handle = h; this.inLength = inLength; OutLength = outLength;
-                readOverlapped = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(NativeOverlapped)));
-                readBuffer = Marshal.AllocHGlobal(inLength);
-            }
-
-            internal static Pipe Open(HidNode n)
-            {
-                var h = OpenHid(n.Path, GenericRead | GenericWrite, true);
-                return h == null ? null : new Pipe(h, Math.Max(n.InLength, 20), n.OutLength);
-            }
-
-            // Starts a read unless one is pending; false once reading has failed.
-            internal bool Post()
-            {
-                if (pending) return true;
-                if (broken) return false;
-                done.Reset();
-                Marshal.StructureToPtr(new NativeOverlapped { EventHandle = done.SafeWaitHandle.DangerousGetHandle() }, readOverlapped, false);
-                if (ReadFile(handle, readBuffer, inLength, IntPtr.Zero, readOverlapped) || Marshal.GetLastWin32Error() == ErrorIoPending) return pending = true;
-                broken = true;
-                return false;
-            }
-
-            // The finished read's bytes (after Done is set).
-            internal byte[] Take()
-            {
-                pending = false;
-                int n;
-                if (!GetOverlappedResult(handle, readOverlapped, out n, false)) { broken = true; return null; }
-                var data = new byte[n];
-                Marshal.Copy(readBuffer, data, 0, n);
-                return data;
-            }
-
-            internal bool Write(byte[] report, int timeoutMs)
-            {
-                IntPtr overlapped = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(NativeOverlapped))), buffer = Marshal.AllocHGlobal(report.Length);
-                try
-                {
-                    Marshal.Copy(report, 0, buffer, report.Length);
-                    wrote.Reset();
-                    Marshal.StructureToPtr(new NativeOverlapped { EventHandle = wrote.SafeWaitHandle.DangerousGetHandle() }, overlapped, false);
-                    if (!WriteFile(handle, buffer, report.Length, IntPtr.Zero, overlapped) && Marshal.GetLastWin32Error() != ErrorIoPending) return false;
-                    int n;
-                    if (wrote.WaitOne(timeoutMs)) return GetOverlappedResult(handle, overlapped, out n, false);
-                    CancelIoEx(handle, overlapped);
-                    GetOverlappedResult(handle, overlapped, out n, true);
-                    return false;
-                }
-                finally { Marshal.FreeHGlobal(buffer); Marshal.FreeHGlobal(overlapped); }
-            }
-
-            public void Dispose()
-            {
-                // The pending read owns the buffer until the cancellation has completed.
-                int n;
-                if (pending) { CancelIoEx(handle, readOverlapped); GetOverlappedResult(handle, readOverlapped, out n, true); pending = false; }
-                handle.Dispose();
-                Marshal.FreeHGlobal(readBuffer); Marshal.FreeHGlobal(readOverlapped);
-                done.Dispose(); wrote.Dispose();
-            }
-        }
-
         // ---- HID enumeration (SetupAPI, configuration manager) ----
 
-        sealed class HidNode { internal string Path, Container, Parent, Name; internal int InLength, OutLength; }
+        sealed class HidNode { internal string Path, Container, Parent, Name; internal int OutLength; }
 
         // Every present HID collection with its container (null for the computer's own) and parent node.
         static List<HidNode> HidNodes()
@@ -578,7 +491,7 @@ namespace ClearDesk
 
         // ---- P/Invoke ----
 
-        const int DigcfPresent = 0x02, DigcfDeviceInterface = 0x10, DevpropTypeGuid = 0x0D, ErrorIoPending = 997, HidpOk = 0x00110000;
+        const int DigcfPresent = 0x02, DigcfDeviceInterface = 0x10, DevpropTypeGuid = 0x0D, HidpOk = 0x00110000;
         const short HidpInput = 0, HidpFeature = 2;
         const uint GenericRead = 0x80000000, GenericWrite = 0x40000000, FileShareRead = 1, FileShareWrite = 2, OpenExisting = 3, FileFlagOverlapped = 0x40000000;
 
@@ -618,9 +531,5 @@ namespace ClearDesk
 
         [DllImport("kernel32.dll", EntryPoint = "CreateFileW", CharSet = CharSet.Unicode, SetLastError = true)]
         static extern SafeFileHandle CreateFile(string name, uint access, uint share, IntPtr security, uint disposition, uint flags, IntPtr template);
-        [DllImport("kernel32.dll", SetLastError = true)] static extern bool ReadFile(SafeFileHandle h, IntPtr buffer, int length, IntPtr read, IntPtr overlapped);
-        [DllImport("kernel32.dll", SetLastError = true)] static extern bool WriteFile(SafeFileHandle h, IntPtr buffer, int length, IntPtr written, IntPtr overlapped);
-        [DllImport("kernel32.dll", SetLastError = true)] static extern bool GetOverlappedResult(SafeFileHandle h, IntPtr overlapped, out int transferred, bool wait);
-        [DllImport("kernel32.dll", SetLastError = true)] static extern bool CancelIoEx(SafeFileHandle h, IntPtr overlapped);
     }
 }

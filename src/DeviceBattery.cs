@@ -20,7 +20,7 @@ namespace ClearDesk
     /// battery usage (Battery Strength, or the Battery System's state of charge / remaining capacity,
     /// with its Charging bit) is listed once per physical device, its value scaled by the logical
     /// range. Logitech receivers: each device paired to a receiver is asked over HID++ 2.0 for Unified
-    /// Battery, Battery Level Status or Battery Voltage (percent or a level word, charging) and its
+    /// Battery or Battery Level Status (percent or a level word, charging) and its
     /// name; a device that does not answer is skipped. Blocking: run it off the UI thread.
     /// Trace keeps the steps of the last scan (battery widget, --battery-diag).
     /// </summary>
@@ -42,8 +42,7 @@ namespace ClearDesk
             Scan("经典蓝牙", BluetoothDevice.GetDeviceSelectorFromPairingState(true), false, found, containers);
             Scan("低功耗蓝牙", BluetoothLEDevice.GetDeviceSelectorFromPairingState(true), true, found, containers);
             // Bluetooth HID devices show up again as HID collections in the same containers.
-            ScanHid(found, containers);
-            ScanLogitech(found, containers);
+            ScanLogitech(found, ScanHid(found, containers));
             Note("共 " + found.Count + " 个已连接设备，" + found.Count(r => r.Readable) + " 个读到电量");
             return found;
         }
