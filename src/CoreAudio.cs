@@ -16,13 +16,9 @@ namespace ClearDesk
         internal const uint Active = 1;                // DEVICE_STATE_ACTIVE
         internal const uint All = 23;                  // CLSCTX_ALL
 
-        /// <summary>
-        /// One enumerator per thread: an enumerator's wrapper used from a thread of another COM
-        /// apartment fails with InvalidCast, so every thread that asks gets its own.
-        /// </summary>
-        [ThreadStatic] static IMMDeviceEnumerator enumerator;
+        static IMMDeviceEnumerator enumerator;
 
-        /// <summary>The calling thread's MMDeviceEnumerator, made on first use.</summary>
+        /// <summary>The MMDeviceEnumerator, made on first use.</summary>
         internal static IMMDeviceEnumerator Enumerator()
         {
             if (enumerator == null) enumerator = (IMMDeviceEnumerator)new MMDeviceEnumerator();

@@ -20,9 +20,6 @@ namespace ClearDesk
     /// </summary>
     internal sealed class MixerPage : StackPanel
     {
-        /// <summary>Marks the changes made here, so they can be told from other programs' changes.</summary>
-        static Guid context = Guid.NewGuid();
-
         readonly Func<OutputVolume> master;
         readonly Action masterChanged;
         readonly StackPanel apps = new StackPanel();
@@ -53,7 +50,7 @@ namespace ClearDesk
             this.master = master;
             this.masterChanged = masterChanged;
             Visibility = Visibility.Collapsed;
-            timer.Tick += (s, e) => Refresh();
+            timer.Tick += (s, e) => { if (IsVisible) Refresh(); };     // not while the widget is hidden or collapsed
 
             // 标题行：返回、标题、系统的应用音量设置。
             var head = new DockPanel { Margin = new Thickness(0, 0, 0, 8), LastChildFill = true };
@@ -93,27 +90,11 @@ namespace ClearDesk
             Children.Add(apps);
         }
 
-        // 圆角扁平按钮，悬停时变亮。
-        static ControlTemplate flat;
+        // 圆角扁平按钮（主页的模板）。
         static Button Flat(UIElement content, string name, Action click)
         {
-            if (flat == null)
-            {
-                var body = new FrameworkElementFactory(typeof(Border), "b");
-                body.SetValue(Border.CornerRadiusProperty, new CornerRadius(8));
-                body.SetValue(Border.BackgroundProperty, Brushes.Transparent);
-                body.SetValue(Border.PaddingProperty, new Thickness(6, 3, 6, 3));
-                var presenter = new FrameworkElementFactory(typeof(ContentPresenter));
-                presenter.SetValue(ContentPresenter.HorizontalAlignmentProperty, HorizontalAlignment.Center);
-                presenter.SetValue(ContentPresenter.VerticalAlignmentProperty, VerticalAlignment.Center);
-                body.AppendChild(presenter);
-                flat = new ControlTemplate(typeof(Button)) { VisualTree = body };
-                var hover = new Trigger { Property = UIElement.IsMouseOverProperty, Value = true };
-                hover.Setters.Add(new Setter(Border.BackgroundProperty, new SolidColorBrush(Color.FromArgb(40, 255, 255, 255)), "b"));
-                flat.Triggers.Add(hover);
-            }
-            var b = new Button { Content = content, Template = flat, ToolTip = name, Cursor = Cursors.Hand, Focusable = false,
-                VerticalAlignment = VerticalAlignment.Center };
+            var b = new Button { Content = content, Template = QuickControlWindow.Flat(), Background = Brushes.Transparent, Padding = new Thickness(6, 3, 6, 3),
+                ToolTip = name, Cursor = Cursors.Hand, Focusable = false, VerticalAlignment = VerticalAlignment.Center };
             AutomationProperties.SetName(b, name);
             b.Click += (s, e) => { click(); e.Handled = true; };
             return b;
@@ -213,8 +194,6 @@ namespace ClearDesk
                 {
                     uint pid; session.GetProcessId(out pid);
                     string key = session.IsSystemSoundsSession() == 0 ? "system" : pid.ToString();
-                    // A session outlives its process until Windows expires it; the dead program is not shown.
-                    if (key != "system" && !Running(pid)) { Marshal.ReleaseComObject(session); continue; }
                     List<IAudioSessionControl2> list;
                     if (!found.TryGetValue(key, out list)) found[key] = list = new List<IAudioSessionControl2>();
                     list.Add(session);
@@ -224,13 +203,7 @@ namespace ClearDesk
             return found;
         }
 
-        static bool Running(uint pid)
-        {
-            try { using (var p = Process.GetProcessById((int)pid)) return !p.HasExited; }
-            catch { return false; }
-        }
-
-        /// <summary>The session's own display name, else the program's description, else its process name.</summary>
+        /// <summary>The session's own display name, else its process name.</summary>
         static string Title(string key, IAudioSessionControl2 session)
         {
             if (key == "system") return "系统声音";
@@ -238,35 +211,8 @@ namespace ClearDesk
             try { session.GetDisplayName(out name); } catch (COMException) { }
             // "@%SystemRoot%\...,-202" style names are resource references, not text.
             if (!string.IsNullOrWhiteSpace(name) && !name.StartsWith("@")) return name;
-            try
-            {
-                using (var p = Process.GetProcessById(int.Parse(key)))
-                {
-                    try
-                    {
-                        string description = p.MainModule.FileVersionInfo.FileDescription;
-                        if (!string.IsNullOrWhiteSpace(description)) return description;
-                    }
-                    catch { }                                    // elevated or 32/64-bit mismatch
-                    return p.ProcessName;
-                }
-            }
+            try { using (var p = Process.GetProcessById(int.Parse(key))) return p.ProcessName; }
             catch { return key; }
-        }
-
-        static UIElement AppIcon(string key)
-        {
-            if (key != "system")
-                try
-                {
-                    using (var p = Process.GetProcessById(int.Parse(key)))
-                    {
-                        var source = Native.Icon(p.MainModule.FileName);
-                        if (source != null) return new Image { Source = source, Width = 20, Height = 20, VerticalAlignment = VerticalAlignment.Center };
-                    }
-                }
-                catch { }
-            return QuickControlWindow.Glyph(key == "system" ? "\uE7F4" : "\uE8D6", 15);
         }
 
         AppRow NewRow(string key, List<IAudioSessionControl2> sessions)
@@ -279,17 +225,17 @@ namespace ClearDesk
             row.Mute = Flat(QuickControlWindow.Glyph("\uE767", 14), "静音 " + name.Text, () =>
             {
                 bool muted = Muted(row);
-                foreach (var session in row.Sessions) Try(() => ((ISimpleAudioVolume)session).SetMute(!muted, ref context));
+                foreach (var session in row.Sessions) Try(() => ((ISimpleAudioVolume)session).SetMute(!muted, ref OutputVolume.Context));
                 Show(row);
             });
             row.Slider.ValueChanged += (s, e) =>
             {
                 if (updating) return;
-                foreach (var session in row.Sessions) Try(() => ((ISimpleAudioVolume)session).SetMasterVolume((float)e.NewValue, ref context));
+                foreach (var session in row.Sessions) Try(() => ((ISimpleAudioVolume)session).SetMasterVolume((float)e.NewValue, ref OutputVolume.Context));
                 Show(row);
             };
             AutomationProperties.SetName(row.Slider, name.Text + " 音量");
-            apps.Children.Add(Row(AppIcon(key), name, row.Slider, row.Percent, row.Mute));
+            apps.Children.Add(Row(QuickControlWindow.Glyph(key == "system" ? "\uE7F4" : "\uE8D6", 15), name, row.Slider, row.Percent, row.Mute));
             Show(row);
             return row;
         }

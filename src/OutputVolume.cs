@@ -7,19 +7,16 @@ namespace ClearDesk
     /// <summary>
     /// The master volume of the default output device, read from and written to the system each
     /// time (IAudioEndpointVolume). It follows the default device: when another device becomes the
-    /// default (e.g. through CoreAudio.SetDefault), the next read switches to it. Core Audio
-    /// wrappers do not cross COM apartments, so a read from another thread than the last one
-    /// opens the device again on that thread.
+    /// default (e.g. through CoreAudio.SetDefault), the next read switches to it.
     /// </summary>
     internal sealed class OutputVolume : IDisposable
     {
-        /// <summary>Marks the changes made here, so they can be told from other programs' changes.</summary>
-        static Guid context = Guid.NewGuid();
+        /// <summary>The event context of the changes made here and on the mixer page.</summary>
+        internal static Guid Context = Guid.Empty;
 
         IMMDevice device;
         IAudioEndpointVolume endpoint;
         string id, name;
-        int owner;
         bool disposed;
 
         public OutputVolume() { Follow(); }
@@ -31,7 +28,6 @@ namespace ClearDesk
         void Follow()
         {
             if (disposed) return;
-            if (endpoint != null && owner != Environment.CurrentManagedThreadId) Release();
             IMMDevice current = null;
             try { CoreAudio.Enumerator().GetDefaultAudioEndpoint(CoreAudio.Render, CoreAudio.Multimedia, out current); }
             catch (COMException) { current = null; }         // E_NOTFOUND: no output device
@@ -45,7 +41,6 @@ namespace ClearDesk
             {
                 endpoint = CoreAudio.Activate<IAudioEndpointVolume>(current);
                 device = current; id = currentId; name = CoreAudio.Name(current);
-                owner = Environment.CurrentManagedThreadId;
             }
             catch (COMException) { Marshal.ReleaseComObject(current); Release(); }
         }
@@ -95,14 +90,14 @@ namespace ClearDesk
         public void SetLevel(float level)
         {
             var e = Endpoint(); if (e == null) return;
-            try { e.SetMasterVolumeLevelScalar(Math.Max(0f, Math.Min(1f, level)), ref context); }
+            try { e.SetMasterVolumeLevelScalar(Math.Max(0f, Math.Min(1f, level)), ref Context); }
             catch (COMException) { }
         }
 
         public void SetMuted(bool muted)
         {
             var e = Endpoint(); if (e == null) return;
-            try { e.SetMute(muted, ref context); }
+            try { e.SetMute(muted, ref Context); }
             catch (COMException) { }
         }
 

@@ -142,7 +142,7 @@ namespace ClearDesk {
 
     // 圆角扁平按钮，悬停时降低不透明度。
     static ControlTemplate flat;
-    static ControlTemplate Flat() {
+    internal static ControlTemplate Flat() {
       // The template is built once and shared by every flat button.
       if (flat != null) return flat;
       var t = new ControlTemplate(typeof(Button));
