@@ -13,13 +13,6 @@ namespace ClearDesk
     /// AppUserModelID (what the taskbar groups by) and the executable behind a shortcut.</summary>
     internal static class ShellIdentity
     {
-        [ComImport, Guid("886D8EEB-8CF2-4446-8D02-CDBA1DBDCF99"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-        internal interface IPropertyStore
-        {
-            [PreserveSig] int GetCount(out uint count);
-            [PreserveSig] int GetAt(uint index, out PROPERTYKEY key);
-            [PreserveSig] int GetValue(ref PROPERTYKEY key, out PROPVARIANT value);
-        }
         [ComImport, Guid("000214F9-0000-0000-C000-000000000046"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
         interface IShellLinkW
         {
@@ -28,13 +21,6 @@ namespace ClearDesk
         }
         [ComImport, Guid("00021401-0000-0000-C000-000000000046")]
         class ShellLink { }
-
-        [StructLayout(LayoutKind.Sequential, Pack = 4)]
-        internal struct PROPERTYKEY { public Guid fmtid; public uint pid; }
-        /// <summary>Only the type and the pointer member are read (VT_LPWSTR); the padding gives the
-        /// native size on 32 and 64 bit.</summary>
-        [StructLayout(LayoutKind.Sequential)]
-        internal struct PROPVARIANT { public ushort vt; ushort r1, r2, r3; public IntPtr p; IntPtr p2; }
 
         [DllImport("shell32.dll")] static extern int SHGetPropertyStoreForWindow(IntPtr h, ref Guid iid, [MarshalAs(UnmanagedType.Interface)] out IPropertyStore store);
         [DllImport("shell32.dll")] static extern int SHGetNameFromIDList(IntPtr pidl, uint sigdn, out IntPtr name);
@@ -62,9 +48,9 @@ namespace ClearDesk
 
         internal static string ReadString(IPropertyStore store, PROPERTYKEY key)
         {
-            PROPVARIANT value;
-            if (store.GetValue(ref key, out value) != 0) return null;
-            try { return value.vt == VT_LPWSTR && value.p != IntPtr.Zero ? NonEmpty(Marshal.PtrToStringUni(value.p)) : null; }
+            var value = new PROPVARIANT();
+            try { store.GetValue(ref key, out value); return value.vt == VT_LPWSTR && value.pointer != IntPtr.Zero ? NonEmpty(Marshal.PtrToStringUni(value.pointer)) : null; }
+            catch (COMException) { return null; }
             finally { PropVariantClear(ref value); }
         }
 
@@ -214,14 +200,10 @@ namespace ClearDesk
             return name;
         }
 
-        /// <summary>The app's icon (256 px) from the Apps folder. A package family name without
-        /// "!" is tried as given and then with the usual "!App" entry point.</summary>
-        internal static ImageSource Icon(string aumidOrPfn)
+        /// <summary>The app's icon (256 px) from the Apps folder.</summary>
+        internal static ImageSource Icon(string aumid)
         {
-            if (string.IsNullOrWhiteSpace(aumidOrPfn)) return null;
-            ImageSource image = ItemImage(ShellIdentity.AppsFolder + aumidOrPfn, 256);
-            if (image == null && !aumidOrPfn.Contains("!")) image = ItemImage(ShellIdentity.AppsFolder + aumidOrPfn + "!App", 256);
-            return image;
+            return string.IsNullOrWhiteSpace(aumid) ? null : ItemImage(ShellIdentity.AppsFolder + aumid, 256);
         }
 
         static ImageSource ItemImage(string parsingName, int size)
