@@ -431,9 +431,9 @@ namespace ClearDesk
             try { bmp = Load(path); }
             catch
             {
-                // 坏图跳过去:从集合里剔掉。集合因此可能清空,那就重新扫描。
+                // 坏图跳过去:从集合里剔掉。集合因此可能清空,那就显示空状态。
                 files.Remove(path);
-                if (files.Count == 0) { Reload(); return; }
+                if (files.Count == 0) { list = new AlbumLogic.Playlist(0, data.Shuffle, new Random()); emptyPanel.Visibility = Visibility.Visible; a.Source = b.Source = null; return; }
                 // The playlist is rebuilt because its indices refer to positions in files, which
                 // shifted after the removal.
                 list = new AlbumLogic.Playlist(files.Count, data.Shuffle, new Random());
