@@ -88,11 +88,11 @@ namespace ClearDesk
         {
             IntPtr desk = DesktopWindow();
             if (desk == IntPtr.Zero) return;
-            // When not raised, it only raises if a widget that applies has actually fallen below
-            // the desktop window in the z-order.
+            // When not raised, it only raises if the desktop is in the foreground and a widget that
+            // applies has actually fallen below the desktop window in the z-order.
             if (!Raised)
             {
-                if (AnyBelow(desk)) Raise();
+                if (IsDesktop(Foreground()) == true && AnyBelow(desk)) Raise();
             }
             else
             {
