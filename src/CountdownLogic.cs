@@ -37,21 +37,21 @@ namespace ClearDesk
 			string s = (text ?? "").Trim()
 				.Replace('／', '/').Replace('－', '-').Replace('年', '-').Replace('月', '-').Replace('日', ' ').Trim();
 			if (s.Length == 0) return null;
-			Match rel = Regex.Match(s, @"^(\d{1,4})\s*天后$");
+			Match rel = Regex.Match(s, @"^([0-9]{1,4})\s*天后$");
 			if (rel.Success) return today.Date.AddDays(int.Parse(rel.Groups[1].Value));
 			if (s == "今天") return today.Date;
 			if (s == "明天") return today.Date.AddDays(1);
 			if (s == "后天") return today.Date.AddDays(2);
 
 			int y, m, d;
-			Match full = Regex.Match(s, @"^(\d{4})[-/](\d{1,2})[-/](\d{1,2})$");
+			Match full = Regex.Match(s, @"^([0-9]{4})[-/]([0-9]{1,2})[-/]([0-9]{1,2})$");
 			if (full.Success)
 			{
 				y = int.Parse(full.Groups[1].Value); m = int.Parse(full.Groups[2].Value); d = int.Parse(full.Groups[3].Value);
 			}
 			else
 			{
-				Match part = Regex.Match(s, @"^(\d{1,2})[-/](\d{1,2})$");
+				Match part = Regex.Match(s, @"^([0-9]{1,2})[-/]([0-9]{1,2})$");
 				if (!part.Success) return null;
 				m = int.Parse(part.Groups[1].Value); d = int.Parse(part.Groups[2].Value); y = today.Year;
 				// A month/day with no year that has already passed this year rolls over to next
@@ -105,7 +105,7 @@ namespace ClearDesk
 		internal static bool TryParseDurations(string text, out int work, out int rest, out int longRest)
 		{
 			work = rest = longRest = 0;
-			Match m = Regex.Match((text ?? "").Trim(), @"^(\d{1,3})\s*[/,，]\s*(\d{1,3})(?:\s*[/,，]\s*(\d{1,3}))?$");
+			Match m = Regex.Match((text ?? "").Trim(), @"^([0-9]{1,3})\s*[/,，]\s*([0-9]{1,3})(?:\s*[/,，]\s*([0-9]{1,3}))?$");
 			if (!m.Success) return false;
 			work = int.Parse(m.Groups[1].Value);
 			rest = int.Parse(m.Groups[2].Value);

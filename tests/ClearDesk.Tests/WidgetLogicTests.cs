@@ -16,6 +16,8 @@ namespace ClearDesk.Tests
             Assert.Equal(new DateTime(2024, 3, 5), CountdownLogic.ParseDate("2024年3月5日", Today));
             Assert.Equal(Today.Date.AddDays(10), CountdownLogic.ParseDate("10天后", Today));
             Assert.Null(CountdownLogic.ParseDate("2027-2-29", Today));
+            // Full-width digits from an input method are not a date, and they don't throw.
+            Assert.Null(CountdownLogic.ParseDate("２０２７-1-5", Today));
             var leap = new CountdownEvent { Date = "2024-02-29", Yearly = true };
             Assert.Equal(364, CountdownLogic.DaysLeft(leap, Today));
             var past = new CountdownEvent { Date = "2026-02-27" };
@@ -32,6 +34,7 @@ namespace ClearDesk.Tests
             Assert.True(CountdownLogic.TryParseDurations("25/5", out w, out r, out l));
             Assert.Equal(15, l);
             Assert.False(CountdownLogic.TryParseDurations("200/5/10", out w, out r, out l));
+            Assert.False(CountdownLogic.TryParseDurations("２５/5", out w, out r, out l));
         }
 
         [Fact]
