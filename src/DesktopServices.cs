@@ -456,7 +456,8 @@ namespace ClearDesk
                 {
                     // More than three entries clears the whole cache, which keeps memory use low.
                     if (cache.Count > 3) cache.Clear();
-                    PresentationSource source = PresentationSource.FromVisual(Program.App.Windows.OfType<Window>().FirstOrDefault());
+                    Window first = Program.App.Windows.OfType<Window>().FirstOrDefault();
+                    PresentationSource source = first == null ? null : PresentationSource.FromVisual(first);
                     // Window bounds are in device pixels; the first window's transform turns them
                     // into WPF units, for example 0.8 at 125% scaling. Without a window the factor
                     // is 1.
