@@ -98,6 +98,7 @@ namespace ClearDesk
         public List<RunningApp> Apps = new List<RunningApp>();
         readonly Dictionary<string, AppIdentity> pins = new Dictionary<string, AppIdentity>(StringComparer.OrdinalIgnoreCase);
         readonly Dictionary<string, DateTime> launches = new Dictionary<string, DateTime>(StringComparer.OrdinalIgnoreCase);
+        List<AppIdentity> pinnedIdentities;
         readonly Dictionary<string, IntPtr> recent = new Dictionary<string, IntPtr>(StringComparer.OrdinalIgnoreCase);
         readonly List<string> order = new List<string>();
         readonly Dictionary<IntPtr, WindowMetadata> windowMetadata = new Dictionary<IntPtr, WindowMetadata>();
@@ -454,6 +455,7 @@ namespace ClearDesk
             // At most 32 pins are shown; any later ones are ignored.
             var pins = System.Linq.Enumerable.Take(pinned, 32).ToList();
             var resolved = System.Linq.Enumerable.Select(pins, p => ResolvePin(p)).ToList();
+            pinnedIdentities = resolved;
             for (int i = 0; i < pins.Count; i++)
                 result.Add(new DockEntry
                 {
@@ -473,7 +475,7 @@ namespace ClearDesk
         {
             // A fresh sweep first, so the decision uses windows that exist now.
             Refresh();
-            RunningApp app = FindApp(entry.Identity, null);
+            RunningApp app = FindApp(entry.Identity, pinnedIdentities);
             if (app != null && app.Windows.Count > 0)
             {
                 IntPtr target;
