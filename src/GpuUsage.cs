@@ -73,15 +73,15 @@ namespace ClearDesk
                 // 所有 3D 引擎实例的占用相加，封顶 100。
                 // 每项 = 名称指针 + CStatus + double 值；状态非 0 的实例跳过。
                 double sum = 0;
-                // PDH_FMT_COUNTERVALUE_ITEM: name pointer, then CStatus padded to 8, then the
-                // double. This is 16 bytes with 64-bit pointers (24 in all) and 20 with 32-bit
-                // ones.
-                int stride = IntPtr.Size + 16;
+                // PDH_FMT_COUNTERVALUE_ITEM: name pointer, then CStatus at offset 8, then the
+                // double at offset 16. The value struct is 8-aligned, so the item is 24 bytes
+                // with both 64-bit and 32-bit pointers.
+                int stride = 24;
                 for (int i = 0; i < count; i++)
                 {
                     IntPtr p = buffer + i * stride;
-                    if (Marshal.ReadInt32(p, IntPtr.Size) != 0) continue; // CStatus 紧跟名称指针；值在其后 8 字节处
-                    sum += BitConverter.Int64BitsToDouble(Marshal.ReadInt64(p, IntPtr.Size + 8));
+                    if (Marshal.ReadInt32(p, 8) != 0) continue; // CStatus 在偏移 8；值在偏移 16
+                    sum += BitConverter.Int64BitsToDouble(Marshal.ReadInt64(p, 16));
                 }
                 return Math.Max(0, Math.Min(100, sum));
             }
