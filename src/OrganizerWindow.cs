@@ -141,8 +141,8 @@ public class OrganizerWindow:GlassWindow{
   if(AdminRun.Supported(path)){
    var admin=Item("以管理员身份运行",()=>AdminRun.Run(path,false));admin.Tag="admin";c.Items.Add(admin);}
   if(SystemItems.IsRecycleBin(path)){
-   // binFull is cleared before the check, so a successful empty always refreshes the icon.
-   var empty=Item("清空回收站",()=>{if(SystemItems.Empty(new WindowInteropHelper(this).Handle)){binFull=null;CheckRecycleBin();}});
+   // binFull is cleared so the check records the new state, and a successful empty always refreshes the icon.
+   var empty=Item("清空回收站",()=>{if(SystemItems.Empty(new WindowInteropHelper(this).Handle)){binFull=null;CheckRecycleBin();items.RefreshIcon(SystemItems.RecycleBin.Path);}});
    // The enabled state is read again each time the menu opens, because the bin can change while
    // the menu stays cached.
    empty.IsEnabled=SystemItems.RecycleBinFull();c.Opened+=(_,__)=>empty.IsEnabled=SystemItems.RecycleBinFull();
