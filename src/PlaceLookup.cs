@@ -68,7 +68,7 @@ namespace ClearDesk {
             var parts=display.Split(new[]{',','，'},StringSplitOptions.RemoveEmptyEntries).Select(x=>PlaceNames.Clean(x)).Where(x=>x.Length>0).ToList();
             // Street and community entries also end in characters the county pattern could
             // otherwise match, so they are excluded explicitly.
-            string cty=parts.FirstOrDefault(x=>Regex.IsMatch(x,"(区|县|旗)$")&&!Regex.IsMatch(x,"(街道|社区)$"));
+            string cty=parts.FirstOrDefault(x=>Regex.IsMatch(x,"(区|县|旗)$")&&!Regex.IsMatch(x,"(街道|社区|自治区|特别行政区)$"));
             string prov=parts.FirstOrDefault(x=>Regex.IsMatch(x,"(省|自治区|特别行政区)$"))??"";
             string city=parts.FirstOrDefault(x=>Regex.IsMatch(x,"(市|自治州|地区|盟)$"));
             // The four municipalities carry no province suffix, so they are looked up by exact
