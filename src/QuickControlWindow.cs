@@ -245,7 +245,7 @@ namespace ClearDesk {
         if (animate) Slide(main, mainShift, 0, -36, 1, 0, () => { if (mixerOpen) main.Visibility = Visibility.Collapsed; });
         else main.Visibility = Visibility.Collapsed;
         if (animate) Slide(page, mixerShift, 36, 0, 0, 1, null);
-        else { page.Opacity = 1; mixerShift.X = 0; }
+        else { page.BeginAnimation(UIElement.OpacityProperty, null); mixerShift.BeginAnimation(TranslateTransform.XProperty, null); page.Opacity = 1; mixerShift.X = 0; }
       } else {
         page.Stop(); main.Visibility = Visibility.Visible;
         if (animate) {
@@ -254,7 +254,7 @@ namespace ClearDesk {
           Slide(page, mixerShift, 0, 36, 1, 0, () => { if (!mixerOpen) page.Visibility = Visibility.Collapsed; });
           Slide(main, mainShift, -36, 0, 0, 1, null);
         }
-        else { page.Visibility = Visibility.Collapsed; main.Opacity = 1; mainShift.X = 0; }
+        else { page.Visibility = Visibility.Collapsed; main.BeginAnimation(UIElement.OpacityProperty, null); mainShift.BeginAnimation(TranslateTransform.XProperty, null); main.Opacity = 1; mainShift.X = 0; }
         // Alignment was forced to Stretch for the switch; recomputing it here centres the main
         // page again when there is spare height.
         OnResponsive(ExtraWidth, ExtraHeight);
