@@ -136,9 +136,11 @@ namespace ClearDesk {
             (byte)(back & 0xFF), (byte)((back >> 8) & 0xFF), (byte)((back >> 16) & 0xFF))),
             null, region);
           foreach (var m in monitors) {
-            // Decoding is capped at the monitor's longer side. For example, a 2560x1440 monitor
-            // requests at most 2560 pixels on the image's long edge.
-            var img = Read(m.Path, (int)Math.Ceiling(
+            // Decoding is capped at the monitor's longer side, except for Center and Tile, which
+            // draw at pixel size. For example, a 2560x1440 monitor requests at most 2560 pixels
+            // on the image's long edge.
+            var img = Read(m.Path, position == (int)WallpaperPosition.Center ||
+              position == (int)WallpaperPosition.Tile ? 0 : (int)Math.Ceiling(
               Math.Max(m.Bounds.Width, m.Bounds.Height)));
             if (img == null) continue;
             // “跨区”按整块虚拟桌面铺，其余每块显示器各自适配
