@@ -33,8 +33,8 @@ namespace ClearDesk
     {
         const string TimeFormat = "yyyy-MM-dd HH:mm";
 
-        static readonly Regex DayToken = new Regex(@"^(?:(今天|明天|后天)|(\d{4})[-/](\d{1,2})[-/](\d{1,2})(?!\S)|(\d{1,2})[-/](\d{1,2})(?!\S))\s*");
-        static readonly Regex TimeToken = new Regex(@"^(\d{1,2}):(\d{2})(?!\d)\s*");
+        static readonly Regex DayToken = new Regex(@"^(?:(今天|明天|后天)|([0-9]{4})[-/]([0-9]{1,2})[-/]([0-9]{1,2})(?!\S)|([0-9]{1,2})[-/]([0-9]{1,2})(?!\S))\s*");
+        static readonly Regex TimeToken = new Regex(@"^([0-9]{1,2}):([0-9]{2})(?!\d)\s*");
 
         /// <summary>
         /// "[今天|明天|后天|10/28|2026-10-28] [14:00] 标题"。没写日期就是今天；没写时间就是全天，

@@ -54,7 +54,7 @@ namespace ClearDesk
 
             // Example: at 10:15:42, "2h后" gives 12:15:00. The seconds are dropped, and at most 4
             // digits are accepted.
-            var relative = Regex.Match(s, @"^\+?(\d{1,4})\s*(m|min|分钟|分|h|hr|小时|时)\s*(后)?$", RegexOptions.IgnoreCase);
+            var relative = Regex.Match(s, @"^\+?([0-9]{1,4})\s*(m|min|分钟|分|h|hr|小时|时)\s*(后)?$", RegexOptions.IgnoreCase);
             if (relative.Success) {
                 var amount = int.Parse(relative.Groups[1].Value, CultureInfo.InvariantCulture);
                 var unit = relative.Groups[2].Value.ToLowerInvariant();
@@ -84,8 +84,8 @@ namespace ClearDesk
             var haveDay = named;
 
             // A date written after a day word replaces it. "明天 2025-1-2" uses the written date.
-            var fullDate = Regex.Match(s, @"^(\d{4})[-/](\d{1,2})[-/](\d{1,2})\s*(.*)$");
-            var shortDate = Regex.Match(s, @"^(\d{1,2})[/-](\d{1,2})\s*(.*)$");
+            var fullDate = Regex.Match(s, @"^([0-9]{4})[-/]([0-9]{1,2})[-/]([0-9]{1,2})\s*(.*)$");
+            var shortDate = Regex.Match(s, @"^([0-9]{1,2})[/-]([0-9]{1,2})\s*(.*)$");
             if (fullDate.Success) {
                 var year = int.Parse(fullDate.Groups[1].Value);
                 var month = int.Parse(fullDate.Groups[2].Value);
@@ -113,7 +113,7 @@ namespace ClearDesk
             var hour = 9;
             var minute = 0;
             if (s.Length > 0) {
-                var time = Regex.Match(s, @"^(\d{1,2})(?::(\d{2}))?$");
+                var time = Regex.Match(s, @"^([0-9]{1,2})(?::([0-9]{2}))?$");
                 if (!time.Success) return false;
                 hour = int.Parse(time.Groups[1].Value);
                 minute = time.Groups[2].Success ? int.Parse(time.Groups[2].Value) : 0;

@@ -40,6 +40,9 @@ namespace ClearDesk.Tests
             Assert.False(ScheduleLogic.ParseQuick(null, Now, out at, out title, out allDay));
             Assert.False(ScheduleLogic.ParseQuick("明天 25:00 x", Now, out at, out title, out allDay));
             Assert.False(ScheduleLogic.ParseQuick("2/30 x", Now, out at, out title, out allDay));
+            // Full-width digits are no date: the text stays the title of an all-day entry today.
+            Assert.True(ScheduleLogic.ParseQuick("１０/28 面试", Now, out at, out title, out allDay));
+            Assert.Equal("１０/28 面试", title);
             // A month/day already past this year is next year's.
             Assert.True(ScheduleLogic.ParseQuick("1/5 年会", Now, out at, out title, out allDay));
             Assert.Equal(new DateTime(2027, 1, 5), at);

@@ -44,6 +44,7 @@ namespace ClearDesk.Tests
             Assert.True(TodoLogic.TryParseDue("2h后", Today, out due));
             Assert.Equal(new DateTime(2026, 3, 1, 12, 15, 0), due);
             Assert.False(TodoLogic.TryParseDue("", Today, out due));
+            Assert.False(TodoLogic.TryParseDue("２h后", Today, out due));
             var data = new TodoData();
             var a = TodoLogic.Add(data, "pay rent", Today.AddMinutes(-5), Today);
             var b = TodoLogic.Add(data, "call", null, Today);
