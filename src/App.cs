@@ -42,14 +42,14 @@ sealed class OutsideClickWatcher:IDisposable{
  void Run(){
   // The delegate is kept in a field so the garbage collector does not collect it while native code
   // still calls it.
-  threadId=GetCurrentThreadId();callback=Mouse;hook=Native.SetWindowsHookEx(14,callback,Native.GetModuleHandle(null),0);ready.Set();
+  threadId=GetCurrentThreadId();callback=Mouse;hook=Native.SetWindowsHookEx(Native.WH_MOUSE_LL,callback,Native.GetModuleHandle(null),0);ready.Set();
   if(hook==IntPtr.Zero)return;
   // The hook is removed on the same thread that installed it, once the message loop ends.
   try{System.Windows.Forms.Application.Run();}finally{Native.UnhookWindowsHookEx(hook);hook=IntPtr.Zero;}
  }
  IntPtr Mouse(int code,IntPtr w,IntPtr l){
   long message=w.ToInt64();
-  if(!disposed&&code>=0&&(message==0x201||message==0x204||message==0x207)){
+  if(!disposed&&code>=0&&(message==Native.WM_LBUTTONDOWN||message==0x204||message==0x207)){
    var info=(Native.MOUSE)Marshal.PtrToStructure(l,typeof(Native.MOUSE));
    // Dispatch goes through the thread pool so the hook callback returns quickly, as a slow
    // low-level hook can be skipped by the system.
@@ -64,7 +64,7 @@ sealed class OutsideClickWatcher:IDisposable{
   if(hook!=IntPtr.Zero)ActiveCount=Math.Max(0,ActiveCount-1);
   // Posting WM_QUIT (0x0012) ends Application.Run on the hook thread; the join waits at most 500
   // ms and is skipped when called from that same thread.
-  if(threadId!=0)PostThreadMessage(threadId,0x0012,IntPtr.Zero,IntPtr.Zero);
+  if(threadId!=0)PostThreadMessage(threadId,Native.WM_QUIT,IntPtr.Zero,IntPtr.Zero);
   if(thread!=null&&thread!=Thread.CurrentThread)thread.Join(500);
  }
  [DllImport("kernel32.dll")]static extern uint GetCurrentThreadId();
