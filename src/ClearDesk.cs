@@ -61,7 +61,7 @@ namespace ClearDesk
             };
             // Event 3 for both min and max limits the hook to foreground-window changes; flags 0
             // make it out-of-context, so the callback runs on this thread's message loop.
-            hook = Native.SetWinEventHook(3, 3, IntPtr.Zero, callback, 0, 0, 0); // 前台窗口变化
+            hook = Native.SetWinEventHook(Native.EVENT_SYSTEM_FOREGROUND, Native.EVENT_SYSTEM_FOREGROUND, IntPtr.Zero, callback, 0, 0, Native.WINEVENT_OUTOFCONTEXT); // 前台窗口变化
             // The 400 ms background-priority timer is a fallback for missed events; an exception
             // stops it for good rather than logging every tick.
             poll = new System.Windows.Threading.DispatcherTimer(System.Windows.Threading.DispatcherPriority.Background) { Interval = TimeSpan.FromMilliseconds(400) };
@@ -161,7 +161,7 @@ namespace ClearDesk
             // if the chain never ends.
             for (int i = 0; i < 5000; i++)
             {
-                p = GetWindow(p, 2);
+                p = GetWindow(p, Native.GW_HWNDNEXT);
                 if (p == IntPtr.Zero) break;
                 set.Add(p);
             }

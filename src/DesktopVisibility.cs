@@ -44,10 +44,10 @@ namespace ClearDesk {
                     }));
             };
             // Event 3 only: foreground changes.
-            hook = SetWinEventHook(3, 3, IntPtr.Zero, callback, 0, 0, 0);
+            hook = SetWinEventHook(EVENT_SYSTEM_FOREGROUND, EVENT_SYSTEM_FOREGROUND, IntPtr.Zero, callback, 0, 0, WINEVENT_OUTOFCONTEXT);
             // Events 22 and 23 (minimize start and end); restoring or minimizing a window may not
             // change the foreground.
-            minimizeHook = SetWinEventHook(22, 23, IntPtr.Zero, callback, 0, 0, 0);
+            minimizeHook = SetWinEventHook(EVENT_SYSTEM_MINIMIZESTART, EVENT_SYSTEM_MINIMIZEEND, IntPtr.Zero, callback, 0, 0, WINEVENT_OUTOFCONTEXT);
             // The 100 ms poll catches moves or resizes that raise none of the hooked events.
             fallback = new DispatcherTimer(System.Windows.Threading.DispatcherPriority.Background)
             { Interval = TimeSpan.FromMilliseconds(100) };
@@ -84,7 +84,7 @@ namespace ClearDesk {
             RECT rect;
             // Prefers the DWM frame bounds and only falls back to GetWindowRect when that call
             // fails; if both fail the window is treated as not blocking.
-            if (DwmGetWindowAttribute(foreground, 9, out rect, Marshal.SizeOf(typeof(RECT))) != 0 &&
+            if (DwmGetWindowAttribute(foreground, DWMWA_EXTENDED_FRAME_BOUNDS, out rect, Marshal.SizeOf(typeof(RECT))) != 0 &&
                 !GetWindowRect(foreground, out rect)) return true;
             Screen screen = Screen.FromHandle(new WindowInteropHelper(dock).Handle);
             Rectangle b = screen.Bounds;
