@@ -379,7 +379,7 @@ namespace ClearDesk
                     key.SetValue("MUIVerb", kind.Value);
                     key.SetValue("Icon", "\"" + exe + "\",0");
                     // Only the box entry gets CommandFlags 0x40.
-                    if (kind.Key == "box") key.SetValue("CommandFlags", unchecked((int)0x40), RegistryValueKind.DWord);
+                    if (kind.Key == "box") key.SetValue("CommandFlags", 0x40, RegistryValueKind.DWord);
                 }
                 using (var key = Registry.CurrentUser.CreateSubKey(item + @"\command"))
                 {
