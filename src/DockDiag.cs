@@ -122,13 +122,13 @@ namespace ClearDesk
                 {
                     var sb2 = new StringBuilder(256); GetWindowText(h, sb2, 256);
                     bool vis = Native.IsWindowVisible(h);
-                    long style = (long)Native.GetLong(h, -16), ex = (long)Native.GetLong(h, -20);
+                    long style = (long)Native.GetLong(h, -16), ex = (long)Native.GetLong(h, Native.GWL_EXSTYLE);
                     var owner = GetWindow(h, 4 /*GW_OWNER*/);
                     // Visible windows follow the taskbar test: not a tool window (0x80), not
                     // no-activate (0x08000000), and either unowned or marked app-window (0x40000).
                     // Hidden windows go through IsMainWindowCandidate instead, so tray apps'
                     // prebuilt windows can still be listed.
-                    bool cand = vis ? (ex & 0x80) == 0 && (ex & 0x08000000) == 0 && (owner == IntPtr.Zero || (ex & 0x40000) != 0)
+                    bool cand = vis ? (ex & Native.WS_EX_TOOLWINDOW) == 0 && (ex & Native.WS_EX_NOACTIVATE) == 0 && (owner == IntPtr.Zero || (ex & 0x40000) != 0)
                                     : DockRestorer.IsMainWindowCandidate(style, ex, owner, false, sb2.Length, 200, 200);
                     // Untitled windows are skipped even when they pass the style test.
                     if (sb2.Length == 0 || !cand) return true;                 // 只列“像应用窗口”的
@@ -136,7 +136,7 @@ namespace ClearDesk
                     // A cloaked window can be visible by style yet not shown on screen; the return
                     // code is ignored, so a failed call leaves this as whatever the out value
                     // holds.
-                    int cloaked; DwmGetWindowAttribute(h, 14 /*DWMWA_CLOAKED*/, out cloaked, 4);
+                    int cloaked; DwmGetWindowAttribute(h, Native.DWMWA_CLOAKED, out cloaked, 4);
                     string exe = ProcessTree.ExeOf(pid) ?? "(读不到路径)";
                     sb.AppendLine($"{Path.GetFileName(exe)}  [{Elevation(pid)}] {sb2}  可见={vis} 最小化={Native.IsIconic(h)} 被隐藏(cloaked)={cloaked != 0}  PID {pid}  {(vis ? "" : "← 隐藏窗口（托盘类应用）")}");
                     if (vis) sb.AppendLine("    祖先进程：" + string.Join(" ← ", ProcessTree.AncestorExes(pid, 4).Select(Path.GetFileName)));
