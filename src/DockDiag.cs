@@ -84,10 +84,10 @@ namespace ClearDesk
                     File.WriteAllText(outFile, sb.ToString(), new UTF8Encoding(false));
                     return;
                 }
-                Native.GetWindowThreadProcessId(hwnd, out uint pid2);
+                Native.GetWindowThreadProcessId(hwnd, out uint pid);
                 // State before restoring is recorded, so the report can be compared with the
                 // "after" line.
-                sb.AppendLine($"{via}  hwnd=0x{hwnd.ToInt64():X}  {Path.GetFileName(ProcessTree.ExeOf(pid2) ?? "?")}  [{Elevation(pid2)}]  最小化={Native.IsIconic(hwnd)}  前台=0x{Native.GetForegroundWindow().ToInt64():X}");
+                sb.AppendLine($"{via}  hwnd=0x{hwnd.ToInt64():X}  {Path.GetFileName(ProcessTree.ExeOf(pid) ?? "?")}  [{Elevation(pid)}]  最小化={Native.IsIconic(hwnd)}  前台=0x{Native.GetForegroundWindow().ToInt64():X}");
 
                 var steps = new List<string>();
                 var result = DockRestorer.Restore(hwnd, WinOps.Instance, System.Threading.Thread.Sleep, steps);
@@ -120,7 +120,7 @@ namespace ClearDesk
             {
                 try
                 {
-                    var sb2 = new StringBuilder(256); GetWindowText(h, sb2, 256);
+                    var title = new StringBuilder(256); GetWindowText(h, title, 256);
                     bool vis = Native.IsWindowVisible(h);
                     long style = (long)Native.GetLong(h, -16), ex = (long)Native.GetLong(h, Native.GWL_EXSTYLE);
                     var owner = GetWindow(h, 4 /*GW_OWNER*/);
@@ -129,16 +129,16 @@ namespace ClearDesk
                     // Hidden windows go through IsMainWindowCandidate instead, so tray apps'
                     // prebuilt windows can still be listed.
                     bool cand = vis ? (ex & Native.WS_EX_TOOLWINDOW) == 0 && (ex & Native.WS_EX_NOACTIVATE) == 0 && (owner == IntPtr.Zero || (ex & 0x40000) != 0)
-                                    : DockRestorer.IsMainWindowCandidate(style, ex, owner, false, sb2.Length, 200, 200);
+                                    : DockRestorer.IsMainWindowCandidate(style, ex, owner, false, title.Length, 200, 200);
                     // Untitled windows are skipped even when they pass the style test.
-                    if (sb2.Length == 0 || !cand) return true;                 // 只列“像应用窗口”的
+                    if (title.Length == 0 || !cand) return true;                 // 只列“像应用窗口”的
                     Native.GetWindowThreadProcessId(h, out uint pid);
                     // A cloaked window can be visible by style yet not shown on screen; the return
                     // code is ignored, so a failed call leaves this as whatever the out value
                     // holds.
                     int cloaked; DwmGetWindowAttribute(h, Native.DWMWA_CLOAKED, out cloaked, 4);
                     string exe = ProcessTree.ExeOf(pid) ?? "(读不到路径)";
-                    sb.AppendLine($"{Path.GetFileName(exe)}  [{Elevation(pid)}] {sb2}  可见={vis} 最小化={Native.IsIconic(h)} 被隐藏(cloaked)={cloaked != 0}  PID {pid}  {(vis ? "" : "← 隐藏窗口（托盘类应用）")}");
+                    sb.AppendLine($"{Path.GetFileName(exe)}  [{Elevation(pid)}] {title}  可见={vis} 最小化={Native.IsIconic(h)} 被隐藏(cloaked)={cloaked != 0}  PID {pid}  {(vis ? "" : "← 隐藏窗口（托盘类应用）")}");
                     if (vis) sb.AppendLine("    祖先进程：" + string.Join(" ← ", ProcessTree.AncestorExes(pid, 4).Select(Path.GetFileName)));
                 }
                 catch { }
