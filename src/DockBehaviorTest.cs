@@ -74,7 +74,7 @@ static class DockBehaviorTest {
   _=running.Preferred;
   // Show command 6 minimizes every grouped window so the clicks below have to restore rather than
   // just focus.
-  foreach(IntPtr h in running.Windows) Native.ShowWindow(h,6);
+  foreach(IntPtr h in running.Windows) Native.ShowWindow(h,Native.SW_MINIMIZE);
   await Task.Delay(250);
   // Two clicks in a row must give one restore; the instance checks below show that no third
   // process was started.
