@@ -111,24 +111,24 @@ namespace ClearDesk
         }
 
         // Content-hashed names: pasting/dropping the same image twice reuses one file.
-        static string Save(byte[] data, string ext, string baseName, string Folder)
+        static string Save(byte[] data, string ext, string baseName, string folder)
         {
-            Directory.CreateDirectory(Folder);
+            Directory.CreateDirectory(folder);
             // The name uses the first 16 hex characters of the SHA-1, which is 64 bits. A stored
             // name looks like "photo-0123456789abcdef.jpg".
             string hash = Hash(data);
             // A file with the same content is returned under whatever base name and extension it
             // was saved with. This check runs before the count limit, so re-adding a known image
             // still succeeds when the store is full.
-            string existing = Directory.EnumerateFiles(Folder, "*-" + hash + ".*").FirstOrDefault();
+            string existing = Directory.EnumerateFiles(folder, "*-" + hash + ".*").FirstOrDefault();
             if (existing != null) return existing;
             // Every file in the folder counts toward the limit, not only images.
-            if (Directory.GetFiles(Folder).Length >= MaxFiles) return null;
+            if (Directory.GetFiles(folder).Length >= MaxFiles) return null;
 
             foreach (char bad in Path.GetInvalidFileNameChars()) baseName = baseName.Replace(bad, '_');
             // The name is at most 40 + 1 + 16 characters plus the extension.
             if (baseName.Length > 40) baseName = baseName.Substring(0, 40);
-            string dest = Path.Combine(Folder, baseName + "-" + hash + ext);
+            string dest = Path.Combine(folder, baseName + "-" + hash + ext);
             // The bytes go to a temporary name first, so the final name appears only once the
             // whole file is written.
             string tmp = dest + ".tmp";
