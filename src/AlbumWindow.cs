@@ -277,8 +277,7 @@ namespace ClearDesk
                 Toast("\uE710", "已粘贴图片");
                 return true;
             }
-            var files = ClipboardFiles();
-            int n = AddPaths(files);
+            int n = AddPaths(ClipboardFiles());
             if (n > 0)
             {
                 Toast("\uE710", "已粘贴 " + n + " 张图片");
