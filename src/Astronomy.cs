@@ -71,8 +71,8 @@ namespace ClearDesk
                 get
                 {
                     if (!Sunrise.HasValue || !Sunset.HasValue) return null;
-                    DateTime? setx = Sunset, rise = Sunrise;
-                    return setx.HasValue && rise.HasValue ? setx.Value - rise.Value : (TimeSpan?)null;
+                    DateTime? set = Sunset, rise = Sunrise;
+                    return set.HasValue && rise.HasValue ? set.Value - rise.Value : (TimeSpan?)null;
                 }
             }
         }
