@@ -240,15 +240,15 @@ namespace ClearDesk
                 try
                 {
                     if (!Native.IsWindowVisible(h)) return true;
-                    long ex = Native.GetLong(h, -20).ToInt64();
-                    if ((ex & 0x80L) != 0) return true;              // tool window
-                    if ((ex & 0x08000000L) != 0) return true;        // no activate
+                    long ex = Native.GetLong(h, Native.GWL_EXSTYLE).ToInt64();
+                    if ((ex & Native.WS_EX_TOOLWINDOW) != 0) return true;              // tool window
+                    if ((ex & Native.WS_EX_NOACTIVATE) != 0) return true;        // no activate
                     // An owned window is skipped unless its extended style has the 0x00040000 bit
                     // set, so dialogs and palettes do not become Dock entries of their own and
                     // only owned windows that ask for it are listed.
                     if (GetWindow(h, 4) != IntPtr.Zero && (ex & 0x00040000L) == 0) return true;
                     int cloaked;
-                    if (DwmGetWindowAttribute(h, 14, out cloaked, 4) == 0 && cloaked != 0) return true;
+                    if (DwmGetWindowAttribute(h, Native.DWMWA_CLOAKED, out cloaked, 4) == 0 && cloaked != 0) return true;
 
                     string cls = Native.Class(h);
                     if (cls == "Progman" || cls == "WorkerW" ||
@@ -586,7 +586,7 @@ namespace ClearDesk
                 {
                     if (Native.IsWindowVisible(h)) return true;
                     long st = Native.GetLong(h, -16).ToInt64();
-                    long ex = Native.GetLong(h, -20).ToInt64();
+                    long ex = Native.GetLong(h, Native.GWL_EXSTYLE).ToInt64();
                     var sb = new StringBuilder(256);
                     int titleLen = GetWindowText(h, sb, sb.Capacity);
                     if (titleLen == 0) return true;

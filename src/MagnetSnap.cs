@@ -271,8 +271,8 @@ namespace ClearDesk
                 {
                     var hwnd = new System.Windows.Interop.WindowInteropHelper(window).Handle;
                     // GWL_EXSTYLE；WS_EX_TRANSPARENT | WS_EX_TOOLWINDOW | WS_EX_NOACTIVATE
-                    Native.SetLong(hwnd, -20, new System.IntPtr(Native.GetLong(hwnd, -20).ToInt64() |
-                        0x20L | 0x80L | 0x08000000L));
+                    Native.SetLong(hwnd, Native.GWL_EXSTYLE, new System.IntPtr(Native.GetLong(hwnd, Native.GWL_EXSTYLE).ToInt64() |
+                        Native.WS_EX_TRANSPARENT | Native.WS_EX_TOOLWINDOW | Native.WS_EX_NOACTIVATE));
                 };
                 window.Show();
             }
