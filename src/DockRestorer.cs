@@ -68,7 +68,7 @@ internal static class DockRestorer
         // A window with an owner is a dialog or tool of another window, not the main window.
         if (visible || owner != 0 || titleLength == 0) return false;
         // Both caption bits must be set. A border-only window doesn't count.
-        const long WS_CAPTION = unchecked((long)0x00C00000L);
+        const long WS_CAPTION = 0x00C00000L;
         if ((style & WS_CAPTION) != WS_CAPTION) return false;
         if ((exStyle & Native.WS_EX_TOOLWINDOW) != 0 || (exStyle & Native.WS_EX_NOACTIVATE) != 0) return false;
         return width >= 120 && height >= 80;
