@@ -16,7 +16,7 @@ namespace ClearDesk
         /// Returns edge i of r on one axis: 0 leading (left/top), 1 center, 2 trailing
         /// (right/bottom); x picks the horizontal axis.
         /// </summary>
-        private static double A(Rect r, int i, bool x)
+        private static double Edge(Rect r, int i, bool x)
         {
             if (!x) return i == 1 ? r.Top + r.Height / 2 : i == 0 ? r.Top : r.Bottom;
             return i == 1 ? r.Left + r.Width / 2 : i == 0 ? r.Left : r.Right;
@@ -68,16 +68,16 @@ namespace ClearDesk
                         // Centers pair only with centers and edges only with edges; this lets
                         // leading meet trailing, so items can sit flush side by side.
                         if ((fi == 1) ^ (oi == 1)) continue; // 中心只配中心（配边会把拖动物挤没）
-                        double line = A(o, oi, x);
-                        Consider(new Candidate { Delta = line - A(m, fi, x), Kind = 0, Line = line, Ref = o });
+                        double line = Edge(o, oi, x);
+                        Consider(new Candidate { Delta = line - Edge(m, fi, x), Kind = 0, Line = line, Ref = o });
                     }
             // Screen areas pair like with like only: left to left, center to center, right to
             // right.
             foreach (var ar in areas)
                 for (int fi = 0; fi < 3; fi++)
                 {
-                    double line = A(ar, fi, x);
-                    Consider(new Candidate { Delta = line - A(m, fi, x), Kind = 1, Line = line, Ref = ar });
+                    double line = Edge(ar, fi, x);
+                    Consider(new Candidate { Delta = line - Edge(m, fi, x), Kind = 1, Line = line, Ref = ar });
                 }
 
             // ---- 等距吸附：找出当前近乎等距的元素对，间距作为吸附目标
@@ -116,7 +116,7 @@ namespace ClearDesk
                     // edge.
                     Consider(new Candidate
                     {
-                        Delta = d1 - A(m, 0, x), Kind = 2, Ref = o,
+                        Delta = d1 - Edge(m, 0, x), Kind = 2, Ref = o,
                         GapFrom = x ? o.Right : o.Bottom, GapTo = d1,
                         RefGapA = r.RefGapA, RefGapB = r.RefGapB, RefCross = r.RefCross
                     });
@@ -126,7 +126,7 @@ namespace ClearDesk
                     // edge.
                     Consider(new Candidate
                     {
-                        Delta = d2 - A(m, 2, x), Kind = 2, Ref = o,
+                        Delta = d2 - Edge(m, 2, x), Kind = 2, Ref = o,
                         GapFrom = d2, GapTo = x ? o.Left : o.Top,
                         RefGapA = r.RefGapA, RefGapB = r.RefGapB, RefCross = r.RefCross
                     });
@@ -154,21 +154,21 @@ namespace ClearDesk
                 Rect refRect = Rect.Empty; int kind = -1; // 3=等尺寸
                 // Targets closer than 40 to the start edge are ignored, so snapping never shrinks
                 // the item below that size.
-                System.Action<double, Rect, int> T = (v, rr, kk) => { double dd = System.Math.Abs(v - e); if (v > s + 40 && dd < best) { best = dd; line = v; refRect = rr; kind = kk; } };
+                System.Action<double, Rect, int> Consider = (v, rr, kk) => { double dd = System.Math.Abs(v - e); if (v > s + 40 && dd < best) { best = dd; line = v; refRect = rr; kind = kk; } };
                 foreach (var o in others)
                 {
                     // Item edges and centers of others are all candidates for the moving edge.
-                    for (int i = 0; i < 3; i++) T(A(o, i, x), o, 0);
+                    for (int i = 0; i < 3; i++) Consider(Edge(o, i, x), o, 0);
                     // 等尺寸：宽/高与参考元素相同
-                    T(s + (x ? o.Width : o.Height), o, 3);
+                    Consider(s + (x ? o.Width : o.Height), o, 3);
                 }
                 // For areas only the trailing edge and the center are offered, not the leading
                 // edge.
-                foreach (var ar in areas) { T(x ? ar.Right : ar.Bottom, ar, 1); T(x ? ar.Left + ar.Width / 2 : ar.Top + ar.Height / 2, ar, 1); }
+                foreach (var ar in areas) { Consider(x ? ar.Right : ar.Bottom, ar, 1); Consider(x ? ar.Left + ar.Width / 2 : ar.Top + ar.Height / 2, ar, 1); }
                 if (kind >= 0)
                 {
                     if (x) { r.X = line; r.SnappedX = true; } else { r.Y = line; r.SnappedY = true; }
-                    // Max(0, ...) keeps the size non-negative; the 40 floor in T already prevents
+                    // Max(0, ...) keeps the size non-negative; the 40 floor in Consider already prevents
                     // a negative one.
                     var sizing = x ? new Rect(m.Left, m.Top, System.Math.Max(0, line - m.Left), m.Height) : new Rect(m.Left, m.Top, m.Width, System.Math.Max(0, line - m.Top));
                     if (kind == 3)
