@@ -270,8 +270,8 @@ namespace ClearDesk
                     if (ident == null) return true;
 
                     seen.Add(h);
-                    string ownedApp = WindowIdentity(h, pid);
-                    string aumid = string.IsNullOrEmpty(ownedApp) ? ident.AppId : ownedApp;
+                    string windowAumid = WindowIdentity(h, pid);
+                    string aumid = string.IsNullOrEmpty(windowAumid) ? ident.AppId : windowAumid;
                     // Windows with an app identifier group by it (lower-cased, with an "app:"
                     // prefix so it can never collide with a path). All others group by normalised
                     // executable. Two windows of one executable but with different AUMIDs
