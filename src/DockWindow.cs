@@ -117,10 +117,10 @@ namespace ClearDesk
             var scale = new ScaleTransform(to, to);
             element.RenderTransformOrigin = new Point(.5, .65);
             element.RenderTransform = scale;
-            var survivorAnimation = new DoubleAnimation(from, to, TimeSpan.FromMilliseconds(milliseconds))
+            var scaleAnimation = new DoubleAnimation(from, to, TimeSpan.FromMilliseconds(milliseconds))
             { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } };
-            scale.BeginAnimation(ScaleTransform.ScaleXProperty, survivorAnimation);
-            scale.BeginAnimation(ScaleTransform.ScaleYProperty, survivorAnimation);
+            scale.BeginAnimation(ScaleTransform.ScaleXProperty, scaleAnimation);
+            scale.BeginAnimation(ScaleTransform.ScaleYProperty, scaleAnimation);
         }
         /// <summary>
         /// Runs after Rebuild has laid out the new items. Each new button starts from its matched
