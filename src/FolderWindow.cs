@@ -458,13 +458,13 @@ namespace ClearDesk
                         TextWrapping = TextWrapping.NoWrap, TextTrimming = TextTrimming.CharacterEllipsis,
                         VerticalAlignment = VerticalAlignment.Center
                     };
-                    var row2 = new DockPanel { LastChildFill = true };
+                    var rowPanel = new DockPanel { LastChildFill = true };
                     DockPanel.SetDock(icon, Dock.Left);
-                    row2.Children.Add(icon);
-                    row2.Children.Add(label);
+                    rowPanel.Children.Add(icon);
+                    rowPanel.Children.Add(label);
                     tile = new Border
                     {
-                        Child = row2,
+                        Child = rowPanel,
                         Height = RowHeight, Width = RowWidth(), Margin = new Thickness(1, 0, 1, 1),
                         CornerRadius = new CornerRadius(5), Background = Brushes.Transparent,
                         ToolTip = item.Name + "\n" + item.Path, Cursor = Cursors.Hand, Tag = item
