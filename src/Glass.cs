@@ -114,10 +114,10 @@ namespace ClearDesk
             { if (backdrop != null) { backdrop.Dispose(); backdrop = null; } }
             // Thin tint (alpha 38) when something blurs behind the pane, or when wallpaper frost
             // is off; otherwise a near-opaque 235 so the frosted look holds up without blur.
-            bool live2 = frosted && ((wallpaperFrost && ((backdrop != null && backdrop.Enabled) ||
+            bool thinTint = frosted && ((wallpaperFrost && ((backdrop != null && backdrop.Enabled) ||
                                     (live != null && live.Enabled))) || !wallpaperFrost);
             tint.Background = new SolidColorBrush(Color.FromArgb(
-                frosted ? (byte)(live2 ? 38 : 235) : (byte)38, 24, 23, 24));
+                frosted ? (byte)(thinTint ? 38 : 235) : (byte)38, 24, 23, 24));
             if (washLayer != null) washLayer.Opacity = frosted ? 0.12 : 1;
             if (edge != null)
                 edge.BorderBrush = frosted ? new SolidColorBrush(Color.FromArgb(22, 255, 255, 255)) : GlassSurface.Highlight();
