@@ -23,13 +23,13 @@ internal static class FluidUI {
     }
     public static void Animate(UIElement element, double opacity, double scale, int duration) {
         element.RenderTransformOrigin = new System.Windows.Point(.5, .85);
-        var group = element.RenderTransform as ScaleTransform;
-        if (group == null) { group = new ScaleTransform(1, 1); element.RenderTransform = group; }
+        var transform = element.RenderTransform as ScaleTransform;
+        if (transform == null) { transform = new ScaleTransform(1, 1); element.RenderTransform = transform; }
         var ease = new CubicEase { EasingMode = EasingMode.EaseOut };
-        var spd = TimeSpan.FromMilliseconds(duration);
-        element.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(opacity, spd) { EasingFunction = ease });
-        group.BeginAnimation(ScaleTransform.ScaleXProperty, new DoubleAnimation(scale, spd) { EasingFunction = ease });
-        group.BeginAnimation(ScaleTransform.ScaleYProperty, new DoubleAnimation(scale, spd) { EasingFunction = ease });
+        var span = TimeSpan.FromMilliseconds(duration);
+        element.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(opacity, span) { EasingFunction = ease });
+        transform.BeginAnimation(ScaleTransform.ScaleXProperty, new DoubleAnimation(scale, span) { EasingFunction = ease });
+        transform.BeginAnimation(ScaleTransform.ScaleYProperty, new DoubleAnimation(scale, span) { EasingFunction = ease });
     }
 }
 
