@@ -81,17 +81,17 @@ namespace ClearDesk
 		/// </summary>
 		private static string Country(string code, string name)
 		{
-			string text = (code ?? "").Trim().ToUpperInvariant();
-			string text2 = PlaceNames.Simplify(name);
-			if (text == "CN" || text2 == "中国" || text2 == "中华人民共和国" || text2 == "China")
+			string upperCode = (code ?? "").Trim().ToUpperInvariant();
+			string simpleName = PlaceNames.Simplify(name);
+			if (upperCode == "CN" || simpleName == "中国" || simpleName == "中华人民共和国" || simpleName == "China")
 			{
 				return "CN";
 			}
-			if (text.Length > 0)
+			if (upperCode.Length > 0)
 			{
-				return text;
+				return upperCode;
 			}
-			if (text2.Length <= 0)
+			if (simpleName.Length <= 0)
 			{
 				return "";
 			}
@@ -105,8 +105,8 @@ namespace ClearDesk
 			// rejected.
 			if (!dictionary.TryGetValue("success", out var value) || !(value is bool) || !((bool)value))
 			{
-				string text2 = Str(dictionary, "message");
-				throw new InvalidOperationException((text2.Length > 0) ? text2 : "服务拒绝了请求");
+				string message = Str(dictionary, "message");
+				throw new InvalidOperationException((message.Length > 0) ? message : "服务拒绝了请求");
 			}
 			IpCandidate ipCandidate = new IpCandidate
 			{
@@ -129,8 +129,8 @@ namespace ClearDesk
 			Dictionary<string, object> dictionary = Obj(text);
 			if (Str(dictionary, "status") != "success")
 			{
-				string text2 = Str(dictionary, "message");
-				throw new InvalidOperationException((text2.Length > 0) ? text2 : "服务拒绝了请求");
+				string message = Str(dictionary, "message");
+				throw new InvalidOperationException((message.Length > 0) ? message : "服务拒绝了请求");
 			}
 			IpCandidate ipCandidate = new IpCandidate
 			{
@@ -156,16 +156,16 @@ namespace ClearDesk
 			{
 				throw new InvalidOperationException(Str(dictionary, "err"));
 			}
-			string text2 = PlaceNames.Clean(Str(dictionary, "pro"));
-			string text3 = PlaceNames.Clean(Str(dictionary, "city"));
-			string text4 = PlaceNames.Clean(Str(dictionary, "region"));
+			string province = PlaceNames.Clean(Str(dictionary, "pro"));
+			string city = PlaceNames.Clean(Str(dictionary, "city"));
+			string district = PlaceNames.Clean(Str(dictionary, "region"));
 			IpCandidate ipCandidate = new IpCandidate
 			{
 				Service = "pconline",
-				Country = ((text2.Length + text3.Length > 0) ? "CN" : ((Str(dictionary, "addr").Length > 0) ? "??" : "")),
-				Province = text2,
-				City = text3,
-				District = text4
+				Country = ((province.Length + city.Length > 0) ? "CN" : ((Str(dictionary, "addr").Length > 0) ? "??" : "")),
+				Province = province,
+				City = city,
+				District = district
 			};
 			if (ipCandidate.Country.Length == 0)
 			{
@@ -181,26 +181,26 @@ namespace ClearDesk
 			{
 				throw new InvalidOperationException("服务拒绝了请求");
 			}
-			Dictionary<string, object> dictionary2 = Child(dictionary, "data");
+			Dictionary<string, object> data = Child(dictionary, "data");
 			object value;
 			// The location array is read positionally as country, province, city, district. At
 			// least three entries are required, and the district is optional.
-			IList list = ((dictionary2 != null && dictionary2.TryGetValue("location", out value)) ? (value as IList) : null);
+			IList list = ((data != null && data.TryGetValue("location", out value)) ? (value as IList) : null);
 			if (list == null || list.Count < 3)
 			{
 				throw new FormatException("未返回地址");
 			}
 			// Out-of-range or null entries read as "".
 			Func<int, string> nth = (int i) => (i >= list.Count || list[i] == null) ? "" : PlaceNames.Clean(Convert.ToString(list[i], CultureInfo.InvariantCulture));
-			string text2 = Country("", nth(0));
+			string country = Country("", nth(0));
 			// Non-Chinese results are returned without the empty-place check, so they can carry
 			// empty province and city; Vote filters those out.
-			if (text2 != "CN")
+			if (country != "CN")
 			{
 				return new IpCandidate
 				{
 					Service = "ipip.net",
-					Country = text2,
+					Country = country,
 					Province = nth(1),
 					City = nth(2)
 				};
@@ -227,19 +227,19 @@ namespace ClearDesk
 			{
 				throw new InvalidOperationException("服务拒绝了请求");
 			}
-			Dictionary<string, object> dictionary2 = Child(dictionary, "data");
-			if (dictionary2 == null)
+			Dictionary<string, object> data = Child(dictionary, "data");
+			if (data == null)
 			{
 				throw new FormatException("未返回地址");
 			}
 			IpCandidate ipCandidate = new IpCandidate
 			{
 				Service = "bilibili",
-				Country = Country("", Str(dictionary2, "country")),
-				Province = PlaceNames.Clean(Str(dictionary2, "province")),
-				City = PlaceNames.Clean(Str(dictionary2, "city")),
-				Lat = Num(dictionary2, "latitude"),
-				Lon = Num(dictionary2, "longitude")
+				Country = Country("", Str(data, "country")),
+				Province = PlaceNames.Clean(Str(data, "province")),
+				City = PlaceNames.Clean(Str(data, "city")),
+				Lat = Num(data, "latitude"),
+				Lon = Num(data, "longitude")
 			};
 			if (ipCandidate.Province.Length == 0 && ipCandidate.City.Length == 0)
 			{
@@ -270,7 +270,7 @@ namespace ClearDesk
 			// Groups candidates by country plus Key. The largest group wins, and ties go to the
 			// group whose first member appears earliest in the list. Example: groups of sizes 2,
 			// 2, 1 with first indexes 3, 1, 0 pick the group whose first index is 1.
-			var anon = list.Select((IpCandidate c, int i) => new
+			var winning = list.Select((IpCandidate c, int i) => new
 			{
 				c = c,
 				i = i
@@ -283,41 +283,41 @@ namespace ClearDesk
 				.OrderByDescending(g => g.Items.Count)
 				.ThenBy(g => g.First)
 				.First();
-			agreeing = anon.Items.Count;
+			agreeing = winning.Items.Count;
 			// City and district come from the first member that has a district, else the first
 			// member, so city and district always come from the same service.
-			IpCandidate ipCandidate = anon.Items.FirstOrDefault((IpCandidate c) => c.District.Length > 0) ?? anon.Items[0];
-			IpCandidate ipCandidate2 = new IpCandidate
+			IpCandidate placeSource = winning.Items.FirstOrDefault((IpCandidate c) => c.District.Length > 0) ?? winning.Items[0];
+			IpCandidate merged = new IpCandidate
 			{
-				Service = string.Join("+", anon.Items.Select((IpCandidate c) => c.Service)),
-				Country = ipCandidate.Country,
-				Province = anon.Items.Select((IpCandidate c) => c.Province).FirstOrDefault((string p) => p.Length > 0) ?? "",
-				City = ipCandidate.City,
-				District = ipCandidate.District
+				Service = string.Join("+", winning.Items.Select((IpCandidate c) => c.Service)),
+				Country = placeSource.Country,
+				Province = winning.Items.Select((IpCandidate c) => c.Province).FirstOrDefault((string p) => p.Length > 0) ?? "",
+				City = placeSource.City,
+				District = placeSource.District
 			};
 			// Coordinates are copied only from a member that has them. Otherwise Lat and Lon keep
 			// IpCandidate's defaults.
-			IpCandidate ipCandidate3 = anon.Items.FirstOrDefault((IpCandidate c) => c.HasCoords);
-			if (ipCandidate3 != null)
+			IpCandidate withCoords = winning.Items.FirstOrDefault((IpCandidate c) => c.HasCoords);
+			if (withCoords != null)
 			{
-				ipCandidate2.Lat = ipCandidate3.Lat;
-				ipCandidate2.Lon = ipCandidate3.Lon;
+				merged.Lat = withCoords.Lat;
+				merged.Lon = withCoords.Lon;
 			}
-			return ipCandidate2;
+			return merged;
 		}
 
 		internal static async Task<Result> LocateAsync(Func<string, CancellationToken, Task<string>> download, bool expectChina, CancellationToken ct, List<string> log)
 		{
 			// A service is domestic when its Domestic flag matches expectChina, so with
 			// expectChina false the foreign services are asked first.
-			List<Service> list = Services.Where((Service s) => s.Domestic == expectChina).ToList();
-			List<Service> list2 = Services.Where((Service s) => s.Domestic != expectChina).ToList();
+			List<Service> firstWave = Services.Where((Service s) => s.Domestic == expectChina).ToList();
+			List<Service> secondWave = Services.Where((Service s) => s.Domestic != expectChina).ToList();
 			List<IpCandidate> got = new List<IpCandidate>();
 			Result r = new Result();
 			// Two waves: first the services matching expectChina, then the rest. A second wave
 			// runs only when the first gave no winner or fewer than two services agreed, so two
 			// matching answers stop further lookups.
-			foreach (List<Service> wave in new List<Service>[2] { list, list2 })
+			foreach (List<Service> wave in new List<Service>[2] { firstWave, secondWave })
 			{
 				got.AddRange((await Task.WhenAll(wave.Select((Service s) => Query(s, download, ct, log))).ConfigureAwait(continueOnCapturedContext: false)).Where((IpCandidate x) => x != null));
 				// Voting runs over everything gathered so far, so answers from the first wave
