@@ -772,9 +772,8 @@ namespace ClearDesk
             }
             if (!string.IsNullOrEmpty(sendPath) && !sendPath.StartsWith("shell:", StringComparison.OrdinalIgnoreCase))
             {
-                var organize = SendMenu(sendPath);
                 // The send submenu fills its items when it opens.
-                menu.Items.Add(organize);
+                menu.Items.Add(SendMenu(sendPath));
             }
             menu.Items.Add(new Separator());
             menu.Items.Add(close);
