@@ -222,14 +222,13 @@ namespace ClearDesk
                 if (type == "url")
                 {
                     // 网址没有图标：用 Segoe MDL2 的地球字符，不依赖图片资源。
-                    var glyph = new System.Windows.Controls.TextBlock
+                    visual = new System.Windows.Controls.TextBlock
                     {
                         Text = "\uE774", FontFamily = new System.Windows.Media.FontFamily("Segoe MDL2 Assets"),
                         FontSize = s * 0.62, Foreground = System.Windows.Media.Brushes.White,
                         HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
                         VerticalAlignment = System.Windows.VerticalAlignment.Center,
                     };
-                    visual = glyph;
                 }
                 else
                 {
@@ -237,12 +236,11 @@ namespace ClearDesk
                     // Icon lookup failures leave the image empty rather than aborting the whole
                     // rebuild.
                     try { icon = Native.Icon(it.Path); } catch { }
-                    var img = new System.Windows.Controls.Image
+                    visual = new System.Windows.Controls.Image
                     {
                         Source = icon, Width = s, Height = s,
                         Stretch = System.Windows.Media.Stretch.Uniform, SnapsToDevicePixels = true,
                     };
-                    visual = img;
                 }
                 var caption = new System.Windows.Controls.TextBlock
                 {
