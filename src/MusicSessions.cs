@@ -128,12 +128,12 @@ namespace ClearDesk {
         static async Task<BitmapSource> LoadCover(IRandomAccessStreamReference thumbnail) {
             if (thumbnail == null) return null;
             try {
-                using (var frozen = await Await(thumbnail.OpenReadAsync())) {
+                using (var stream = await Await(thumbnail.OpenReadAsync())) {
                     // Thumbnails that are empty or larger than 4 MiB are skipped, and the size
                     // then fits the uint and int casts below.
-                    if (frozen.Size == 0 || frozen.Size > 4194304) return null;
-                    using (var reader = new DataReader(frozen.GetInputStreamAt(0))) {
-                        var length = (uint)frozen.Size;
+                    if (stream.Size == 0 || stream.Size > 4194304) return null;
+                    using (var reader = new DataReader(stream.GetInputStreamAt(0))) {
+                        var length = (uint)stream.Size;
                         using (var timeout = new System.Threading.CancellationTokenSource(3000))
                             if (await System.WindowsRuntimeSystemExtensions.AsTask(reader.LoadAsync(length), timeout.Token) != length) return null;
                         var bytes = new byte[(int)length]; reader.ReadBytes(bytes);
