@@ -51,11 +51,11 @@ namespace ClearDesk
                 // watch=N：每秒读一次循环 N 秒（切歌追踪）
                 int watch = Environment.GetCommandLineArgs().Where(a => a.StartsWith("watch="))
                     .Select(a => int.Parse(a.Substring(6))).FirstOrDefault();
-                var until = DateTime.Now;
-                // `until` holds the start time, so the loop runs for about `watch` seconds. Each
+                var started = DateTime.Now;
+                // `started` holds the start time, so the loop runs for about `watch` seconds. Each
                 // pass takes at least one second plus the read time, so there may be fewer than N
                 // samples.
-                while (watch > 0 && (DateTime.Now - until).TotalSeconds < watch)
+                while (watch > 0 && (DateTime.Now - started).TotalSeconds < watch)
                 {
                     var sw = Stopwatch.StartNew();
                     var snap2 = sess.ReadAsync(src).GetAwaiter().GetResult();
