@@ -68,7 +68,7 @@ namespace ClearDesk {
             var parts=display.Split(new[]{',','，'},StringSplitOptions.RemoveEmptyEntries).Select(x=>PlaceNames.Clean(x)).Where(x=>x.Length>0).ToList();
             // Street and community entries also end in characters the county pattern could
             // otherwise match, so they are excluded explicitly.
-            string cty=parts.FirstOrDefault(x=>Regex.IsMatch(x,"(区|县|旗)$")&&!Regex.IsMatch(x,"(街道|社区|自治区|特别行政区)$"));
+            string county=parts.FirstOrDefault(x=>Regex.IsMatch(x,"(区|县|旗)$")&&!Regex.IsMatch(x,"(街道|社区|自治区|特别行政区)$"));
             string prov=parts.FirstOrDefault(x=>Regex.IsMatch(x,"(省|自治区|特别行政区)$"))??"";
             string city=parts.FirstOrDefault(x=>Regex.IsMatch(x,"(市|自治州|地区|盟)$"));
             // The four municipalities carry no province suffix, so they are looked up by exact
@@ -77,7 +77,7 @@ namespace ClearDesk {
             if(city==null) city=prov;
             // A county equal to the city is not stored as a district, which avoids a duplicated
             // name.
-            if(cty!=null && cty!=city) p.District=cty;
+            if(county!=null && county!=city) p.District=county;
             p.City=city??""; p.Province=prov;
             // When nothing matched any suffix, the first part of the display name is kept as the
             // city.
