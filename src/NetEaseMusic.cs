@@ -165,10 +165,9 @@ namespace ClearDesk
                     // Searches up to four ancestors of the play button, each three levels deep,
                     // and stops at the first seek bar.
                     for (int level = 0; level < 4 && owner != null && seek == null; level++, owner = ui.Parent(owner)) seek = ui.FindSeekBar(owner, 3);
-                    var target = new Target { Root = root, Play = play, Seek = seek, Window = window, Title = title, Artist = artist,
+                    return new Target { Root = root, Play = play, Seek = seek, Window = window, Title = title, Artist = artist,
                         Controls = parent == null ? new MusicAccessibility.Element[0] : ui.Children(parent),
                         Key = "netease-ui:" + process.Id + ":" + process.StartTime.ToUniversalTime().Ticks + ":" + window.ToInt64() };
-                    return target;
                 }
                 catch { }
             }
@@ -303,8 +302,8 @@ namespace ClearDesk
                         {
                             // Takes the first double-quoted part of the handler command as the
                             // executable path. Unquoted commands leave it null.
-                            int end = command.IndexOf('"'); int finish = end < 0 ? -1 : command.IndexOf('"', end + 1);
-                            if (finish > end) executable = command.Substring(end + 1, finish - end - 1);
+                            int start = command.IndexOf('"'); int finish = start < 0 ? -1 : command.IndexOf('"', start + 1);
+                            if (finish > start) executable = command.Substring(start + 1, finish - start - 1);
                         }
                     }
                 }
