@@ -587,12 +587,12 @@ static void SelfTest(){
   results.Add("PASS: known Lunar New Year reference (2026-02-17)");
   Native.MouseProc mp=(c,w,l)=>Native.CallNextHookEx(IntPtr.Zero,c,w,l);
   // 低层鼠标钩子（WH_MOUSE_LL = 14），线程必须为 0
-  IntPtr hk=Native.SetWindowsHookEx(14,mp,Native.GetModuleHandle(null),0);
+  IntPtr hk=Native.SetWindowsHookEx(Native.WH_MOUSE_LL,mp,Native.GetModuleHandle(null),0);
   results.Add(hk==IntPtr.Zero?"LIMITATION: mouse hook registration denied in test environment":"PASS: mouse hook registered and released");
   if(hk!=IntPtr.Zero)Native.UnhookWindowsHookEx(hk);
   Native.EventProc ep=(hook,evt,hwnd,obj,child,thread,time)=>{};
   // 最小化开始/结束事件（0x16..0x17），进程外回调并跳过本进程
-  IntPtr ev=Native.SetWinEventHook(22u,23u,IntPtr.Zero,ep,0,0,2u);
+  IntPtr ev=Native.SetWinEventHook(Native.EVENT_SYSTEM_MINIMIZESTART,Native.EVENT_SYSTEM_MINIMIZEEND,IntPtr.Zero,ep,0,0,Native.WINEVENT_OUTOFCONTEXT|Native.WINEVENT_SKIPOWNPROCESS);
   results.Add(ev==IntPtr.Zero?"LIMITATION: window event hook registration denied":"PASS: window event hook registered and released");
   if(ev!=IntPtr.Zero)Native.UnhookWinEvent(ev);
   // Keeps the delegates alive until here so the collector cannot free them while a hook could
