@@ -155,7 +155,7 @@ internal static class RegressionTest {
             Check(dock.IsVisible, "minimized maximized window does not hide Dock");
             // ShowWindow with command 9 restores the window from minimized first, so the border
             // and size changes below apply to a normal, visible window.
-            Native.ShowWindow(new WindowInteropHelper(foreign).Handle, 9); await Task.Delay(100);
+            Native.ShowWindow(new WindowInteropHelper(foreign).Handle, Native.SW_RESTORE); await Task.Delay(100);
             foreign.WindowState = WindowState.Normal;
             foreign.WindowState = WindowState.Normal;
             // The window needs no border and no resize frame so that it counts as a true
