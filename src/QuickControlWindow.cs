@@ -201,9 +201,8 @@ namespace ClearDesk {
         Grid.SetColumn(extra, 2);
         grid.Children.Add(extra);
       }
-      var tile = new Border { Child = grid, CornerRadius = new CornerRadius(14), Padding = new Thickness(8),
+      return new Border { Child = grid, CornerRadius = new CornerRadius(14), Padding = new Thickness(8),
         Background = OffBrush, BorderBrush = new SolidColorBrush(Color.FromArgb(40, 255, 255, 255)), BorderThickness = new Thickness(1) };
-      return tile;
     }
 
     static readonly Brush OnBrush = new SolidColorBrush(Color.FromArgb(150, 64, 140, 255));
@@ -337,12 +336,12 @@ namespace ClearDesk {
       // The 14px thumb is centred on the level point (offset by 7) and kept inside the bar. On a
       // 200px bar at level 0.5 the margin is 93; at level 1 it stops at 186 instead of 193.
       thumb.Margin = new Thickness(Math.Max(0, Math.Min(usable - 14, usable * level - 7)), 0, 0, 0);
-      muteButton.Background = muted ? (Brush)OnBrush : new SolidColorBrush(Color.FromArgb(30, 255, 255, 255));
+      muteButton.Background = muted ? OnBrush : new SolidColorBrush(Color.FromArgb(30, 255, 255, 255));
       // 混音器打开时同步其主音量行。
       if (mixer != null && mixerOpen) mixer.UpdateMaster();
     }
 
-    // §7.3.4 切换输出设备。
+    // 切换输出设备。
     void DeviceMenu() {
       if (volume == null) return;
       var menu = new ContextMenu();
@@ -402,7 +401,7 @@ namespace ClearDesk {
       wifiIcon.Text = QuickLogic.WifiGlyph(view == RadioView.On, wifiConnected ? bars : null);
       wifiStatus.Text = QuickLogic.WifiText(view, wifiConnected, ssid, bars);
       wifiStatus.ToolTip = wifiConnected && bars != null ? ssid + " · " + QuickLogic.SignalText(bars) : wifiStatus.Text;
-      wifiTile.Background = view == RadioView.On ? (Brush)OnBrush : OffBrush;
+      wifiTile.Background = view == RadioView.On ? OnBrush : OffBrush;
       wifiIcon.Opacity = view == RadioView.On ? 1 : MinScale;
     }
 
@@ -436,7 +435,7 @@ namespace ClearDesk {
       // recorded. Distinct removes duplicate names, for example when one device appears in both
       // the classic and the low-energy watchers.
       btStatus.ToolTip = count > 0 ? string.Join("\n", btConnected.Select(id => btNames.ContainsKey(id) ? btNames[id] : id).Distinct().ToArray()) : btStatus.Text;
-      btTile.Background = view == RadioView.On ? (Brush)OnBrush : OffBrush;
+      btTile.Background = view == RadioView.On ? OnBrush : OffBrush;
     }
 
     void ToggleMute() {
