@@ -56,9 +56,9 @@ namespace ClearDesk
             b.AppendLine("选项：透明任务栏=" + (Program.S != null && Program.S.Taskbar)
                          + "；允许未通过校验的组件=" + (Program.S != null && Program.S.AllowUnverifiedTaskbar));
             b.AppendLine();
-            var pack0 = ComponentPack.Current; var dir0 = Path.Combine(Program.Base, "taskbar");
-            b.Append(TaskbarComponent.Describe(dir0, TaskbarComponent.CacheDir, pack0, true));
-            b.Append(Extra(dir0, pack0));
+            var pack = ComponentPack.Current; var dir = Path.Combine(Program.Base, "taskbar");
+            b.Append(TaskbarComponent.Describe(dir, TaskbarComponent.CacheDir, pack, true));
+            b.Append(Extra(dir, pack));
             return b.ToString();
         }
 
@@ -85,14 +85,14 @@ namespace ClearDesk
                 if (!File.Exists(p)) continue;
                 var tries = new System.Collections.Generic.List<string>();
                 string last = null;
-                var when0 = DateTime.Now;
+                var started = DateTime.Now;
                 // Up to four reads, waiting 0.5, 1 and 1.5 s between them (3 s in total). The loop
                 // stops at the first successful read, so the log shows how long a lock lasted.
                 for (int i = 0; i < 4; i++)
                 {
                     if (i > 0) Thread.Sleep(500 * i);
                     last = Authenticode.Probe(p);
-                    tries.Add("+" + (DateTime.Now - when0).TotalSeconds.ToString("0.0") + "s " + (last == null ? "可读" : "读不了"));
+                    tries.Add("+" + (DateTime.Now - started).TotalSeconds.ToString("0.0") + "s " + (last == null ? "可读" : "读不了"));
                     if (last == null) break;
                 }
                 var lockers = FileLockers.Of(p);
