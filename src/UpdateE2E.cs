@@ -33,8 +33,8 @@ namespace ClearDesk
                 if (File.Exists(marker))
                 {
                     // otrās palaišanas posms — pēc atjaunināšanas
-                    string ko = File.Exists(UpdateApplier.ResultPath(Data)) ? File.ReadAllText(UpdateApplier.ResultPath(Data)) : "";
-                    Done("phase=after\nversion=2.2.9\nresult=" + ko + "\n");
+                    string installResult = File.Exists(UpdateApplier.ResultPath(Data)) ? File.ReadAllText(UpdateApplier.ResultPath(Data)) : "";
+                    Done("phase=after\nversion=2.2.9\nresult=" + installResult + "\n");
                     Program.Quit();
                     return;
                 }
@@ -59,8 +59,8 @@ namespace ClearDesk
                     "\nlog=" + string.Join(" | ", r.Log) +
                     "\nredirect=" + Program.S.UpdateRedirect + "\n";
                 if (!r.Newer) { Done("phase=check-only\n" + head); Program.Quit(); return; }
-                string kluda = await UpdateService.InstallAsync(r.Manifest, new Action<string, double>((s, p) => { }), CancellationToken.None);
-                if (kluda != null) { Done("phase=install-failed\n" + head + "install-error=" + kluda + "\n"); Program.Quit(); return; }
+                string installError = await UpdateService.InstallAsync(r.Manifest, new Action<string, double>((s, p) => { }), CancellationToken.None);
+                if (installError != null) { Done("phase=install-failed\n" + head + "install-error=" + installError + "\n"); Program.Quit(); return; }
                 // A successful install writes e2e-handover.txt rather than e2e-done.txt;
                 // e2e-done.txt is written on the next launch.
                 File.WriteAllText(Path.Combine(Data, "e2e-handover.txt"), head);
