@@ -83,12 +83,12 @@ namespace ClearDesk
         internal static int Compare(string a, string b)
         {
             Parsed pa, pb;
-            bool ja = TryParse(a, out pa), jb = TryParse(b, out pb);
+            bool okA = TryParse(a, out pa), okB = TryParse(b, out pb);
             // Two unparsable strings compare equal; one unparsable version always sorts older than
             // a parsable one.
-            if (!ja && !jb) return 0;
-            if (!ja) return -1;
-            if (!jb) return 1;
+            if (!okA && !okB) return 0;
+            if (!okA) return -1;
+            if (!okB) return 1;
             return pa.CompareTo(pb);
         }
 
