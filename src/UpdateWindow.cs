@@ -156,7 +156,7 @@ internal sealed class UpdateWindow : Window {
         s.Children.Add(status);
 
         // 按钮行
-        StackPanel row2 = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right,
+        StackPanel buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right,
             Margin = new Thickness(0, 22, 0, 0) };
         skip = new Button { Content = "跳过此版本", Margin = new Thickness(0, 0, 8, 0) };
         AutomationProperties.SetName(skip, "跳过此版本");
@@ -165,10 +165,10 @@ internal sealed class UpdateWindow : Window {
         now = new Button { Content = m.NotifyOnly ? "打开下载页" : "立即更新",
             Background = Br("#1677FF"), Foreground = Brushes.White, BorderBrush = Br("#1677FF") };
         AutomationProperties.SetName(now, now.Content.ToString());
-        row2.Children.Add(skip);
-        row2.Children.Add(later);
-        row2.Children.Add(now);
-        s.Children.Add(row2);
+        buttons.Children.Add(skip);
+        buttons.Children.Add(later);
+        buttons.Children.Add(now);
+        s.Children.Add(buttons);
 
         root.Children.Add(s);
 
