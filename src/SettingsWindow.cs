@@ -813,9 +813,9 @@ namespace ClearDesk
                 var page = pages[p];
                 // No navigation button is highlighted while searching, since results can come from
                 // several pages.
-                bool navVisible = !filtering && p == selected;
-                page.Navigation.Background = navVisible ? Color("#3985F8") : Brushes.Transparent;
-                page.Navigation.Foreground = navVisible ? Brushes.White : Color("#273348");
+                bool highlighted = !filtering && p == selected;
+                page.Navigation.Background = highlighted ? Color("#3985F8") : Brushes.Transparent;
+                page.Navigation.Foreground = highlighted ? Brushes.White : Color("#273348");
                 page.Navigation.BorderBrush = Brushes.Transparent;
                 foreach (var group in page.Groups)
                 {
