@@ -70,9 +70,9 @@ namespace ClearDesk {
         protected override void OnResponsive(double extraW, double extraH) {
             // The narrow flag only changes when the state flips, so repeated resize calls with the
             // same result do nothing.
-            bool now = ExtraWidth < 1 && DefaultWidth < 260;
-            if (now == narrow) return;
-            narrow = now;
+            bool narrowNow = ExtraWidth < 1 && DefaultWidth < 260;
+            if (narrowNow == narrow) return;
+            narrow = narrowNow;
         }
 
         void Save() {
