@@ -89,8 +89,7 @@ namespace ClearDesk
             string p = path.Replace('/', '\\').ToLowerInvariant();
             try
             {
-                string tmp = Path.GetTempPath().ToLowerInvariant();
-                if (p.StartsWith(tmp)) return true;
+                if (p.StartsWith(Path.GetTempPath().ToLowerInvariant())) return true;
             }
             catch { }
             if (p.Contains("\\appdata\\local\\temp\\") || p.Contains("\\temp1_") || p.Contains(".zip\\")
