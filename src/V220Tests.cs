@@ -48,8 +48,8 @@ namespace ClearDesk
                 if (!SysCommandWorks) return false;
                 // SC_RESTORE only clears Iconic while the window is visible, so a hidden tray
                 // window stays unrestored by this path and must go through Show(5).
-                if (c == 0xF120 && Visible) Iconic = false;
-                if (c == 0xF020) Iconic = true;
+                if (c == DockRestorer.SC_RESTORE && Visible) Iconic = false;
+                if (c == DockRestorer.SC_MINIMIZE) Iconic = true;
                 return true;
             }
             public bool Show(IntPtr h, int cmd)
@@ -58,9 +58,9 @@ namespace ClearDesk
                 // Returning false for every Show call while Elevated is how these tests model a
                 // window of higher integrity: only SysCommand can change its state.
                 if (Elevated) return false; // ShowWindow / OpenIcon / SW_RESTORE fail cross-integrity
-                if (cmd == 5) Visible = true;
-                if (cmd == 9) Iconic = false;
-                if (cmd == 6) Iconic = true;
+                if (cmd == Native.SW_SHOW) Visible = true;
+                if (cmd == Native.SW_RESTORE) Iconic = false;
+                if (cmd == Native.SW_MINIMIZE) Iconic = true;
                 return true;
             }
             public bool OpenIcon(IntPtr h)
@@ -144,7 +144,7 @@ namespace ClearDesk
                   "tray app: a visible window is not treated as hidden");
             check(!DockRestorer.IsMainWindowCandidate(0x8C000000L, 0, IntPtr.Zero, false, 14, 900, 600),
                   "tray app: IME / helper windows without a caption are ignored");
-            check(!DockRestorer.IsMainWindowCandidate(0xCA0000, 0x80, IntPtr.Zero, false, 6, 900, 600),
+            check(!DockRestorer.IsMainWindowCandidate(0xCA0000, Native.WS_EX_TOOLWINDOW, IntPtr.Zero, false, 6, 900, 600),
                   "tray app: tool windows are ignored");
             check(!DockRestorer.IsMainWindowCandidate(0xCA0000, 0, (IntPtr)5, false, 6, 900, 600),
                   "tray app: owned windows (dialogs) are ignored");

@@ -485,7 +485,7 @@ namespace ClearDesk
             // Command 2 moves to the next window below in z-order, so this walks the top-level
             // windows from top to bottom. The 3000 cap ends the loop even if the list changes
             // while it is being walked.
-            for (IntPtr h = GetTopWindow(IntPtr.Zero); h != IntPtr.Zero && count < 3000; h = GetWindow(h, 2), count++)
+            for (IntPtr h = GetTopWindow(IntPtr.Zero); h != IntPtr.Zero && count < 3000; h = GetWindow(h, Native.GW_HWNDNEXT), count++)
             {
                 if (!IsWindowVisible(h)) continue;
                 visible++;
