@@ -520,9 +520,9 @@ namespace ClearDesk {
         "update apply: unchanged files are skipped and ClearDesk.exe is replaced last (before the checksum list)");
       check(!Directory.EnumerateFiles(f.Target, "*.cdold-*", SearchOption.AllDirectories).Any() && !File.Exists(UpdateApplier.JournalPath(f.Data)) && !Directory.Exists(f.Stage),
         "update apply: no leftovers (old copies, journal, staging folder)");
-      var version = Path.Combine(f.Data, "update", "backup", "2.1.0");
-      check(File.ReadAllText(Path.Combine(version, "ClearDesk.exe")) == "MZ-OLD" && File.ReadAllText(Path.Combine(version, "a.txt")) == "old a"
-        && File.ReadAllText(Path.Combine(version, "old-only.txt")) == "gone soon" && !File.Exists(Path.Combine(version, "same.dll")),
+      var backupDir = Path.Combine(f.Data, "update", "backup", "2.1.0");
+      check(File.ReadAllText(Path.Combine(backupDir, "ClearDesk.exe")) == "MZ-OLD" && File.ReadAllText(Path.Combine(backupDir, "a.txt")) == "old a"
+        && File.ReadAllText(Path.Combine(backupDir, "old-only.txt")) == "gone soon" && !File.Exists(Path.Combine(backupDir, "same.dll")),
         "update apply: replaced and removed files are backed up under update\\backup\\<old version>");
       check(Get(f.Data, "update-result.json").Contains("\"ok\":true") && Get(f.Target, "SHA256SUMS.txt").Contains("newfile.txt"), "update apply: result file written, checksum list updated");
     } finally { try { Directory.Delete(f.Root, true); } catch { } }
@@ -673,14 +673,14 @@ namespace ClearDesk {
       st.LastUpdateCheck = "garbage"; check(UpdateService.Due(now), "update: unreadable last-check text counts as never");
 
       // Notification decision.
-      var m205 = new UpdateManifest { Latest = "99.0.0" };
+      var newerM = new UpdateManifest { Latest = "99.0.0" };
       // 2.2.9 is the version the settings page shows as running, so it is not newer.
-      var m207 = new UpdateManifest { Latest = "2.2.9" };
-      check(UpdateService.ShouldNotify(m205, now) && !UpdateService.ShouldNotify(m207, now) && !UpdateService.ShouldNotify(null, now), "update: only a newer version is announced");
-      st.SkipVersion = "99.0.0"; check(!UpdateService.ShouldNotify(m205, now) && UpdateService.ShouldNotify(new UpdateManifest { Latest = "99.0.1" }, now),
+      var currentM = new UpdateManifest { Latest = "2.2.9" };
+      check(UpdateService.ShouldNotify(newerM, now) && !UpdateService.ShouldNotify(currentM, now) && !UpdateService.ShouldNotify(null, now), "update: only a newer version is announced");
+      st.SkipVersion = "99.0.0"; check(!UpdateService.ShouldNotify(newerM, now) && UpdateService.ShouldNotify(new UpdateManifest { Latest = "99.0.1" }, now),
         "update: 跳过此版本 silences that version but not the next one");
       st.SkipVersion = ""; st.RemindAfter = now.AddHours(3).ToString("o");
-      check(!UpdateService.ShouldNotify(m205, now) && UpdateService.ShouldNotify(m205, now.AddHours(4)), "update: 稍后提醒 silences the dialog until the reminder time");
+      check(!UpdateService.ShouldNotify(newerM, now) && UpdateService.ShouldNotify(newerM, now.AddHours(4)), "update: 稍后提醒 silences the dialog until the reminder time");
       st.RemindAfter = "";
 
       // Recording a newer result redirects the next checks (signed manifests only).
@@ -727,14 +727,14 @@ namespace ClearDesk {
         check(checkButton != null && autoBox != null && srcBox != null && Find<TextBlock>(win).Any(t => t.Text.Contains("版本 2.2.9")),
           "update settings: 关于 page has 检查更新, 自动检查更新 and 更新源 controls");
         check(autoBox.IsChecked == st.AutoUpdateCheck, "update settings: the auto-check switch shows the saved value");
-        var will = st.AutoUpdateCheck;
+        var savedAuto = st.AutoUpdateCheck;
         // Setting IsChecked in code does not raise Click, so the event is raised by hand to run
         // the save handler.
-        autoBox.IsChecked = !will; autoBox.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
-        check(st.AutoUpdateCheck == !will, "update settings: the auto-check switch is saved");
+        autoBox.IsChecked = !savedAuto; autoBox.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
+        check(st.AutoUpdateCheck == !savedAuto, "update settings: the auto-check switch is saved");
         // Puts the switch back to its saved value so the finally block starts from the original
         // state.
-        st.AutoUpdateCheck = will;
+        st.AutoUpdateCheck = savedAuto;
         // An invalid text must leave the earlier saved source unchanged.
         srcBox.Text = "javascript:alert(1)"; check(st.UpdateSource == "http://upd.test/", "update settings: an invalid update source is not saved");
         srcBox.Text = "http://upd.test/"; check(st.UpdateSource == "http://upd.test/", "update settings: a valid update source is saved");
