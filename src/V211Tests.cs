@@ -165,16 +165,16 @@ namespace ClearDesk
             // Coordinates come from the only candidate that has them.
             check(pick != null && pick.City.StartsWith("包头") && voters == 3 && !disc && pick.HasCoords,
                   "ip vote: three domestic services agree (包头市 / 包头 are the same city), coordinates taken from the one that has them");
-            var fu = new System.Collections.Generic.List<IpCandidate> { IpLocator.ParseIpwho(J(IpwhoUs)), IpLocator.ParseIpApi(J(IpApiUs)) };
-            fu.AddRange(domestic);
-            pick = IpLocator.Vote(fu, true, out voters, out disc);
+            var mixed = new System.Collections.Generic.List<IpCandidate> { IpLocator.ParseIpwho(J(IpwhoUs)), IpLocator.ParseIpApi(J(IpApiUs)) };
+            mixed.AddRange(domestic);
+            pick = IpLocator.Vote(mixed, true, out voters, out disc);
             // With five candidates and a China time zone, the two foreign answers are discarded
             // (disc is true) and the domestic majority wins.
             check(pick != null && pick.IsChina && pick.City.StartsWith("包头") && disc, "ip vote: on a China time zone the foreign answers (proxy / VPN exit, e.g. 華盛頓) are discarded");
             pick = IpLocator.Vote(new System.Collections.Generic.List<IpCandidate> { IpLocator.ParseIpwho(J(IpwhoUs)), IpLocator.ParseIpApi(J(IpApiUs)) }, true, out voters, out disc);
             // When only foreign answers exist they are kept, and disc stays false.
             check(pick != null && pick.Country == "US" && !disc, "ip vote: with only foreign answers they are used (nothing better exists)");
-            pick = IpLocator.Vote(fu, false, out voters, out disc);
+            pick = IpLocator.Vote(mixed, false, out voters, out disc);
             // With a non-China time zone nothing is discarded. The three agreeing domestic answers
             // still outvote the two foreign ones.
             check(pick != null && pick.IsChina && voters == 3 && !disc, "ip vote: a non-China time zone does not discard anything; the majority still wins");
@@ -370,8 +370,8 @@ namespace ClearDesk
                 var d1 = await fb.ReadAsync(true);
                 // FindIndex gives the order of the first request to each host. The Open-Meteo
                 // request must come after the failed Tencent one.
-                int iq0 = urls.FindIndex(u => u.Contains("wis.qq.com")), iq1 = urls.FindIndex(u => u.Contains("open-meteo"));
-                check(d1.Source == "Open-Meteo" && iq0 >= 0 && iq1 > iq0 && !urls.Any(u => u.Contains("met.no") || u.Contains("wttr.in")),
+                int tencentIndex = urls.FindIndex(u => u.Contains("wis.qq.com")), openMeteoIndex = urls.FindIndex(u => u.Contains("open-meteo"));
+                check(d1.Source == "Open-Meteo" && tencentIndex >= 0 && openMeteoIndex > tencentIndex && !urls.Any(u => u.Contains("met.no") || u.Contains("wttr.in")),
                       "weather fallback: 腾讯天气 failed → Open-Meteo answered; later sources were not touched");
                 // The report must name each step by source and result, with no URL text such as
                 // "http".
@@ -597,17 +597,17 @@ namespace ClearDesk
                     throw new System.IO.IOException("x");
                 });
                 await svcq.ReadAsync(true);
-                int aq1 = urls.Count;
+                int countAfterFirst = urls.Count;
                 // Passing false allows the cached reading to be used, so the URL count must stay
                 // unchanged. The earlier read with true bypassed the cache.
                 await svcq.ReadAsync(false);       // 20 分钟缓存命中，零请求
-                check(urls.Count == aq1,
+                check(urls.Count == countAfterFirst,
                       "no spam: a second read within 20 minutes is served from the cache without any request");
                 // NetworkChanged must make the next non-forced read skip the cache and locate
-                // again, which is shown by a new pconline request after aq1.
+                // again, which is shown by a new pconline request after countAfterFirst.
                 svcq.NetworkChanged();
                 await svcq.ReadAsync(false);       // 应放行重新取
-                check(urls.Count > aq1 && urls.Skip(aq1).Any(u => u.Contains("pconline")),
+                check(urls.Count > countAfterFirst && urls.Skip(countAfterFirst).Any(u => u.Contains("pconline")),
                       "network change / wake from sleep: location is determined again and weather refetched");
 
                 // ---- 搜索：县 + 市 + 省 ----
