@@ -381,11 +381,11 @@ namespace ClearDesk
             check(RingPixels(framedPic) > 100, "frameless: with the glass frame the outer ring is painted (" + RingPixels(framedPic) + " px)");
 
             clock.SetFrameless(true); await Task.Delay(150);
-            var font = Render(clock.TestFrame);
+            var framelessPic = Render(clock.TestFrame);
             // The limit of 1500 lies far below the roughly 5900 ring pixels a glass frame paints.
             // Text overhanging the edge stays under it, and any frame goes over it.
-            check(RingPixels(font) < 1500 && clock.TestSurface.Visibility == Visibility.Collapsed && clock.TestFrame.BorderThickness.Left == 0,
-                "frameless: no panel, no border — the outer ring holds no frame (the glass frame paints ~5900 px; only the overhang of a long weekday name such as Wednesday, ~100 px, may touch it) (" + RingPixels(font) + " px)");
+            check(RingPixels(framelessPic) < 1500 && clock.TestSurface.Visibility == Visibility.Collapsed && clock.TestFrame.BorderThickness.Left == 0,
+                "frameless: no panel, no border — the outer ring holds no frame (the glass frame paints ~5900 px; only the overhang of a long weekday name such as Wednesday, ~100 px, may touch it) (" + RingPixels(framelessPic) + " px)");
             check(!ReferenceEquals(clock.TestLayout.Effect, null), "frameless: the content gets a soft text shadow for readability");
             // Empty areas still get the pointer (so the widget can be dragged / right-clicked).
             var hit = VisualTreeHelper.HitTest((FrameworkElement)clock.Content, new Point(6, clock.ActualHeight / 2));
@@ -878,7 +878,7 @@ namespace ClearDesk
 
             // Repeated "running apps changed" notifications with the same apps must not
             // recreate the dock's buttons.
-            var dock = (DockWindow)System.Linq.Enumerable.FirstOrDefault(Program.OpenWindows.OfType<DockWindow>());
+            var dock = System.Linq.Enumerable.FirstOrDefault(Program.OpenWindows.OfType<DockWindow>());
             if (dock != null)
             {
                 // An explicit rebuild first sets the current apps as the baseline signature.
