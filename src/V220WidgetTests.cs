@@ -341,10 +341,10 @@ namespace ClearDesk {
                 && shown[0].Contains("wis.qq.com") && shown[2].Contains("open-meteo")
                 && list[0].Key == "腾讯天气" && list[1].Key.Contains("市级"), "air: China → Tencent county, Tencent city, then Open-Meteo");
 
-            var kyoto = new GeoPlace { City = "Tokyo", CountryCode = "JP", Lat = 35.7, Lon = 139.7 };
+            var tokyo = new GeoPlace { City = "Tokyo", CountryCode = "JP", Lat = 35.7, Lon = 139.7 };
             List<string> s3;
             // Only Open-Meteo covers a place outside China.
-            check(AirLogic.Sources(kyoto, out s3).Count == 1 && s3[0].Contains("open-meteo"), "air: outside China only Open-Meteo is used");
+            check(AirLogic.Sources(tokyo, out s3).Count == 1 && s3[0].Contains("open-meteo"), "air: outside China only Open-Meteo is used");
 
             // Tencent's two calls fail → falls back to Open-Meteo
             {
