@@ -100,10 +100,10 @@ namespace ClearDesk {
         // --- text smoothing ---
         // The probe has no widget, so it runs without CrispText.Enabled.
         static async Task TextRun(Action<bool, string> check) {
-            List<string> tExit = await TextProbe.Measure(null);
-            foreach (string line in tExit) check(true, "text sharpness: " + line);
+            List<string> probeLines = await TextProbe.Measure(null);
+            foreach (string line in probeLines) check(true, "text sharpness: " + line);
             string dir = ShotDir();
-            if (dir != null) File.WriteAllLines(Path.Combine(dir, "text-probe.txt"), tExit);
+            if (dir != null) File.WriteAllLines(Path.Combine(dir, "text-probe.txt"), probeLines);
 
             await ShadowRun(check);
 
@@ -436,13 +436,13 @@ namespace ClearDesk {
                 IconCache.RetryNow();
                 // The retry looked again (second lookup) and failed again, so the key is still not
                 // cached.
-                bool found = !IconCache.IsCached("test:app") && lookups == 2;
+                bool stillMissing = !IconCache.IsCached("test:app") && lookups == 2;
                 ready = true;
                 var letterTile = img.Source;
                 IconCache.RetryNow();
                 // The same Image control gets the 64 px icon in place of the tile object, after
                 // exactly three lookups.
-                check(found && IconCache.IsCached("test:app") && !ReferenceEquals(letterTile, img.Source) &&
+                check(stillMissing && IconCache.IsCached("test:app") && !ReferenceEquals(letterTile, img.Source) &&
                     ((BitmapSource)img.Source).PixelWidth == 64 && lookups == 3,
                     "dock icons: the retry finds the icon and replaces the tile on the same control");
 
