@@ -571,11 +571,11 @@ namespace ClearDesk
                 }
                 await toggling;
                 check(true, "INFO: foreground sequence after ToggleDesktop: " + string.Join(" > ", seen));
-                var process = Native.GetForegroundWindow();
+                var foreground = Native.GetForegroundWindow();
                 check(true, "INFO: z-order shown: " + ZOrder(free, pinned));
                 check(true, "INFO: control: desktop raised over " + DesktopKeeper.Below(DesktopKeeper.DesktopWindow()).Count + " windows (0-2 = show desktop had no effect this time)");
                 // 对照组：没有保持进程时的前台与部件状态。
-                check(true, "INFO: control without keeper: foreground " + Native.Class(process) + ", clock on top " + OnTop(free) + ", locked on top " + OnTop(pinned) + ", minimized " + IsIconic(new WindowInteropHelper(free).Handle));
+                check(true, "INFO: control without keeper: foreground " + Native.Class(foreground) + ", clock on top " + OnTop(free) + ", locked on top " + OnTop(pinned) + ", minimized " + IsIconic(new WindowInteropHelper(free).Handle));
                 // The desktop is restored before the keeper starts, so the measured run begins
                 // from normal windows.
                 await Task.Run(() => Toggle());
