@@ -76,7 +76,7 @@ namespace ClearDesk {
   static byte[] BuildZip(string prefix, Dictionary<string, byte[]> files, bool backslash = false,
     bool sums = true, Func<string, byte[], byte[]> tamperAfterSums = null, string extraEntry = null) {
     var all = new Dictionary<string, byte[]>(files);
-    // The checksum list is built from the untouched payload. The tamper hook at line 84 changes
+    // The checksum list is built from the untouched payload. The tamper hook changes
     // entries only afterwards and never the list itself, so a tampered entry no longer matches its
     // listed hash.
     if (sums) all["SHA256SUMS.txt"] = Encoding.UTF8.GetBytes(string.Join("\r\n", files.Keys.OrderBy(k => k, StringComparer.Ordinal)

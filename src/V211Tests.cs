@@ -41,7 +41,7 @@ namespace ClearDesk
         static string J(string s) { return s.Replace('\'', '"'); }
 
         /// <summary>
-        /// NaN means no coordinates. The test at 216 relies on such a place being fetched by name
+        /// NaN means no coordinates. The source-order test relies on such a place being fetched by name
         /// only.
         /// </summary>
         static GeoPlace Cn(string prov, string city, string district, double lat = double.NaN, double lon = double.NaN)

@@ -208,7 +208,7 @@ namespace ClearDesk
                 // This process opens the exe with FileShare.None and holds it until the block
                 // ends, so every start attempt inside the block sees the file as busy. The Restart
                 // Manager check expects this process's own id for that reason. Closing the stream
-                // before the check at 201 lets that check read the file again.
+                // before the check after this block lets that check read the file again.
                 using (new FileStream(lockedExe, FileMode.Open, FileAccess.Read, FileShare.None))
                 {
                     var svc = new TaskbarService { Dir = locked, CacheDir = Path.Combine(tmp, "nocache"), RunDirectory = runDir,
@@ -272,7 +272,7 @@ namespace ClearDesk
                 // 占用是常态：程序里呼叫仍会一路走完重试 → 备用目录，但桌面上一条气泡也不出现。
                 Program.S.Taskbar = true;
                 // A zero backoff lets the silent retries run back to back instead of waiting 1, 2,
-                // 4 s. The shipped schedule is saved at 143 and restored at 298.
+                // 4 s. The shipped schedule is saved at the start and restored in the finally block.
                 DesktopServices.BusyBackoffSeconds = new int[] { 0, 0 };
                 using (new FileStream(lockedExe, FileMode.Open, FileAccess.Read, FileShare.None))
                 {
@@ -282,7 +282,7 @@ namespace ClearDesk
                     svc.Args = "-n 60 127.0.0.1"; svc.ExternalRunning = () => false; svc.RunningCopies = none; svc.PackSource = () => pack;
                     int before2 = Program.Balloons;
                     // The first call passes true and the next ones pass false. After these two
-                    // calls BusyTries must be 2 with no balloon shown. The third call at 250 is
+                    // calls BusyTries must be 2 with no balloon shown. The third call below is
                     // the one that runs out of retries and falls back to the per-user folder.
                     bool first = peer.StartTaskbar(true), second = peer.StartTaskbar(false);
                     check(!first && !second && peer.BusyTries == 2 && Program.Balloons == before2 && peer.LastTaskbarCode == "TB-04",
