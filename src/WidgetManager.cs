@@ -68,11 +68,11 @@ namespace ClearDesk
         internal static double EdgeFactor(double extraWidth, double extraHeight, double baseWidth, double baseHeight)
         {
             if (baseWidth <= 0 || baseHeight <= 0) return 1;
-            double surfaceLeftTop = Math.Max(Math.Max(0, extraWidth) / baseWidth,
+            double ratio = Math.Max(Math.Max(0, extraWidth) / baseWidth,
                 Math.Max(0, extraHeight) / baseHeight);
             // Example: 100 extra width over a base of 200 gives 0.5, so the factor is 1 + 0.25 =
             // 1.25.
-            return Math.Max(1, Math.Min(2, 1 + surfaceLeftTop * 0.5));
+            return Math.Max(1, Math.Min(2, 1 + ratio * 0.5));
         }
 
         // 内边距 = 基础值 × 倍率（限制在 1 到 2 之间），取到 0.5 的整数倍。
@@ -128,10 +128,10 @@ namespace ClearDesk
             try
             {
                 if (!AlbumLogic.IsImage(source) || !File.Exists(source)) return null;
-                var size = new FileInfo(source);
+                var info = new FileInfo(source);
                 // Empty files and files over 40 MB are rejected before the whole file is read into
                 // memory.
-                if (size.Length == 0 || size.Length > MaxBytes) return null;
+                if (info.Length == 0 || info.Length > MaxBytes) return null;
                 byte[] data = File.ReadAllBytes(source);
                 if (!Decodes(data)) return null;   // 非图片一律不导入，坏图也不提示成功
                 // The source extension is kept so the stored copy decodes the same way as the
