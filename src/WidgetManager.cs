@@ -629,7 +629,7 @@ namespace ClearDesk
         {
             // Snapping can push the rect past the screen edge, so Place clamps it again without
             // centering.
-            SnapResult snapped = MagnetSnap.Snap(new Rect(topLeft, size), others, snapAreas, 8);
+            SnapResult snapped = MagnetSnap.Snap(new Rect(topLeft, size), others, snapAreas, MagnetSnap.Threshold);
             return Place(new System.Windows.Point(snapped.X, snapped.Y), size, workAreas, false);
         }
 
