@@ -755,7 +755,7 @@ namespace ClearDesk
         }
 
         /// <summary>
-        /// Run never throws. Success and failure both come back as an Attempt whose Error holds the
+        /// Run never throws. Success and failure both come back as an Attempt whose LogLine holds the
         /// log line. This lets the hedging loop treat every finished task the same way.
         /// </summary>
         async Task<Attempt> Run(WeatherProvider p, GeoPlace pl, CancellationToken ct)
@@ -768,7 +768,7 @@ namespace ClearDesk
                     // 期限比单次下载的超时长一点。
                     timeout.CancelAfter(RequestTimeoutMs + 500);
                     WeatherReading r = await Fetch(p, pl, download, timeout.Token).ConfigureAwait(false);
-                    return new Attempt { Name = p.Name, Reading = r, Error = p.Name + " 成功 " + sw.ElapsedMilliseconds + "ms" };
+                    return new Attempt { Name = p.Name, Reading = r, LogLine = p.Name + " 成功 " + sw.ElapsedMilliseconds + "ms" };
                 }
             }
             catch (Exception e)
@@ -776,7 +776,7 @@ namespace ClearDesk
                 // When the caller's token is set, the failure is logged as cancelled. Losers
                 // cancelled by a winner are not logged, because the loop returns before draining
                 // them.
-                return new Attempt { Name = p.Name, Error = p.Name + " 失败（" + (ct.IsCancellationRequested ? "已取消" : Reason(e)) + "，" + sw.ElapsedMilliseconds + "ms）" };
+                return new Attempt { Name = p.Name, LogLine = p.Name + " 失败（" + (ct.IsCancellationRequested ? "已取消" : Reason(e)) + "，" + sw.ElapsedMilliseconds + "ms）" };
             }
         }
 
@@ -823,7 +823,7 @@ namespace ClearDesk
                         // Run never throws, so awaiting a completed attempt only unwraps its
                         // Attempt.
                         Attempt a = await f.ConfigureAwait(false);
-                        log.Add(a.Error);
+                        log.Add(a.LogLine);
                         // Cancelling the shared source aborts the other in-flight downloads once a
                         // winner exists.
                         if (a.Reading != null) { all.Cancel(); return a.Reading; }
@@ -891,7 +891,7 @@ namespace ClearDesk
         {
             internal string Name;
             internal WeatherReading Reading;
-            internal string Error;
+            internal string LogLine;
         }
     }
 }
