@@ -38,8 +38,7 @@ namespace ClearDesk
         {
             // Throws if the element is not a visual descendant of the window, so it is only called
             // on rows already in the tree.
-            var t = e.TransformToAncestor(w);
-            return t.TransformBounds(new Rect(0, 0, e.ActualWidth, e.ActualHeight));
+            return e.TransformToAncestor(w).TransformBounds(new Rect(0, 0, e.ActualWidth, e.ActualHeight));
         }
 
         internal static async Task Run(Action<bool, string> check)

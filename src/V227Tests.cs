@@ -91,8 +91,7 @@ namespace ClearDesk
         // 条目在窗口中的高度
         static double ScreenH(FrameworkElement e, Window w)
         {
-            var t = e.TransformToAncestor(w);
-            return t.TransformBounds(new Rect(0, 0, e.ActualWidth, e.ActualHeight)).Height;
+            return e.TransformToAncestor(w).TransformBounds(new Rect(0, 0, e.ActualWidth, e.ActualHeight)).Height;
         }
 
         internal static async Task Run(Action<bool, string> check)
