@@ -197,9 +197,8 @@ namespace ClearDesk
                 + (reading.Stale ? Age(reading) + "（离线，显示上次数据）"
                     : Age(reading) + (string.IsNullOrEmpty(reading.Time) ? "" : " · 天气时间 " + reading.Time));
             var placeKind = reading.Place == null ? "" : reading.Place.Kind;
-            string src = string.IsNullOrEmpty(reading.PlaceSource) ? "自动" : reading.PlaceSource;
             source.Text = "天气：" + (string.IsNullOrEmpty(reading.Source) ? "—" : reading.Source)
-                + " · 定位：" + src;
+                + " · 定位：" + (string.IsNullOrEmpty(reading.PlaceSource) ? "自动" : reading.PlaceSource);
             detail.ToolTip = placeKind == "ip" ? "城市由网络 IP 推断，只能到城市级别，代理或 VPN 可能影响结果。可在 设置 → 外观与材质 手动选择区县。"
                 : placeKind == "system" ? "位置来自 Windows 定位服务（在 Windows 设置 → 隐私和安全性 → 位置 中管理）。"
                 : placeKind == "manual" ? "位置为你在设置里手动选择的区县。" : null;
