@@ -149,9 +149,9 @@ namespace ClearDesk
                 LaunchpadWindow.FillRestore(removed);
                 // Restore entries are matched by ToolTip, which holds the full path, because the
                 // header alone may not be unique.
-                MenuItem? rit = removed.Items.OfType<MenuItem>().FirstOrDefault(i => Equals(i.ToolTip, b));
-                check(rit != null, "2.2.9 blank-area menu lists the removed item under 恢复已移除的项目");
-                if (rit != null) rit.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+                MenuItem? restoreItem = removed.Items.OfType<MenuItem>().FirstOrDefault(i => Equals(i.ToolTip, b));
+                check(restoreItem != null, "2.2.9 blank-area menu lists the removed item under 恢复已移除的项目");
+                if (restoreItem != null) restoreItem.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
                 await Task.Delay(100);
                 check(pad.TestPaths.Contains(b) && !Program.S.LaunchpadHidden.Contains(b), "2.2.9 restoring brings the item back");
 
