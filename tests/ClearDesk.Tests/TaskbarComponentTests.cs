@@ -9,8 +9,8 @@ using Xunit;
 
 namespace ClearDesk.Tests
 {
-    // Transparent-taskbar component (jobs 62, 63). Ensure's success paths call Remember → Program.Log,
-    // which Mono cannot load (R4), so only its other branches are driven.
+    // Transparent-taskbar component. Ensure's success paths call Remember → Program.Log,
+    // which Mono cannot load, so only its other branches are driven.
     [Collection("Statics")]
     public class TaskbarComponentTests : IDisposable
     {

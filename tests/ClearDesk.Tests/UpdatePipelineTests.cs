@@ -103,7 +103,7 @@ namespace ClearDesk.Tests
         }
 
         // UpdateApplier.Apply/RecoverInterrupted mention Program (a log call on a path that does not run
-        // here); Mono compiles them only once Program has failed to load (tests-under-mono.md R4).
+        // here); Mono compiles them only once Program has failed to load.
         static void LetProgramFailFirst()
         {
             try { RuntimeHelpers.RunClassConstructor(typeof(Program).TypeHandle); } catch { }

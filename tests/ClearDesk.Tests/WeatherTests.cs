@@ -9,8 +9,8 @@ using Xunit;
 
 namespace ClearDesk.Tests
 {
-    // Weather card, weather diagnostics, sun/air card and the settings place search (jobs 12, 20, 43,
-    // 53, 70). Every answer is fed through the download delegate the code takes; nothing goes online.
+    // Weather card, weather diagnostics, sun/air card and the settings place search.
+    // Every answer is fed through the download delegate the code takes; nothing goes online.
     [Collection("Statics")]
     public class WeatherTests
     {

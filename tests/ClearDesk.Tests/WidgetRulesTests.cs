@@ -27,7 +27,7 @@ namespace ClearDesk.Tests
         [Fact]
         public void NewWidgetLandsAtTheRecentRightClickSnappedAndKeptOnItsScreen()
         {
-            // Job 66: the recent click's recorded pixels → DIPs at 150 % (ToDip) → Compute with and without snap.
+            // The recent click's recorded pixels → DIPs at 150 % (ToDip) → Compute with and without snap.
             var screens = new[] { new Rect(0, 0, 1280, 760), new Rect(1280, 0, 1280, 760) };
             var size = new Size(300, 200);
             long now = WidgetPlacement.NowMs();
@@ -59,7 +59,7 @@ namespace ClearDesk.Tests
         [Fact]
         public void DesktopMenuOffersEveryKindAndItsCommandOpensThatKind()
         {
-            // Job 67: the registered cascade's commands come back through Program's --new-widget parse.
+            // The registered cascade's commands come back through Program's --new-widget parse.
             string parent = @"Software\ClearDeskTests-" + Guid.NewGuid().ToString("N");
             string root = parent + @"\Shell\ClearDesk", exe = "/opt/Clear Desk/ClearDesk.exe";
             try
