@@ -90,7 +90,7 @@ public class OrganizerWindow:GlassWindow{
    var area=SystemParameters.WorkArea;var now=CursorInfo.Dip(this);double nw=horizontal?startW+now.X-start.X:Width,nh=vertical?startH+now.Y-start.Y:Height;
    // Holding Alt skips magnet snapping; snapped edges are turned back into a width or height
    // relative to Left/Top.
-   if(Program.S.Magnet&&(Keyboard.Modifiers&ModifierKeys.Alt)==0){var snap=MagnetSnap.SnapResize(new Rect(Left,Top,Math.Max(1,nw),Math.Max(1,nh)),Program.SnapTargets(this),CursorInfo.Areas(this),8,horizontal,vertical);if(snap.SnappedX)nw=snap.X-Left;if(snap.SnappedY)nh=snap.Y-Top;GuideOverlay.Show(snap.Guides);}else GuideOverlay.Hide();
+   if(Program.S.Magnet&&(Keyboard.Modifiers&ModifierKeys.Alt)==0){var snap=MagnetSnap.SnapResize(new Rect(Left,Top,Math.Max(1,nw),Math.Max(1,nh)),Program.SnapTargets(this),CursorInfo.Areas(this),MagnetSnap.Threshold,horizontal,vertical);if(snap.SnappedX)nw=snap.X-Left;if(snap.SnappedY)nh=snap.Y-Top;GuideOverlay.Show(snap.Guides);}else GuideOverlay.Hide();
    // The width stays between 280 and the space left to the work-area right edge, and 280 wins if
    // the window already sits past that edge. Height follows the same rule with 170 against the
    // bottom edge.
