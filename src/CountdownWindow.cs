@@ -40,7 +40,7 @@ public class CountdownWindow : ToolWidget
     internal Func<DateTime> Now = () => DateTime.Now;
 
     /// <summary>A second reference to the same timer the tests drive.</summary>
-    internal Pomodoro Timer2 => pomo;
+    internal Pomodoro PomodoroTimer => pomo;
 
     internal string SummaryText => ((TextBlock)summaryButton.Content).Text;
 

@@ -743,9 +743,9 @@ namespace ClearDesk {
                 cd.Show();
                 opened.Add(cd);
                 cd.ToggleRun();
-                bool running = cd.Timer2.Running;
+                bool running = cd.PomodoroTimer.Running;
                 cd.ToggleRun();
-                check(running && !cd.Timer2.Running, "countdown window: the start button starts and pauses the pomodoro");
+                check(running && !cd.PomodoroTimer.Running, "countdown window: the start button starts and pauses the pomodoro");
 
                 // --- network speed: two samples become a speed and a daily total ---
                 long rx = 0;

@@ -756,7 +756,7 @@ namespace ClearDesk
             var cdA = (CountdownWindow)Shown("countdown"); var cdB = (CountdownWindow)Shown("countdown~2");
             cdA.SetAll(30, 6, 20, 3); cdB.SetAll(50, 10, 25, 5);
             check(ToolStore.Load<CountdownData>("countdown").WorkMinutes == 30 && ToolStore.Load<CountdownData>("countdown~2").WorkMinutes == 50
-                  && cdA.Timer2.WorkMinutes == 30 && cdB.Timer2.WorkMinutes == 50,
+                  && cdA.PomodoroTimer.WorkMinutes == 30 && cdB.PomodoroTimer.WorkMinutes == 50,
                 "multi-instance: each 番茄钟 keeps its own settings and timer");
 
             // Closing and deleting one 待办 leaves the others.
