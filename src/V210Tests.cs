@@ -673,14 +673,14 @@ namespace ClearDesk {
       st.LastUpdateCheck = "garbage"; check(UpdateService.Due(now), "update: unreadable last-check text counts as never");
 
       // Notification decision.
-      var newerM = new UpdateManifest { Latest = "99.0.0" };
+      var newerManifest = new UpdateManifest { Latest = "99.0.0" };
       // 2.2.9 is the version the settings page shows as running, so it is not newer.
-      var currentM = new UpdateManifest { Latest = "2.2.9" };
-      check(UpdateService.ShouldNotify(newerM, now) && !UpdateService.ShouldNotify(currentM, now) && !UpdateService.ShouldNotify(null, now), "update: only a newer version is announced");
-      st.SkipVersion = "99.0.0"; check(!UpdateService.ShouldNotify(newerM, now) && UpdateService.ShouldNotify(new UpdateManifest { Latest = "99.0.1" }, now),
+      var currentManifest = new UpdateManifest { Latest = "2.2.9" };
+      check(UpdateService.ShouldNotify(newerManifest, now) && !UpdateService.ShouldNotify(currentManifest, now) && !UpdateService.ShouldNotify(null, now), "update: only a newer version is announced");
+      st.SkipVersion = "99.0.0"; check(!UpdateService.ShouldNotify(newerManifest, now) && UpdateService.ShouldNotify(new UpdateManifest { Latest = "99.0.1" }, now),
         "update: 跳过此版本 silences that version but not the next one");
       st.SkipVersion = ""; st.RemindAfter = now.AddHours(3).ToString("o");
-      check(!UpdateService.ShouldNotify(newerM, now) && UpdateService.ShouldNotify(newerM, now.AddHours(4)), "update: 稍后提醒 silences the dialog until the reminder time");
+      check(!UpdateService.ShouldNotify(newerManifest, now) && UpdateService.ShouldNotify(newerManifest, now.AddHours(4)), "update: 稍后提醒 silences the dialog until the reminder time");
       st.RemindAfter = "";
 
       // Recording a newer result redirects the next checks (signed manifests only).
